@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GARDELIX.CryptoProviders;
-using GARDELIX.InlineData;
-using GARDELIX.ML;
 using Microsoft.Win32;
 using System;
 using System.Runtime.InteropServices;
@@ -13,7 +11,6 @@ using GARDELIX.CryptoProviders.Common;
 using System.Security.Cryptography;
 using System.IO;
 using GARDELIX.Data;
-using GARDELIX.Updater;
 using GARDELIX.Passwords;
 using System.Collections.Generic;
 using GARDELIX.Tokens;
@@ -342,7 +339,7 @@ namespace GARDELIX
         /// </summary>
         public void PreviewTest()
         {
-            DataToSign DTS = new DataToSign(strDataToSign, "koko", UserDataFormatType.TYPE_1C_XML);
+            DataToSign DTS = new DataToSign(strDataToSign, "koko");
             DTS.Deadline = DateTime.Now.AddSeconds(30);
             byte[] imagedata = File.ReadAllBytes("z:\\sftp\\illustration.jpg");
             DTS.AppendFile("illustration.png", new MemoryStream(imagedata), null);
@@ -402,7 +399,7 @@ namespace GARDELIX
         public void InsertMedia(string UserId)
         {
             BrowserSession session = new BrowserSession("koko");
-            JObject res = session.EnumerateKeys();
+            session.EnumerateKeys();
         }
 
         /// <summary>

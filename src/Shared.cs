@@ -338,7 +338,7 @@ namespace GARDELIX
         {
             PublicKey pubKey = PublicKey.fromDer(key);
             Signature sign = Signature.fromDer(signature);
-            return EllipticCurve.Ecdsa.verify(data, sign, pubKey);
+            return EllipticCurve.Ecdsa.verify(Encoding.ASCII.GetString(data), sign, pubKey);
         }
 
         /// <summary>

@@ -66,6 +66,10 @@ namespace GARDELIX.CryptoProviders
             Slot = slot;
             Shared.Log($"Создаю новый контейнер ({Id}, {type}, {serial}, {slot})");
         }
+        /// <summary>
+        /// A container of a token that is not bound to a slot; slot -1 keeps it from being persisted.
+        /// </summary>
+        public CryptoContainer(CryptoProviderType type, string serial) : this(type, serial, -1) { }
         public static List<CryptoContainer> EnumerateAll()
         {
             Shared.Log("Поиск наших криптоконтейнеров");

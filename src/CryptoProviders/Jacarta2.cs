@@ -10,7 +10,6 @@ using GARDELIX.Forms;
 using GARDELIX.Passwords;
 using GARDELIX.Data;
 using GARDELIX.CryptoProviders.Common;
-using GARDELIX.ExternalLib.Crypto.Utilities;
 using GARDELIX.CryptoProviders.PKCS11Tokens;
 
 namespace GARDELIX.CryptoProviders

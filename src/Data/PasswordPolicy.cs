@@ -1,6 +1,5 @@
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.CryptoProviders.UKEP;
-using GARDELIX.Interception;
 using GARDELIX.Passwords;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

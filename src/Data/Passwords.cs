@@ -2,7 +2,6 @@ using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.CryptoProviders.UKEP;
 using GARDELIX.Data;
-using GARDELIX.Interception;
 using GARDELIX.Passwords;
 using GARDELIX.Tokens;
 using Newtonsoft.Json;

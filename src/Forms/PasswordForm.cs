@@ -42,9 +42,9 @@ namespace GARDELIX.Forms {
     Text = LS(PasswordForm_loc.I.STR_WINDOW_TITLE);
     // This resets the title and group text to the default strings, replacing any caption or prompt
     // given to the constructor.
-    groupBox1.Text = LS(hardware ? PasswordForm_loc.I.STR_ENTER_PIN1 : PasswordForm_loc.I.STR_ENTER_PASS1);
+    groupBox1.Text = LS(hardware ? PasswordForm_loc.I.STR_BOX_PIN_TEXT : PasswordForm_loc.I.STR_BOX_TEXT);
     label1.Text    = LS(twoPasswords
-                         ? (hardware ? PasswordForm_loc.I.STR_ENTER_NEW_PIN : PasswordForm_loc.I.STR_ENTER_NEW_PASS)
+                         ? (hardware ? PasswordForm_loc.I.STR_NEW_PIN : PasswordForm_loc.I.STR_NEW_PASS)
                          : (hardware ? PasswordForm_loc.I.STR_ENTER_PIN     : PasswordForm_loc.I.STR_ENTER_PASS));
     label2.Text    = LS(hardware ? PasswordForm_loc.I.STR_ENTER_PIN2 : PasswordForm_loc.I.STR_ENTER_PASS2);
     btnCancel.Text   = LS(PasswordForm_loc.I.STR_BTN_CANCEL);
@@ -69,7 +69,7 @@ namespace GARDELIX.Forms {
      hintAnchor.Top    = twoPasswords ? 20 : 35;
 
      Text              = caption ?? LS(PasswordForm_loc.I.STR_WINDOW_TITLE);
-     groupBox1.Text    = prompt ?? LS(hardware ? PasswordForm_loc.I.STR_ENTER_PIN1 : PasswordForm_loc.I.STR_ENTER_PASS1);
+     groupBox1.Text    = prompt ?? LS(hardware ? PasswordForm_loc.I.STR_BOX_PIN_TEXT : PasswordForm_loc.I.STR_BOX_TEXT);
 
      passwordEdit = new PasswordEdit() {
         Parent     = groupBox1, Name = "passwordEdit",

@@ -246,7 +246,7 @@ namespace GARDELIX.Forms
 
         private void PreviewForm_Shown(object sender, EventArgs e)
         {
-            WindowsAPI.SetClassLong(Handle, Shared.GCL_HICON, UI.Icon);
+            WindowsAPI.SetClassLong(Handle, WindowsAPI.GCL_HICON, UI.Icon);
             WindowsAPI.BringWindowToFront(this.Handle);
         }
 

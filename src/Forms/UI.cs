@@ -32,7 +32,7 @@ namespace GARDELIX.Forms {
         private static readonly object locker = new object();
         static Icon icon;
         static UI() {
-            icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
+            icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
         }
         public static int Icon {
             get {

@@ -42,7 +42,7 @@ namespace GARDELIX.Forms
 
         private void WeakPasswordForm_Shown(object sender, EventArgs e)
         {
-            WindowsAPI.SetClassLong(Handle, Shared.GCL_HICON, UI.Icon);
+            WindowsAPI.SetClassLong(Handle, WindowsAPI.GCL_HICON, UI.Icon);
             WindowsAPI.BringWindowToFront(Handle);
             // The countdown starts only once the window is shown.
             timerDeadline.Enabled = true;
@@ -53,7 +53,7 @@ namespace GARDELIX.Forms
         public override void SwitchLanguage()
         {
             this.Text = LS(WeakPasswordForm_loc.I.STR_WINDOW_TITLE);
-            lblWarningText.Text = LS(trivial ? WeakPasswordForm_loc.I.STR_WARNING_TRIVIAL : WeakPasswordForm_loc.I.STR_WARNING);
+            lblWarningText.Text = LS(trivial ? WeakPasswordForm_loc.I.STR_PASSWORD_IS_TRIVIAL : WeakPasswordForm_loc.I.STR_PASSWORD_IS_WEAK);
             btnChange.Text = LS(WeakPasswordForm_loc.I.STR_BTN_CHANGE);
             btnKeep.Text = LS(WeakPasswordForm_loc.I.STR_BTN_KEEP);
             // For a trivial PIN, Keep is allowed only after "don't ask" is ticked. Otherwise it is

@@ -1,5 +1,5 @@
 using GARDELIX.Forms;
-using S = GARDELIX.LocalizationData.S;
+using S = GARDELIX.S;
 
 using System;
 using System.Text;

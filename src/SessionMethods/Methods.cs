@@ -11,13 +11,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 
-using GARDELIX.LocalizationData;
 using GARDELIX.SessionMethods;
-
-using S = GARDELIX.LocalizationData.SessionMethods_loc;
 
 namespace GARDELIX.SessionMethods
 {
+    using S = SessionMethods_loc;
     /// <summary>
     /// Handles "write-1c-file": the DATA field is base64 and is decoded before it is written, so a
     /// malformed string throws FormatException here before any file is touched.
@@ -76,9 +74,9 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            // With optional set to false the id is required, so the else branch below runs only if
+            // With throwIfAbsent set the id is required, so the else branch below runs only if
             // getString can still return null.
-            string user_id = getString("GARDELIX_USER_ID", optional: false);
+            string user_id = getString("GARDELIX_USER_ID", throwIfAbsent: true);
 
             if (user_id != null) {
                 string legacy_user_id = getString("GARDELIX_LEGACY_USER_ID");
@@ -231,8 +229,8 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            string GARDELIX_CONTENT = getString ("GARDELIX_CONTENT", optional: false);
-            string GARDELIX_CONTEXT = getString ("GARDELIX_CONTEXT", optional: false);
+            string GARDELIX_CONTENT = getString ("GARDELIX_CONTENT", throwIfAbsent: true);
+            string GARDELIX_CONTEXT = getString ("GARDELIX_CONTEXT", throwIfAbsent: true);
             bool show_sign_dialog = true;
             // The sign dialog is shown unless the message explicitly sets this flag to false.
             if (message.ContainsKey ("GARDELIX_SHOW_SIGN_DIALOG")) {
@@ -267,7 +265,7 @@ namespace GARDELIX.SessionMethods
             var result = new JObject (){
                 { "GARDELIX_CONTEXT", GARDELIX_CONTEXT },
                 { "GARDELIX_KEY_ID", data.KeyId },
-                { "GARDELIX_MAC_ADDRESS_LIST", Shared.GetMac(hostUri, static_address: true) },
+                { "GARDELIX_MAC_ADDRESS_LIST", Shared.GetMac(hostUri, cached: true) },
                 { "GARDELIX_RANDOM", Utils.GenerateRandomString(8, "0123456789ABCDEF") },
                 { "GARDELIX_SHOW_SIGN_DIALOG", data.ShowSignDialog }
             };
@@ -309,13 +307,13 @@ namespace GARDELIX.SessionMethods
             session.CheckActiveKey (deadline);
 
             // Identifiers and urls
-            string GARDELIX_BATCH_ID = getString ("GARDELIX_BATCH_ID", optional: true);
+            string GARDELIX_BATCH_ID = getString ("GARDELIX_BATCH_ID", throwIfAbsent: false);
             // Only the file URL is required; every other batch field may be absent.
-            int    GARDELIX_DOCUMENT_COUNT = getInt ("GARDELIX_DOCUMENT_COUNT", optional: true);
-            string GARDELIX_GET_URL = getString ("GARDELIX_GET_URL", optional: true);
-            string GARDELIX_PUT_URL = getString ("GARDELIX_PUT_URL", optional: true);
-            string GARDELIX_FILE_URL = getString ("GARDELIX_FILE_URL", optional: false);
-            string GARDELIX_CANCEL_URL = getString ("GARDELIX_CANCEL_URL", optional: true);
+            int    GARDELIX_DOCUMENT_COUNT = getInt ("GARDELIX_DOCUMENT_COUNT", throwIfAbsent: false);
+            string GARDELIX_GET_URL = getString ("GARDELIX_GET_URL", throwIfAbsent: false);
+            string GARDELIX_PUT_URL = getString ("GARDELIX_PUT_URL", throwIfAbsent: false);
+            string GARDELIX_FILE_URL = getString ("GARDELIX_FILE_URL", throwIfAbsent: true);
+            string GARDELIX_CANCEL_URL = getString ("GARDELIX_CANCEL_URL", throwIfAbsent: false);
 
             session.asyncSignJob.AddDocumentsBatch (
                 new DocumentsBatch {
@@ -326,7 +324,7 @@ namespace GARDELIX.SessionMethods
                     GardelixPostUrl = GARDELIX_PUT_URL,
                     GardelixFileUrl = GARDELIX_FILE_URL,
                     GardelixCancelUrl = GARDELIX_CANCEL_URL,
-                    MacAddress = Shared.GetMac (hostUri, static_address: true),
+                    MacAddress = Shared.GetMac (hostUri, cached: true),
                     Deadline = deadline,
                     GardelixSysInfo = Shared.GetSysInfo ()
                 }
@@ -424,13 +422,13 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            string password_context_id = session.NewPasswordContext (UserId);
+            string password_context_id = session.NewPasswordContext (UserId, false);
             var password_context = session.GetPasswordContext (password_context_id);
             // The password is asked for first, and the context is removed in finally so it is
             // cleared even when loading fails.
             session.PreLoadKeyAskPassword (password_context, DateTime.Now.AddSeconds (50));
             try {
-                session.LoadKeyWithPassword (password_context);
+                session.LoadKeyWithPassword (password_context, false);
             } finally {
                 session.RemovePasswordContext (password_context);
             }

@@ -30,7 +30,7 @@ namespace GARDELIX.SessionMethods
             CryptoRegistry.Aliases.TryGetValue(CryptoProviderAlias, out Provider);
 
             // давайте проверим, что параметры валидны
-            if (Provider == CryptoProviderType.NO_CRYPTOPROVIDER)
+            if (Provider == CryptoProviderType.NO_PROVIDER)
             {
                 throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UNKNOWN_CRYPTOPROVIDER), "UNKNOWN_CRYPTO_PROVIDER");
             }

@@ -1,7 +1,6 @@
 namespace GARDELIX.CryptoProviders.PKCS11Tokens
 {
 	using GARDELIX.CryptoProviders.Common;
-	using GARDELIX.CryptoProviders.DerLibrary;
 	using System;
 	using System.Collections.Generic;
 	using Net.Pkcs11Interop.Common;
