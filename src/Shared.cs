@@ -285,8 +285,22 @@ namespace GARDELIX
             return new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
         }
 
+        /// <summary>
+        /// Appends one line to the log file beside the program; a failure to write is ignored.
+        /// </summary>
         public static void Log(string prefix, string what)
         {
+            try
+            {
+                lock (loggerLock)
+                {
+                    using (var writer = new StreamWriter(CreateFile(Path.Combine(GetAppPath(), "gardelix-nmh.log")), Encoding.UTF8))
+                    {
+                        writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{prefix}] {what}");
+                    }
+                }
+            }
+            catch { }
         }
 
         public static void Log(string what)

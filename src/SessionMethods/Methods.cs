@@ -387,7 +387,7 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            return "exit";
+            return new JObject { { "status", "exit" } };
         }
     }
 

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+
+namespace GARDELIX.Tests
+{
+    /// <summary>
+    /// The program as Main joins it: a UI thread owning the hidden BackForm, and one
+    /// NativeMessagingHost (token manager, sessions) made on its own "main" thread.
+    /// </summary>
+    static class Host
+    {
+        static NativeMessagingHost host;
+        static readonly object locker = new object();
+
+        public static NativeMessagingHost Instance
+        {
+            get
+            {
+                lock (locker)
+                {
+                    if (host == null)
+                        Start();
+                    return host;
+                }
+            }
+        }
+
+        static void Start()
+        {
+            var ready = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                var form = new BackForm();
+                form.Show();
+                form.Hide();
+                typeof(NativeMessagingHost).GetField("form", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, form);
+                LocalizableForm.SetLanguage(Language.RU);
+                ready.Set();
+                Application.Run(form);
+            }) { IsBackground = true, Name = "UI" };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+            var main = new Thread(() => host = new NativeMessagingHost());
+            main.Start();
+            main.Join();
+        }
+
+        /// <summary>
+        /// One request through the host, as Run hands it on.
+        /// </summary>
+        public static JObject Call(string sessionId, string method, JObject data = null)
+        {
+            return Instance.ProcessMessage(new JObject
+            {
+                { "sessionId", sessionId },
+                { "requestId", "1" },
+                { "methodName", method },
+                { "hostUri", "http://127.0.0.1/" },
+                { "data", data ?? new JObject() },
+            });
+        }
+
+        /// <summary>
+        /// A session opened behind the open-session signature check: pre-open-session through the
+        /// host, then the session's own OpenSession(config).
+        /// </summary>
+        public static BrowserSession OpenedSession(string sessionId, JObject config = null)
+        {
+            Call(sessionId, "pre-open-session", new JObject { { "interface-language", "ru" } });
+            var sessions = (Dictionary<string, BrowserSession>)typeof(NativeMessagingHost)
+                .GetField("sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Instance);
+            var session = sessions[sessionId];
+            session.OpenSession(config ?? new JObject());
+            return session;
+        }
+    }
+}
