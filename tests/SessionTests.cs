@@ -121,11 +121,7 @@ namespace GARDELIX.Tests
                     input.Write(BitConverter.GetBytes(body.Length), 0, 4);
                     input.Write(body, 0, body.Length);
                     input.Flush();
-                    var head = new byte[4];
-                    Assert.Equal(4, output.Read(head, 0, 4));
-                    var reply = new byte[BitConverter.ToInt32(head, 0)];
-                    for (int read = 0; read < reply.Length;)
-                        read += output.Read(reply, read, reply.Length - read);
+                    var reply = ReadExactly(output, BitConverter.ToInt32(ReadExactly(output, 4), 0));
                     var json = JObject.Parse(Encoding.UTF8.GetString(reply));
                     Assert.Equal("7", (string)json["requestId"]);
                     Assert.Equal(method == "get-info", json["hasError"] != null);
@@ -133,6 +129,14 @@ namespace GARDELIX.Tests
                 input.Close();
                 Assert.True(process.WaitForExit(30000));
             }
+        }
+
+        static byte[] ReadExactly(Stream stream, int count)
+        {
+            var buffer = new byte[count];
+            for (int read = 0, n; read < count; read += n)
+                Assert.True((n = stream.Read(buffer, read, count - read)) > 0);
+            return buffer;
         }
     }
 

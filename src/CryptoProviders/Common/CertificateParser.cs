@@ -440,7 +440,7 @@ namespace GARDELIX.CryptoProviders.Common
                         var crdn = (CERT_RDN)Marshal.PtrToStructure(prdn, typeof(CERT_RDN));
                         for (int j = 0; j < crdn.cRDNAttr; j++)
                         {
-                            var pattr = IntPtr.Add(crdn.rgRDNAttr, j * IntPtr.Size);
+                            var pattr = IntPtr.Add(crdn.rgRDNAttr, j * Marshal.SizeOf(typeof(CERT_RDN_ATTR)));
                             var ca = (CERT_RDN_ATTR)Marshal.PtrToStructure(pattr, typeof(CERT_RDN_ATTR));
                             string value = "";
                             if (ca.dwValueType == 5)
