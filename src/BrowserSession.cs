@@ -203,6 +203,19 @@ namespace GARDELIX
                         keys.Add(container.UserId, new KeyInstance(container));
                     }
                 }
+                // ключи УКЭП из хранилища сертификатов пользователя, если их не отключили файлом рядом с программой
+                if (CryptoRegistry.CryptoProviders.ContainsKey(CryptoProviders.Common.CryptoProviderType.UKEP)
+                    && !System.IO.File.Exists(System.IO.Path.Combine(Shared.GetAppPath(), S.CONFIG.NO_UKEP_FILE)))
+                {
+                    foreach (var certificate in CryptoProviders.UKEP.UKEP.StoreCertificates())
+                    {
+                        var ukep = new KeyInstance(certificate, true);
+                        if (!keys.ContainsKey(ukep.Container.UserId))
+                        {
+                            keys.Add(ukep.Container.UserId, ukep);
+                        }
+                    }
+                }
             }
         }
 

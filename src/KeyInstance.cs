@@ -39,6 +39,8 @@ namespace GARDELIX
                 {
                     // с другого источника получаем идентификатор пользователя
                     UserId = Config.KeyId,
+                    UserName = Config.UserName,
+                    Organization = Config.Parser.Organization,
                     // установка сертификата
                     Certificate = certificate.RawData
                 };
@@ -163,6 +165,7 @@ namespace GARDELIX
                 result.Add("ORGANIZATION", Container.Organization);
 
                 result.Add("requestId", Container.RequestId);
+                result.Add("status", Status);
 
                 // Certificate is dereferenced without a null check here, so a key with a KeyId but
                 // no loaded certificate throws.
