@@ -96,5 +96,188 @@ namespace GARDELIX.Tests
             Assert.Equal("OK", (string)key["status"]);
             Assert.Equal("ООО \"Тест\"", (string)key["ORGANIZATION"]);
         }
+    
+        /// <summary>
+        /// A finalized key of the provider for a new user; ca.pem, the issuer, stays in dir.
+        /// </summary>
+        public static string MakeKey(string provider, string dir, string csrData = null)
+        {
+            string session = "make-" + Guid.NewGuid().ToString("N"), user = "u-" + Guid.NewGuid().ToString("N");
+            Host.OpenedSession(session);
+            string certificate = Issue(dir, CreateCsr(session, user, provider, csrData ?? CsrXml, Password));
+            Host.Call(session, "enumerate-keys");
+            var typed = Dialogs.Password(Password);
+            Host.Call(session, "finalize-key", new JObject { { "GARDELIX_USER_ID", user }, { "certificate", certificate } });
+            typed.Wait();
+            return user;
+        }
+
+        static JObject Call(string session, string method, string user, JObject data = null)
+        {
+            data = data ?? new JObject();
+            data["GARDELIX_USER_ID"] = user;
+            var reply = Host.Call(session, method, data);
+            Assert.True(reply["hasError"] == null, reply.ToString());
+            return (JObject)reply["data"];
+        }
+
+        static string Fresh(string name)
+        {
+            string session = name + "-" + Guid.NewGuid().ToString("N");
+            Host.OpenedSession(session);
+            Host.Call(session, "enumerate-keys");
+            return session;
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void RequestFromJsonData(string provider)
+        {
+            string session = Fresh("json"), dir = Certs.TempDir();
+            File.WriteAllText(Path.Combine(dir, "req.pem"), CreateCsr(session, "u-" + Guid.NewGuid().ToString("N"), provider, CsrJson, Password));
+            Certs.Run("req -in req.pem -verify -noout", dir);
+            string subject = Certs.Run("req -in req.pem -noout -subject -nameopt utf8,sep_comma_plus_space,space_eq", dir);
+            Assert.Contains("CN = Петров Пётр", subject);
+            Assert.Contains("O = ООО Json", subject);
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void LoadAsksAgainAfterWrongPassword(string provider)
+        {
+            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("load");
+            var wrong = Dialogs.Password("Wrong#Pass1");
+            var right = wrong.ContinueWith(_ => Dialogs.Password(Password).Wait());
+            var loaded = Call(session, "load-key", user);
+            right.Wait();
+            Assert.Equal("Иванов Иван", (string)loaded["DN"].First(x => (string)x["OID"] == "2.5.4.3")["VALUE"]);
+            Assert.NotNull(loaded["KEY_ID"]);
+            Assert.Equal(user, (string)Call(session, "get-loaded-key", user)["USER_ID"]);
+            Call(session, "unload-key", user);
+            Assert.Null(Host.Call(session, "get-loaded-key")["data"]["USER_ID"]);
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void PreloadAskLoadInThreeSteps(string provider)
+        {
+            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("preload");
+            string context = (string)Call(session, "preload-key", user)["CONTEXT_ID"];
+            var typed = Dialogs.Password(Password);
+            Assert.NotNull(Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } })["HASH_RESULT"]);
+            typed.Wait();
+            var loaded = Call(session, "load-key-with-password", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
+            Assert.NotNull(loaded["KEY_ID"]);
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void SignContentAndFiles(string provider)
+        {
+            string dir = Certs.TempDir(), user = MakeKey(provider, dir), session = Fresh("sign");
+            var typed = Dialogs.Password(Password);
+            Call(session, "load-key", user);
+            typed.Wait();
+            byte[] content = Encoding.UTF8.GetBytes("Платёжное поручение: 1\nСумма: 100\n");
+            byte[] first = Encoding.UTF8.GetBytes("first file"), second = new byte[] { 0, 1, 2, 255 };
+            var signed = Call(session, "sign", user, new JObject {
+                { "GARDELIX_CONTENT", Convert.ToBase64String(content) }, { "GARDELIX_CONTEXT", "c1" },
+                { "GARDELIX_SHOW_SIGN_DIALOG", false },
+                { "GARDELIX_FILES", new JArray {
+                    new JObject { { "FILE_NAME", "a.txt" }, { "FILE_DATA", new JArray { Convert.ToBase64String(first) } } },
+                    new JObject { { "FILE_NAME", "b.bin" }, { "FILE_DATA", new JArray { Convert.ToBase64String(second, 0, 2), Convert.ToBase64String(second, 2, 2) } } } } } });
+            string ca = Path.Combine(dir, "ca.pem");
+            Assert.True(Certs.Verifies(Convert.FromBase64String((string)signed["GARDELIX_SIGNATURE"]), content, ca));
+            var files = signed["GARDELIX_FILE_SIGNATURES"];
+            Assert.True(Certs.Verifies(Convert.FromBase64String((string)files[0]["FILE_SIGNATURE"]), first, ca));
+            Assert.True(Certs.Verifies(Convert.FromBase64String((string)files[1]["FILE_SIGNATURE"]), second, ca));
+            Assert.False(Certs.Verifies(Convert.FromBase64String((string)files[1]["FILE_SIGNATURE"]), first, ca));
+        }
+
+        [Fact]
+        public void RefusedPreviewSignsNothing()
+        {
+            string user = MakeKey("MessagePro5", Certs.TempDir()), session = Fresh("preview");
+            var typed = Dialogs.Password(Password);
+            Call(session, "load-key", user);
+            typed.Wait();
+            var refused = Dialogs.Cancel<PreviewForm>();
+            var reply = Host.Call(session, "sign", new JObject { { "GARDELIX_USER_ID", user },
+                { "GARDELIX_CONTENT", Convert.ToBase64String(Encoding.UTF8.GetBytes("Документ: 2\n")) }, { "GARDELIX_CONTEXT", "c2" },
+                { "GARDELIX_SHOW_SIGN_DIALOG", true } });
+            refused.Wait();
+            Assert.True((bool)reply["hasError"]);
+            Assert.Null(reply["data"]["GARDELIX_SIGNATURE"]);
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void ChangedPasswordAloneOpensTheKey(string provider)
+        {
+            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("change");
+            var old = Dialogs.Password(Password);
+            string context = (string)Call(session, "change-password-init", user)["CONTEXT_ID"];
+            old.Wait();
+            var typed = Dialogs.Password(NewPassword);
+            Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } });
+            typed.Wait();
+            Call(session, "change-password-finish", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
+
+            var key = BrowserSession.keys[user];
+            using (var oldPassword = Buffer(Password))
+                Assert.False(key.CheckPassword(oldPassword));
+            using (var newPassword = Buffer(NewPassword))
+                Assert.True(key.CheckPassword(newPassword));
+        }
+
+        static Passwords.MaskedBuffer Buffer(string text)
+        {
+            var buffer = new Passwords.MaskedBuffer();
+            foreach (char c in text)
+                buffer.Append((byte)c);
+            return buffer;
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40", false)]
+        [InlineData("MessagePro5", false)]
+        [InlineData("MessagePro5", true)]
+        public void DeletedKeyLeavesTheList(string provider, bool containerOnly)
+        {
+            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("delete");
+            var typed = containerOnly ? null : Dialogs.Password(Password);
+            Call(session, "delete-key", user, new JObject { { "GARDELIX_CONTAINER_ONLY", containerOnly } });
+            typed?.Wait();
+            Assert.DoesNotContain(Host.Call(session, "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == user);
+        }
+
+        [Theory]
+        [InlineData("CryptoPro_40")]
+        [InlineData("MessagePro5")]
+        public void LegacyKeyTakesNewIds(string provider)
+        {
+            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("import"), legacy = "L" + new Random().Next(10000, 99999);
+            var typed = Dialogs.Password(Password);
+            Call(session, "import-legacy-key", user, new JObject { { "GARDELIX_LEGACY_USER_ID", legacy }, { "GARDELIX_LEGACY_USER_NAME", "Сидоров" } });
+            typed.Wait();
+            var key = Host.Call(session, "enumerate-keys")["data"]["KEYS"].First(k => (string)k["USER_ID"] == legacy);
+            Assert.Equal("Сидоров", (string)key["USER_NAME"]);
+        }
+
+        [Fact]
+        public void ProviderDialogForUserWithoutKey()
+        {
+            string session = Fresh("select");
+            var chosen = Dialogs.Select<SelectCryptoProviderForm>("lbProviders", "Message-PRO");
+            var reply = Call(session, "select-provider", "nobody-" + Guid.NewGuid().ToString("N"),
+                new JObject { { "GARDELIX_CRYPTO_PROVIDERS", new JArray { "CryptoPro_40", "MessagePro5" } } });
+            chosen.Wait();
+            Assert.Equal("MessagePro5", (string)reply["cryptoProvider"]);
+        }
     }
 }

@@ -106,11 +106,16 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         /// <summary>
         /// Registers a container named in a key.cfg: location "disk:&lt;path&gt;", an empty path
-        /// meaning the folder of the config file.
+        /// meaning the folder of the config file. Without a location the key is already here and
+        /// only its ids change, which the caller does.
         /// </summary>
         public bool ImportExistingKey(KeyConfig config)
         {
-            if (config.KeyLocation == null || !config.KeyLocation.StartsWith("disk:"))
+            if (config.KeyLocation == null)
+            {
+                return true;
+            }
+            if (!config.KeyLocation.StartsWith("disk:"))
             {
                 throw new CryptoProviderException("У выбранного ключа неподдерживаемый способ хранения");
             }

@@ -531,6 +531,12 @@ namespace GARDELIX.CryptoProviders.MessagePro
 
         public bool ImportExistingKey(KeyConfig config)
         {
+            // A config without a location names a key that is already here (import-legacy-key):
+            // only its ids change, which the caller does.
+            if (config.KeyLocation == null)
+            {
+                return true;
+            }
             // Only locations of the form "disk:<path>" are accepted. An empty path after the
             // prefix means the directory of the config file.
             if (!config.KeyLocation.StartsWith("disk:"))

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Text;
+using GARDELIX.CryptoProviders;
+using GARDELIX.CryptoProviders.Common;
+using GARDELIX.Data;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GARDELIX.Tests
+{
+    /// <summary>
+    /// The rules the key jobs rest on: request data, password policy, the provider registry.
+    /// </summary>
+    [Collection("program")]
+    public class RulesTests
+    {
+        [Fact]
+        public void CsrDataFromXmlAndJson()
+        {
+            var xml = CsrData.FromString(DiskKeyTests.CsrXml);
+            Assert.Equal("Иванов Иван", xml.DistinguishedName["2.5.4.3"]);
+            Assert.Equal("ООО \"Тест\"", xml.Organization);
+            Assert.Equal(new[] { BasicKeyUsages.digitalSignature, BasicKeyUsages.nonRepudiation }, xml.BasicKeyUsage.usages.ToArray());
+            Assert.True(xml.BasicKeyUsage.critical);
+            Assert.False(xml.ExtendedKeyUsage.critical);
+            Assert.Equal(new[] { "1.3.6.1.5.5.7.3.2" }, xml.ExtendedKeyUsage.usages);
+            Assert.Equal(new[] { "1.2.643.100.113.1" }, xml.CertificatePolicies.policies);
+            Assert.Equal("1.2.643.7.1.1.3.2", xml.SignatureAlgorithmId);
+            Assert.Equal("1.2.643.2.2.35.1", xml.KeyParametersId);
+            Assert.StartsWith("<CsrData>", xml.CsrDataString);
+
+            var json = CsrData.FromString(DiskKeyTests.CsrJson);
+            Assert.Equal("ООО Json", json.Organization);
+            Assert.Equal(new[] { BasicKeyUsages.digitalSignature }, json.BasicKeyUsage.usages.ToArray());
+            Assert.Equal("1.2.643.2.2.35.1", json.KeyParametersId);
+            Assert.Equal(DiskKeyTests.CsrJson, json.CsrDataString);
+        }
+
+        static Passwords.MaskedBuffer Buffer(string text)
+        {
+            var buffer = new Passwords.MaskedBuffer();
+            foreach (char c in text)
+                buffer.Append((byte)c);
+            return buffer;
+        }
+
+        [Fact]
+        public void PasswordPolicyRules()
+        {
+            var policy = new PasswordPolicy(JObject.Parse("{\"password_min_length\": 8, \"password_max_recurring_symbols\": 2, " +
+                "\"password_max_adjacent_keys\": 3, \"password_symbol_groups\": [\"a-z\", \"A-Z\", \"0-9\"], \"password_min_symbol_groups\": 3}"));
+            Assert.False(policy.CheckPassword(Buffer("Ab1")).minLengthOk);
+            Assert.False(policy.CheckPassword(Buffer("Baaa1xyzK")).maxRecurringOk);
+            Assert.False(policy.CheckPassword(Buffer("Bqwer17xK")).adjacentKeysOk);
+            Assert.False(policy.CheckPassword(Buffer("abcdxyzkl")).symbolGroupsOk);
+            Assert.True(policy.CheckPassword(Buffer("Xq7#Lm2$Vp9z")).OK);
+
+            var defaults = new PasswordPolicy(null);
+            Assert.Equal(6, defaults.minLength);
+            Assert.True(defaults.CheckPassword(Buffer("qwerty12")).OK);
+        }
+
+        [Fact]
+        public void RegistryAliasesAndNames()
+        {
+            Assert.Equal(CryptoProviderType.RutokenECP2, CryptoRegistry.Aliases["RT_ECP2"]);
+            Assert.Equal(CryptoProviderType.JaCarta2, CryptoRegistry.Aliases["JACARTA2"]);
+            Assert.Equal(CryptoProviderType.MessagePro5, CryptoRegistry.ByName("Message-PRO"));
+            Assert.Equal(CryptoProviderType.Unknown, CryptoRegistry.ByName("message-pro"));
+            Assert.False(CryptoRegistry.Aliases.ContainsKey("MessagePro"));
+        }
+
+        [Fact]
+        public void ContainersAreKeptInTheRegistry()
+        {
+            var container = new CryptoContainer(CryptoProviderType.MessagePro5, Utils.GenerateContainerId(), 0)
+            {
+                UserId = "reg-" + Guid.NewGuid().ToString("N"),
+                UserName = "Кузнецов",
+                Location = "E:",
+                Request = new byte[] { 1, 2, 3 },
+            };
+            container.Persist();
+            var read = CryptoContainer.EnumerateAll().Single(c => c.Id == container.Id);
+            Assert.Equal(container.UserId, read.UserId);
+            Assert.Equal("Кузнецов", read.UserName);
+            Assert.Equal("E:", read.Location);
+            Assert.Equal(CryptoProviderType.MessagePro5, read.Type);
+            Assert.Equal(container.RequestId, read.RequestId);
+            Assert.Null(read.KeyId);
+
+            new CryptoContainer(CryptoProviderType.RutokenECP2, "FAKE").Persist();   // slot -1: never written
+            Assert.DoesNotContain(CryptoContainer.EnumerateAll(), c => c.Serial == "FAKE");
+
+            CryptoRegistry.AddCryptoContainer(read);
+            CryptoRegistry.RemoveCryptoContainer(read);
+            Assert.DoesNotContain(CryptoContainer.EnumerateAll(), c => c.Id == container.Id);
+        }
+    }
+}
