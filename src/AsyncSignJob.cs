@@ -126,6 +126,8 @@ namespace GARDELIX
                     }
 
                     signedData.Deadline = batch.Deadline;
+                    // документ пачки показывается клиенту, пока он не откажется от просмотра пачки
+                    signedData.ShowSignDialog = true;
 
                     Shared.Log("Показываю документ клиенту");
                     var message = UI.ShowPreview(signedData);
@@ -318,6 +320,8 @@ namespace GARDELIX
             int readBytes;
             while ((readBytes = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                 memoryStream.Write(buffer, 0, readBytes);
+            // закрытый ответ освобождает соединение с сервером для следующих запросов
+            response.Close();
             return memoryStream;
         }
 

@@ -62,6 +62,21 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
+        public void DocumentFieldsAndEmbeddedFile()
+        {
+            var text = new DataToSign(Encoding.UTF8.GetBytes("Документ: 7\r\nСумма: 100\n руб.\nбез двоеточия\n"));
+            Assert.Equal(new[] { "Документ", "Сумма" }, text.PreviewItems.Select(i => i.Key).ToArray());
+            Assert.Equal(" 100\nруб.", text.PreviewItems[1].Value);
+            Assert.Equal(Encoding.UTF8.GetBytes("Документ: 7\r\nСумма: 100\n руб.\nбез двоеточия\n"), text.Data);
+
+            byte[] file = { 1, 2, 3, 4, 5 };
+            var prefix = (byte[])typeof(DataToSign).GetField("bFilePrefix", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var embedded = new DataToSign(prefix.Concat(Encoding.ASCII.GetBytes("\n__FILE__: " + Convert.ToBase64String(file))).ToArray());
+            Assert.Equal(file, embedded.Data);
+            Assert.Contains(embedded.PreviewItems, i => i.Value.Contains("5") && i.Value.Contains(BitConverter.ToString(new System.Security.Cryptography.SHA1Managed().ComputeHash(file)).Replace("-", "")));
+        }
+
+        [Fact]
         public void RegistryAliasesAndNames()
         {
             Assert.Equal(CryptoProviderType.RutokenECP2, CryptoRegistry.Aliases["RT_ECP2"]);

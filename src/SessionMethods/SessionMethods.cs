@@ -711,6 +711,7 @@ namespace GARDELIX.SessionMethods
                     ms.CopyTo(fs);
                 }
 
+                ms.Position = 0;
                 Ionic.Zip.ZipFile fil = Ionic.Zip.ZipFile.Read(ms);
 
                 // Only the first archive entry is used. Its uncompressed size sets the buffer
