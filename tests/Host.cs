@@ -29,8 +29,14 @@ namespace GARDELIX.Tests
             }
         }
 
+        /// <summary>
+        /// The folder whose sub-folders are the plugged token stand-ins.
+        /// </summary>
+        public static readonly string TokenDir = Certs.TempDir();
+
         static void Start()
         {
+            Environment.SetEnvironmentVariable("GARDELIX_TOKEN_DIR", TokenDir);
             var ready = new ManualResetEvent(false);
             var ui = new Thread(() =>
             {
@@ -48,6 +54,8 @@ namespace GARDELIX.Tests
             var main = new Thread(() => host = new NativeMessagingHost());
             main.Start();
             main.Join();
+            // the token monitor's first look at the devices, which takes a second, is over
+            Thread.Sleep(1500);
         }
 
         /// <summary>

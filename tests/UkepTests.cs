@@ -71,6 +71,8 @@ namespace GARDELIX.Tests
         {
             Host.OpenedSession("ukep-list");
             var keys = Host.Call("ukep-list", "enumerate-keys")["data"]["KEYS"];
+            Assert.True(keys.Any(k => (string)k["USER_ID"] == store.Valid.Thumbprint.ToUpper()), keys.Count() + " keys; store: " +
+                string.Join(",", CryptoProviders.UKEP.UKEP.StoreCertificates().Select(c => c.Thumbprint)) + " providers " + string.Join(",", Data.CryptoRegistry.CryptoProviders.Keys));
             Assert.True((bool)Key(keys, store.Valid)["ukep"]);
             Assert.Equal("OK", (string)Key(keys, store.Valid)["status"]);
             Assert.Equal("Петров Пётр (Петров Пётр)", (string)Key(keys, store.Valid)["USER_NAME"]);

@@ -84,7 +84,16 @@ namespace GARDELIX.CryptoProviders
             {
                 Token.Logout();
             }
-            return Token.Login(context.Password);
+            // A wrong PIN is a failed check, so the caller asks for it again.
+            try
+            {
+                return Token.Login(context.Password);
+            }
+            catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_PIN_INCORRECT)
+            {
+                Shared.Log(ex);
+                return false;
+            }
         }
         public void Done()
         {
@@ -196,6 +205,8 @@ namespace GARDELIX.CryptoProviders
         {
             Session(context.Container.Serial);
             Token.StoreCertificate(context, certificate);
+            // the key's metadata on the token gets the certificate too
+            ptoken.StoreCertificate(context.Container.UserId, certificate);
         }
         public bool ImportExistingKey(KeyConfig config)
         {
