@@ -112,29 +112,14 @@ namespace GARDELIX.Tests
             return user;
         }
 
-        static JObject Call(string session, string method, string user, JObject data = null)
-        {
-            data = data ?? new JObject();
-            data["GARDELIX_USER_ID"] = user;
-            var reply = Host.Call(session, method, data);
-            Assert.True(reply["hasError"] == null, reply.ToString());
-            return (JObject)reply["data"];
-        }
 
-        static string Fresh(string name)
-        {
-            string session = name + "-" + Guid.NewGuid().ToString("N");
-            Host.OpenedSession(session);
-            Host.Call(session, "enumerate-keys");
-            return session;
-        }
 
         [Theory]
         [InlineData("CryptoPro_40")]
         [InlineData("MessagePro5")]
         public void RequestFromJsonData(string provider)
         {
-            string session = Fresh("json"), dir = Certs.TempDir();
+            string session = Host.Fresh("json"), dir = Certs.TempDir();
             File.WriteAllText(Path.Combine(dir, "req.pem"), CreateCsr(session, "u-" + Guid.NewGuid().ToString("N"), provider, CsrJson, Password));
             Certs.Run("req -in req.pem -verify -noout", dir);
             string subject = Certs.Run("req -in req.pem -noout -subject -nameopt utf8,sep_comma_plus_space,space_eq", dir);
@@ -147,15 +132,15 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void LoadAsksAgainAfterWrongPassword(string provider)
         {
-            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("load");
+            string user = MakeKey(provider, Certs.TempDir()), session = Host.Fresh("load");
             var wrong = Dialogs.Password("Wrong#Pass1");
             var right = wrong.ContinueWith(_ => Dialogs.Password(Password).Wait());
-            var loaded = Call(session, "load-key", user);
+            var loaded = Host.Call(session, "load-key", user, null);
             right.Wait();
             Assert.Equal("Иванов Иван", (string)loaded["DN"].First(x => (string)x["OID"] == "2.5.4.3")["VALUE"]);
             Assert.NotNull(loaded["KEY_ID"]);
-            Assert.Equal(user, (string)Call(session, "get-loaded-key", user)["USER_ID"]);
-            Call(session, "unload-key", user);
+            Assert.Equal(user, (string)Host.Call(session, "get-loaded-key", user, null)["USER_ID"]);
+            Host.Call(session, "unload-key", user, null);
             Assert.Null(Host.Call(session, "get-loaded-key")["data"]["USER_ID"]);
         }
 
@@ -164,12 +149,12 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void PreloadAskLoadInThreeSteps(string provider)
         {
-            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("preload");
-            string context = (string)Call(session, "preload-key", user)["CONTEXT_ID"];
+            string user = MakeKey(provider, Certs.TempDir()), session = Host.Fresh("preload");
+            string context = (string)Host.Call(session, "preload-key", user, null)["CONTEXT_ID"];
             var typed = Dialogs.Password(Password);
-            Assert.NotNull(Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } })["HASH_RESULT"]);
+            Assert.NotNull(Host.Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } })["HASH_RESULT"]);
             typed.Wait();
-            var loaded = Call(session, "load-key-with-password", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
+            var loaded = Host.Call(session, "load-key-with-password", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
             Assert.NotNull(loaded["KEY_ID"]);
         }
 
@@ -178,13 +163,13 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void SignContentAndFiles(string provider)
         {
-            string dir = Certs.TempDir(), user = MakeKey(provider, dir), session = Fresh("sign");
+            string dir = Certs.TempDir(), user = MakeKey(provider, dir), session = Host.Fresh("sign");
             var typed = Dialogs.Password(Password);
-            Call(session, "load-key", user);
+            Host.Call(session, "load-key", user, null);
             typed.Wait();
             byte[] content = Encoding.UTF8.GetBytes("Платёжное поручение: 1\nСумма: 100\n");
             byte[] first = Encoding.UTF8.GetBytes("first file"), second = new byte[] { 0, 1, 2, 255 };
-            var signed = Call(session, "sign", user, new JObject {
+            var signed = Host.Call(session, "sign", user, new JObject {
                 { "GARDELIX_CONTENT", Convert.ToBase64String(content) }, { "GARDELIX_CONTEXT", "c1" },
                 { "GARDELIX_SHOW_SIGN_DIALOG", false },
                 { "GARDELIX_FILES", new JArray {
@@ -201,9 +186,9 @@ namespace GARDELIX.Tests
         [Fact]
         public void RefusedPreviewSignsNothing()
         {
-            string user = MakeKey("MessagePro5", Certs.TempDir()), session = Fresh("preview");
+            string user = MakeKey("MessagePro5", Certs.TempDir()), session = Host.Fresh("preview");
             var typed = Dialogs.Password(Password);
-            Call(session, "load-key", user);
+            Host.Call(session, "load-key", user, null);
             typed.Wait();
             var refused = Dialogs.Cancel<PreviewForm>();
             var reply = Host.Call(session, "sign", new JObject { { "GARDELIX_USER_ID", user },
@@ -219,29 +204,22 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void ChangedPasswordAloneOpensTheKey(string provider)
         {
-            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("change");
+            string user = MakeKey(provider, Certs.TempDir()), session = Host.Fresh("change");
             var old = Dialogs.Password(Password);
-            string context = (string)Call(session, "change-password-init", user)["CONTEXT_ID"];
+            string context = (string)Host.Call(session, "change-password-init", user, null)["CONTEXT_ID"];
             old.Wait();
             var typed = Dialogs.Password(NewPassword);
-            Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } });
+            Host.Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } });
             typed.Wait();
-            Call(session, "change-password-finish", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
+            Host.Call(session, "change-password-finish", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
 
             var key = BrowserSession.keys[user];
-            using (var oldPassword = Buffer(Password))
+            using (var oldPassword = Host.Buffer(Password))
                 Assert.False(key.CheckPassword(oldPassword));
-            using (var newPassword = Buffer(NewPassword))
+            using (var newPassword = Host.Buffer(NewPassword))
                 Assert.True(key.CheckPassword(newPassword));
         }
 
-        static Passwords.MaskedBuffer Buffer(string text)
-        {
-            var buffer = new Passwords.MaskedBuffer();
-            foreach (char c in text)
-                buffer.Append((byte)c);
-            return buffer;
-        }
 
         [Theory]
         [InlineData("CryptoPro_40", false)]
@@ -249,9 +227,9 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5", true)]
         public void DeletedKeyLeavesTheList(string provider, bool containerOnly)
         {
-            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("delete");
+            string user = MakeKey(provider, Certs.TempDir()), session = Host.Fresh("delete");
             var typed = containerOnly ? null : Dialogs.Password(Password);
-            Call(session, "delete-key", user, new JObject { { "GARDELIX_CONTAINER_ONLY", containerOnly } });
+            Host.Call(session, "delete-key", user, new JObject { { "GARDELIX_CONTAINER_ONLY", containerOnly } });
             typed?.Wait();
             Assert.DoesNotContain(Host.Call(session, "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == user);
         }
@@ -261,9 +239,9 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void LegacyKeyTakesNewIds(string provider)
         {
-            string user = MakeKey(provider, Certs.TempDir()), session = Fresh("import"), legacy = "L" + new Random().Next(10000, 99999);
+            string user = MakeKey(provider, Certs.TempDir()), session = Host.Fresh("import"), legacy = "L" + new Random().Next(10000, 99999);
             var typed = Dialogs.Password(Password);
-            Call(session, "import-legacy-key", user, new JObject { { "GARDELIX_LEGACY_USER_ID", legacy }, { "GARDELIX_LEGACY_USER_NAME", "Сидоров" } });
+            Host.Call(session, "import-legacy-key", user, new JObject { { "GARDELIX_LEGACY_USER_ID", legacy }, { "GARDELIX_LEGACY_USER_NAME", "Сидоров" } });
             typed.Wait();
             var key = Host.Call(session, "enumerate-keys")["data"]["KEYS"].First(k => (string)k["USER_ID"] == legacy);
             Assert.Equal("Сидоров", (string)key["USER_NAME"]);
@@ -272,12 +250,37 @@ namespace GARDELIX.Tests
         [Fact]
         public void ProviderDialogForUserWithoutKey()
         {
-            string session = Fresh("select");
+            string session = Host.Fresh("select");
             var chosen = Dialogs.Select<SelectCryptoProviderForm>("lbProviders", "Message-PRO");
-            var reply = Call(session, "select-provider", "nobody-" + Guid.NewGuid().ToString("N"),
+            var reply = Host.Call(session, "select-provider", "nobody-" + Guid.NewGuid().ToString("N"),
                 new JObject { { "GARDELIX_CRYPTO_PROVIDERS", new JArray { "CryptoPro_40", "MessagePro5" } } });
             chosen.Wait();
             Assert.Equal("MessagePro5", (string)reply["cryptoProvider"]);
+        }
+    
+        /// <summary>
+        /// A key on a flash drive (here a folder) that is not attached: the insert-media dialog
+        /// waits for it and closes by itself once it is back.
+        /// </summary>
+        [Fact]
+        public void InsertMediaWaitsForTheDrive()
+        {
+            string user = MakeKey("CryptoPro_40", Certs.TempDir()), drive = Certs.TempDir();
+            var container = Data.CryptoRegistry.CryptoContainers.Single(c => c.UserId == user);
+            Directory.CreateDirectory(Path.Combine(drive, "gardelix", "containers"));
+            Directory.Move(Path.Combine(Shared.GetAppPath(), "gardelix", "containers", container.Serial), Path.Combine(drive, "gardelix", "containers", container.Serial));
+            container.Location = drive;
+            container.Persist();
+            Directory.Move(drive, drive + ".away");
+
+            string session = Host.Fresh("insert");
+            bool shown = false;
+            var asked = Dialogs.Answer<InsertMediaForm>(form => shown = form.Visible);
+            var typed = asked.ContinueWith(_ => { Directory.Move(drive + ".away", drive); Dialogs.Password(Password).Wait(); });
+            var loaded = Host.Call(session, "load-key", user, null);
+            typed.Wait();
+            Assert.True(shown);
+            Assert.NotNull(loaded["KEY_ID"]);
         }
     }
 }

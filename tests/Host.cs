@@ -86,5 +86,36 @@ namespace GARDELIX.Tests
             session.OpenSession(config ?? new JObject());
             return session;
         }
+    
+        /// <summary>
+        /// A call for the user that must succeed; its data.
+        /// </summary>
+        public static JObject Call(string sessionId, string method, string user, JObject data)
+        {
+            data = data ?? new JObject();
+            data["GARDELIX_USER_ID"] = user;
+            var reply = Call(sessionId, method, data);
+            Xunit.Assert.True(reply["hasError"] == null, reply.ToString());
+            return (JObject)reply["data"];
+        }
+
+        /// <summary>
+        /// A new opened session that has listed the keys.
+        /// </summary>
+        public static string Fresh(string name)
+        {
+            string session = name + "-" + Guid.NewGuid().ToString("N");
+            OpenedSession(session);
+            Call(session, "enumerate-keys");
+            return session;
+        }
+
+        public static Passwords.MaskedBuffer Buffer(string text)
+        {
+            var buffer = new Passwords.MaskedBuffer();
+            foreach (char c in text)
+                buffer.Append((byte)c);
+            return buffer;
+        }
     }
 }

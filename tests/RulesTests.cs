@@ -37,28 +37,21 @@ namespace GARDELIX.Tests
             Assert.Equal(DiskKeyTests.CsrJson, json.CsrDataString);
         }
 
-        static Passwords.MaskedBuffer Buffer(string text)
-        {
-            var buffer = new Passwords.MaskedBuffer();
-            foreach (char c in text)
-                buffer.Append((byte)c);
-            return buffer;
-        }
 
         [Fact]
         public void PasswordPolicyRules()
         {
             var policy = new PasswordPolicy(JObject.Parse("{\"password_min_length\": 8, \"password_max_recurring_symbols\": 2, " +
                 "\"password_max_adjacent_keys\": 3, \"password_symbol_groups\": [\"a-z\", \"A-Z\", \"0-9\"], \"password_min_symbol_groups\": 3}"));
-            Assert.False(policy.CheckPassword(Buffer("Ab1")).minLengthOk);
-            Assert.False(policy.CheckPassword(Buffer("Baaa1xyzK")).maxRecurringOk);
-            Assert.False(policy.CheckPassword(Buffer("Bqwer17xK")).adjacentKeysOk);
-            Assert.False(policy.CheckPassword(Buffer("abcdxyzkl")).symbolGroupsOk);
-            Assert.True(policy.CheckPassword(Buffer("Xq7#Lm2$Vp9z")).OK);
+            Assert.False(policy.CheckPassword(Host.Buffer("Ab1")).minLengthOk);
+            Assert.False(policy.CheckPassword(Host.Buffer("Baaa1xyzK")).maxRecurringOk);
+            Assert.False(policy.CheckPassword(Host.Buffer("Bqwer17xK")).adjacentKeysOk);
+            Assert.False(policy.CheckPassword(Host.Buffer("abcdxyzkl")).symbolGroupsOk);
+            Assert.True(policy.CheckPassword(Host.Buffer("Xq7#Lm2$Vp9z")).OK);
 
             var defaults = new PasswordPolicy(null);
             Assert.Equal(6, defaults.minLength);
-            Assert.True(defaults.CheckPassword(Buffer("qwerty12")).OK);
+            Assert.True(defaults.CheckPassword(Host.Buffer("qwerty12")).OK);
         }
 
         [Fact]

@@ -113,22 +113,7 @@ namespace GARDELIX.Tests
             return (serial, user);
         }
 
-        static string Fresh(string name)
-        {
-            string session = name + "-" + Guid.NewGuid().ToString("N");
-            Host.OpenedSession(session);
-            Host.Call(session, "enumerate-keys");
-            return session;
-        }
 
-        static JObject Call(string session, string method, string user, JObject data = null)
-        {
-            data = data ?? new JObject();
-            data["GARDELIX_USER_ID"] = user;
-            var reply = Host.Call(session, method, data);
-            Assert.True(reply["hasError"] == null, reply.ToString());
-            return (JObject)reply["data"];
-        }
 
         [Theory]
         [InlineData("RT_ECP2")]
@@ -141,7 +126,7 @@ namespace GARDELIX.Tests
                 // the token seen anew, as by the next start of the program
                 Unplug(serial);
                 PlugAgain(serial);
-                string session = Fresh("restart");
+                string session = Host.Fresh("restart");
                 var key = Host.Call(session, "enumerate-keys")["data"]["KEYS"].First(k => (string)k["USER_ID"] == user);
                 Assert.Equal("OK", (string)key["status"]);
                 Assert.Equal("ООО \"Тест\"", (string)key["ORGANIZATION"]);
@@ -161,15 +146,15 @@ namespace GARDELIX.Tests
             var (serial, user) = MakeKey(provider, dir);
             try
             {
-                string session = Fresh("tload");
+                string session = Host.Fresh("tload");
                 var wrong = Dialogs.Password("Bad#Pin77");
                 var right = wrong.ContinueWith(_ => Dialogs.Password(Pin).Wait());
-                var loaded = Call(session, "load-key", user);
+                var loaded = Host.Call(session, "load-key", user, null);
                 right.Wait();
                 Assert.NotNull(loaded["KEY_ID"]);
 
                 byte[] content = Encoding.UTF8.GetBytes("Документ: 3\n"), file = { 7, 7, 7 };
-                var signed = Call(session, "sign", user, new JObject {
+                var signed = Host.Call(session, "sign", user, new JObject {
                     { "GARDELIX_CONTENT", Convert.ToBase64String(content) }, { "GARDELIX_CONTEXT", "t" }, { "GARDELIX_SHOW_SIGN_DIALOG", false },
                     { "GARDELIX_FILES", new JArray { new JObject { { "FILE_NAME", "f.bin" }, { "FILE_DATA", new JArray { Convert.ToBase64String(file) } } } } } });
                 string ca = Path.Combine(dir, "ca.pem");
@@ -195,14 +180,14 @@ namespace GARDELIX.Tests
             var (serial, user) = MakeKey(provider, Certs.TempDir());
             try
             {
-                string session = Fresh("tpin");
+                string session = Host.Fresh("tpin");
                 var old = Dialogs.Password(Pin);
-                string context = (string)Call(session, "change-password-init", user)["CONTEXT_ID"];
+                string context = (string)Host.Call(session, "change-password-init", user, null)["CONTEXT_ID"];
                 old.Wait();
                 var typed = Dialogs.Password(NewPin);
-                Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } });
+                Host.Call(session, "ask-password", user, new JObject { { "CONTEXT_ID", context } });
                 typed.Wait();
-                Call(session, "change-password-finish", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
+                Host.Call(session, "change-password-finish", user, new JObject { { "CONTEXT_ID", context }, { "WEAK_PASSWORD", false } });
                 Assert.Equal(NewPin, File.ReadAllText(Path.Combine(Host.TokenDir, serial, "pin")));
             }
             finally
@@ -219,10 +204,10 @@ namespace GARDELIX.Tests
             var (serial, user) = MakeKey(provider, Certs.TempDir());
             try
             {
-                string session = Fresh("tdelete");
+                string session = Host.Fresh("tdelete");
                 int before = Directory.GetFiles(Path.Combine(Host.TokenDir, serial, "objects")).Length;
                 var typed = Dialogs.Password(Pin);
-                Call(session, "delete-key", user, new JObject { { "GARDELIX_CONTAINER_ONLY", false } });
+                Host.Call(session, "delete-key", user, new JObject { { "GARDELIX_CONTAINER_ONLY", false } });
                 typed.Wait();
                 Assert.Equal(before - 3, Directory.GetFiles(Path.Combine(Host.TokenDir, serial, "objects")).Length);
                 Assert.DoesNotContain(Host.Call(session, "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == user);
@@ -241,9 +226,9 @@ namespace GARDELIX.Tests
             var (serial, user) = MakeKey(provider, Certs.TempDir());
             try
             {
-                string session = Fresh("timport"), legacy = "L" + new Random().Next(10000, 99999);
+                string session = Host.Fresh("timport"), legacy = "L" + new Random().Next(10000, 99999);
                 var typed = Dialogs.Password(Pin);
-                Call(session, "import-legacy-key", user, new JObject { { "GARDELIX_LEGACY_USER_ID", legacy }, { "GARDELIX_LEGACY_USER_NAME", "Сидоров" } });
+                Host.Call(session, "import-legacy-key", user, new JObject { { "GARDELIX_LEGACY_USER_ID", legacy }, { "GARDELIX_LEGACY_USER_NAME", "Сидоров" } });
                 typed.Wait();
                 Assert.Contains(Host.Call(session, "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == legacy);
             }
@@ -259,11 +244,11 @@ namespace GARDELIX.Tests
             var (serial, user) = MakeKey("RT_ECP2", Certs.TempDir());
             try
             {
-                string session = Fresh("tinsert");
+                string session = Host.Fresh("tinsert");
                 Unplug(serial);
                 var asked = Dialogs.Answer<InsertMediaForm>(form => { });
                 var typed = asked.ContinueWith(_ => { PlugAgain(serial); Dialogs.Password(Pin).Wait(); });
-                var loaded = Call(session, "load-key", user);
+                var loaded = Host.Call(session, "load-key", user, null);
                 typed.Wait();
                 Assert.NotNull(loaded["KEY_ID"]);
             }
@@ -302,6 +287,64 @@ namespace GARDELIX.Tests
             {
                 Unplug(serial);
                 Shared.SetConfiguration(new JObject());
+            }
+        }
+    
+        class Listener : ITokenEvent
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<string> Events = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            public void TokenInserted(PhysicalToken token) => Events.Enqueue("in " + token.Serial);
+            public void TokenRemoved(PhysicalToken token) => Events.Enqueue("out " + token.Serial);
+        }
+
+        [Fact]
+        public void ManagerTellsOfTokensComingAndGoing()
+        {
+            var listener = new Listener();
+            var manager = Host.Instance == null ? null : NativeMessagingHost.getTokenManager();
+            manager.AddTokenEventListener(listener);
+            try
+            {
+                string serial = Plug("JACARTA2");
+                Assert.Contains(manager.PluggedTokens, t => t.Serial == serial && t.Class == CryptoProviders.Common.CryptoProviderType.JaCarta2);
+                Unplug(serial);
+                Assert.True(Wait(() => listener.Events.Contains("out " + serial)));
+                Assert.Equal(new[] { "in " + serial, "out " + serial }, listener.Events.Where(e => e.EndsWith(serial)).ToArray());
+            }
+            finally
+            {
+                manager.RemoveTokenEventListener(listener);
+            }
+        }
+
+        [Fact]
+        public void MetadataOnTheTokenAndContainerMerge()
+        {
+            var (serial, user) = MakeKey("RT_ECP2", Certs.TempDir());
+            try
+            {
+                var token = NativeMessagingHost.getTokenManager().GetPhysicalToken(serial);
+                var metadata = JObject.Parse(Encoding.UTF8.GetString(token.Metadata));
+                Assert.Equal(0, (int)metadata[user]["s"]);
+                Assert.Equal("Иванов Иван", (string)metadata[user]["u"]);
+                var kmd = token.GetKeyMetadata(user);
+                var container = CryptoProviders.CryptoContainer.EnumerateAll().Single(c => c.Serial == serial && c.UserId == user);
+                Assert.Equal(container.KeyId, kmd.KeyId);
+                Assert.Equal(Convert.ToBase64String(container.Certificate), kmd.Certificate);
+
+                // a second container for the same slot is a duplicate: the first one takes the
+                // token's data, the duplicate goes
+                var duplicate = new CryptoProviders.CryptoContainer(CryptoProviders.Common.CryptoProviderType.RutokenECP2, serial, 0) { UserId = "dup-" + user, UserName = "Дубль" };
+                duplicate.Persist();
+                Data.CryptoRegistry.AddCryptoContainer(duplicate);
+                Data.CryptoRegistry.OfferContainer(token, user, kmd);
+                var left = CryptoProviders.CryptoContainer.EnumerateAll().Where(c => c.Serial == serial && c.Slot == 0).ToList();
+                Assert.Single(left);
+                Assert.Equal(user, left[0].UserId);
+            }
+            finally
+            {
+                Unplug(serial);
             }
         }
     }

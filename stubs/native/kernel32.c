@@ -11,8 +11,7 @@
 #include <string.h>
 #include <strings.h>
 #include <unistd.h>
-
-typedef uint16_t WCHAR;
+#include "utf16.h"
 
 /* ---- INI files: [section] and key=value lines, names compared without case ---- */
 static char *read_file(const char *path)
@@ -105,23 +104,6 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
 }
 
 /* ---- processes ---- */
-static char *utf16_to_utf8(const WCHAR *s)
-{
-    size_t n = 0;
-    while (s && s[n]) n++;
-    char *out = malloc(n * 3 + 1), *o = out;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) *o++ = (char)c;
-        else if (c < 0x800) { *o++ = 0xC0 | (c >> 6); *o++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *o++ = 0xE0 | (c >> 12); *o++ = 0x80 | ((c >> 6) & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-        else { *o++ = 0xF0 | (c >> 18); *o++ = 0x80 | ((c >> 12) & 0x3F); *o++ = 0x80 | ((c >> 6) & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-    }
-    *o = 0;
-    return out;
-}
-
 typedef struct { void *hProcess, *hThread; int32_t dwProcessId, dwThreadId; } PROCESS_INFORMATION;
 
 /* The application runs under mono, detached, in the given folder; its arguments are the words of
