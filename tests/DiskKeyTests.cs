@@ -36,7 +36,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// create-csr with the device and new-password dialogs answered; the request as PEM.
         /// </summary>
-        public static string CreateCsr(string session, string user, string provider, string csrData, string password)
+        internal static string CreateCsr(string session, string user, string provider, string csrData, string password)
         {
             var device = Dialogs.Select<SelectDeviceForm>("lbMedia", "/");
             var typed = Dialogs.Password(password);
@@ -52,7 +52,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// A certificate for the request, issued by a test CA; returns its PEM and leaves ca.pem in dir.
         /// </summary>
-        public static string Issue(string dir, string requestPem)
+        internal static string Issue(string dir, string requestPem)
         {
             Certs.SelfSigned(dir, "/CN=Test CA");
             File.Move(Path.Combine(dir, "cert.pem"), Path.Combine(dir, "ca.pem"));
@@ -100,7 +100,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// A finalized key of the provider for a new user; ca.pem, the issuer, stays in dir.
         /// </summary>
-        public static string MakeKey(string provider, string dir, string csrData = null)
+        internal static string MakeKey(string provider, string dir, string csrData = null)
         {
             string session = "make-" + Guid.NewGuid().ToString("N"), user = "u-" + Guid.NewGuid().ToString("N");
             Host.OpenedSession(session);

@@ -23,7 +23,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// Plugs a new token in and waits until the program has it.
         /// </summary>
-        public static string Plug(string provider, string firmware = null, string serial = null)
+        internal static string Plug(string provider, string firmware = null, string serial = null)
         {
             serial = serial ?? new Random().Next(0x10000000, 0x7FFFFFFF).ToString("X8");
             string dir = Path.Combine(Host.TokenDir, serial);
@@ -36,13 +36,13 @@ namespace GARDELIX.Tests
             return serial;
         }
 
-        public static void Unplug(string serial)
+        internal static void Unplug(string serial)
         {
             Directory.Move(Path.Combine(Host.TokenDir, serial), Path.Combine(Host.TokenDir, "." + serial));
             Assert.True(Wait(() => NativeMessagingHost.getTokenManager().GetPhysicalToken(serial) == null));
         }
 
-        public static void PlugAgain(string serial)
+        internal static void PlugAgain(string serial)
         {
             // the device list is polled apart from the token list: let it see the token gone first
             Thread.Sleep(2000);
@@ -50,7 +50,7 @@ namespace GARDELIX.Tests
             Assert.True(Wait(() => NativeMessagingHost.getTokenManager().GetPhysicalToken(serial) != null));
         }
 
-        public static bool Wait(Func<bool> condition, int seconds = 30)
+        internal static bool Wait(Func<bool> condition, int seconds = 30)
         {
             for (int i = 0; i < seconds * 10 && !condition(); i++)
                 Thread.Sleep(100);
@@ -60,7 +60,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// A key made on the token through create-csr (the PIN dialog answered); the request PEM.
         /// </summary>
-        public static string CreateCsr(string session, string user, string provider, string serial)
+        internal static string CreateCsr(string session, string user, string provider, string serial)
         {
             var device = NativeMessagingHost.getTokenManager().PluggedTokens.Count > 1
                 ? Dialogs.Select<SelectDeviceForm>("lbMedia", "") : null;
@@ -100,7 +100,7 @@ namespace GARDELIX.Tests
         /// <summary>
         /// A finalized key on a newly plugged token; ca.pem, the issuer, stays in dir.
         /// </summary>
-        public static (string serial, string user) MakeKey(string provider, string dir)
+        internal static (string serial, string user) MakeKey(string provider, string dir)
         {
             string serial = Plug(provider), session = "tmake-" + Guid.NewGuid().ToString("N"), user = "t-" + Guid.NewGuid().ToString("N");
             Host.OpenedSession(session);
