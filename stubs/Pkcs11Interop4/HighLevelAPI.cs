@@ -135,15 +135,12 @@ namespace Net.Pkcs11Interop.HighLevelAPI
         public ObjectAttribute(CKA type, bool value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
         public ObjectAttribute(CKA type, string value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
         public ObjectAttribute(CKA type, byte[] value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
-        public ObjectAttribute(CKA type, ulong value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
         public ObjectAttribute(CKA type, CKO value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
         public ObjectAttribute(CKA type, CKC value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
         public ObjectAttribute(CKA type, CKK value) : this(Pkcs11.Factories.ObjectAttributeFactory.Create(type, value)) { }
 
-        public ulong Type => inner.Type;
         public byte[] GetValueAsByteArray() => inner.GetValueAsByteArray();
         public bool GetValueAsBool() => inner.GetValueAsBool();
-        public string GetValueAsString() => inner.GetValueAsString();
 
         internal static List<IObjectAttribute> Unwrap(List<ObjectAttribute> attributes)
         {

@@ -139,7 +139,6 @@ int CreateProcess(const char *application, const WCHAR *command_line, void *pa, 
 
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
 int ProcessIdToSessionId(uint32_t pid, uint32_t *session) { *session = (uint32_t)getsid((pid_t)pid); return 1; }
-int GetLastError(void) { return 0; }
 
 /* ---- driver modules: "X.dll" is the file of that name in this library's folder ---- */
 void *LoadLibrary(const WCHAR *name)

@@ -210,16 +210,6 @@ static void pad(unsigned char *field, size_t size, const char *text)
     memcpy(field, text, strlen(text) < size ? strlen(text) : size);
 }
 
-CK_RV C_GetInfo(CK_INFO_PTR info)
-{
-    memset(info, 0, sizeof *info);
-    info->cryptokiVersion.major = 2;
-    info->cryptokiVersion.minor = 40;
-    pad(info->manufacturerID, sizeof info->manufacturerID, "GARDELIX stand-in");
-    pad(info->libraryDescription, sizeof info->libraryDescription, MODEL " stand-in");
-    return CKR_OK;
-}
-
 CK_RV C_GetSlotList(CK_BBOOL token_present, CK_SLOT_ID_PTR list, CK_ULONG_PTR count)
 {
     CK_SLOT_ID found[MAX_SLOTS];
@@ -564,7 +554,7 @@ CK_RV C_EX_GetReaderSerial(CK_SLOT_ID slot, const char *reader, char *serial, CK
 #define NS (void *)not_supported
 static CK_FUNCTION_LIST functions = {
     .version = { 2, 40 },
-    .C_Initialize = C_Initialize, .C_Finalize = C_Finalize, .C_GetInfo = C_GetInfo,
+    .C_Initialize = C_Initialize, .C_Finalize = C_Finalize, .C_GetInfo = NS,
     .C_GetSlotList = C_GetSlotList, .C_GetSlotInfo = C_GetSlotInfo, .C_GetTokenInfo = C_GetTokenInfo,
     .C_GetMechanismList = NS, .C_GetMechanismInfo = NS, .C_InitToken = NS, .C_InitPIN = NS, .C_SetPIN = C_SetPIN,
     .C_OpenSession = C_OpenSession, .C_CloseSession = C_CloseSession, .C_CloseAllSessions = NS,
