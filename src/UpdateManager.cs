@@ -182,10 +182,11 @@ namespace GARDELIX
 
             using (ZipFile zip = new ZipFile(zipPath))
             {
-                foreach (ZipEntry ze in zip)
+                foreach (ZipEntry ze in new List<ZipEntry>(zip))
                 {
                     // Folder paths inside the archive are stripped, so every file lands flat in
                     // the update folder. Entries with the same name overwrite each other.
+                    if (ze.IsDirectory) continue;
                     ze.FileName = Path.GetFileName(ze.FileName);
                     ze.Extract(UPDATE_DIR);
                 }

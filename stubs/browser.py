@@ -20,10 +20,10 @@ def read_frame(stream):
 
 
 def main():
-    program = sys.argv[1]
+    program = os.path.abspath(sys.argv[1])
     source = open(sys.argv[2], encoding="utf-8") if len(sys.argv) > 2 else sys.stdin
     proc = subprocess.Popen(["mono", program], stdin=subprocess.PIPE, stdout=subprocess.PIPE,
-                            cwd=os.path.dirname(os.path.abspath(program)))
+                            cwd=os.path.dirname(program))
     counter = 0
     for line in source:
         line = line.strip()

@@ -261,31 +261,45 @@ namespace GARDELIX.Tests
         [Fact]
         public void RutokenTwoIsRefusedWhenDenied()
         {
-            string serial = Plug("RT_ECP2", "22.0");
+            string serial = Plug("RT_ECP2", "22.0"), other = Plug("RT_ECP2"), dir = Certs.TempDir();
             try
             {
                 string session = "deny-" + Guid.NewGuid().ToString("N");
                 Host.OpenedSession(session, new JObject { { "denyRTECP2", true } });
                 string shown = null;
-                var refused = Dialogs.Answer<SelectDeviceForm>(form =>
+                Action<SelectDeviceForm, string> choose = (form, token) =>
                 {
                     var box = Dialogs.Field<System.Windows.Forms.ListBox>(form, "lbMedia");
-                    box.SelectedItem = box.Items.Cast<string>().First(s => s.Contains(serial));
+                    box.SelectedItem = box.Items.Cast<string>().First(s => s.Contains(token));
                     Dialogs.Field<System.Windows.Forms.Button>(form, "btnContinue").PerformClick();
-                    var error = Dialogs.Field<System.Windows.Forms.Label>(form, "lblError");
-                    shown = error.Visible ? error.Text : null;
-                    Dialogs.Field<System.Windows.Forms.Button>(form, "btnCancel").PerformClick();
+                };
+                var answered = System.Threading.Tasks.Task.Run(() =>
+                {
+                    Dialogs.Answer<SelectDeviceForm>(form => choose(form, serial)).Wait();
+                    Thread.Sleep(500);
+                    // the refused choice leaves the dialog open, its refusal shown
+                    Dialogs.Answer<SelectDeviceForm>(form =>
+                    {
+                        var error = Dialogs.Field<System.Windows.Forms.Label>(form, "lblError");
+                        shown = error.Visible ? error.Text : null;
+                        choose(form, other);
+                    }).Wait();
                 });
+                var typed = Dialogs.Password(Pin);
                 var reply = Host.Call(session, "create-csr", new JObject {
                     { "GARDELIX_USER_ID", "d-" + Guid.NewGuid().ToString("N") }, { "GARDELIX_USER_NAME", "Иванов Иван" },
                     { "GARDELIX_CSR_DATA", DiskKeyTests.CsrXml }, { "cryptoProvider", "RT_ECP2" } });
-                refused.Wait();
+                answered.Wait();
                 Assert.Equal("Версия Рутокена не поддерживается. Подключите Рутокен версии 3.0 или выше", shown);
-                Assert.True((bool)reply["hasError"]);
+                Assert.True(reply["hasError"] == null, reply.ToString());
+                typed.Wait();
+                File.WriteAllText(Path.Combine(dir, "req.pem"), (string)reply["data"]["requestPem"]);
+                Certs.Run("req -in req.pem -verify -noout", dir);
             }
             finally
             {
                 Unplug(serial);
+                Unplug(other);
                 Shared.SetConfiguration(new JObject());
             }
         }

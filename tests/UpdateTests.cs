@@ -114,12 +114,15 @@ namespace GARDELIX.Tests
         [Fact]
         public void StartUpdateChecksTheManifestHash()
         {
-            string folder = Certs.TempDir(), cwd = Directory.GetCurrentDirectory();
+            string folder = Certs.TempDir(), cwd = Directory.GetCurrentDirectory(), zipPath = Path.Combine(folder, "update", "version-02000004.zip");
             Directory.CreateDirectory(Path.Combine(folder, "update"));
             using (var zip = new ZipFile())
             {
-                zip.AddEntry("marker.txt", "new");
-                zip.Save(Path.Combine(folder, "update", "version-02000004.zip"));
+                // the update's files sit in a folder of the archive; the exe is no program, so its run ends at once
+                zip.AddDirectoryByName("gardelix");
+                zip.AddEntry("gardelix/marker.txt", "new");
+                zip.AddEntry("gardelix/gardelix-nmh.exe", "not a program");
+                zip.Save(zipPath);
             }
             File.WriteAllText(Path.Combine(folder, "update", "manifest.json"), "{\"version\": \"02000004\", \"hash\": \"" + Hash(new byte[1]) + "\"}");
             Host.OpenedSession("start-update");
@@ -129,6 +132,12 @@ namespace GARDELIX.Tests
                 var reply = Host.Call("start-update", "start-update");
                 Assert.True((bool)reply["hasError"]);
                 Assert.False(File.Exists(Path.Combine(folder, "update", "marker.txt")));
+
+                File.WriteAllText(Path.Combine(folder, "update", "manifest.json"), "{\"version\": \"02000004\", \"hash\": \"" + Hash(File.ReadAllBytes(zipPath)) + "\"}");
+                reply = Host.Call("start-update", "start-update");
+                Assert.Equal("exit", (string)reply["data"]["status"]);
+                Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "update", "marker.txt")));
+                Assert.False(File.Exists(zipPath));
             }
             finally
             {

@@ -29,11 +29,12 @@ namespace GARDELIX.Passwords
 
         private static RandomNumberGenerator r = RandomNumberGenerator.Create ();
 
-        // заполняет случайными байтами выделенную память
+        // заполняет случайными байтами выделенную память; при завершении процесса, когда
+        // генератор уже финализирован, - нулями
         private static void FillRandom(IntPtr where, int size)
         {
             Byte[] randoms = new Byte[size];
-            r.GetBytes (randoms);
+            try { r.GetBytes (randoms); } catch (CryptographicException) { }
             for (int i = 0; i < size; i++) {
                 Marshal.WriteByte (where, i, (Byte)randoms [i]);
             }
