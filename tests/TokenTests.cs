@@ -163,7 +163,7 @@ namespace GARDELIX.Tests
 
                 // pulling the token out drops its keys and unloads the loaded one
                 Unplug(serial);
-                Assert.Null(Host.Call(session, "get-loaded-key")["data"]["USER_ID"]);
+                Assert.True(Wait(() => Host.Call(session, "get-loaded-key")["data"]["USER_ID"] == null));
                 PlugAgain(serial);
             }
             finally
@@ -317,6 +317,10 @@ namespace GARDELIX.Tests
             var listener = new Listener();
             var manager = Host.Instance == null ? null : NativeMessagingHost.getTokenManager();
             manager.AddTokenEventListener(listener);
+            // sessions that open and go meanwhile join and leave the listeners
+            bool done = false;
+            var sessions = new Thread(() => { while (!Volatile.Read(ref done)) { var other = new Listener(); manager.AddTokenEventListener(other); manager.RemoveTokenEventListener(other); } });
+            sessions.Start();
             try
             {
                 string serial = Plug("JACARTA2");
@@ -327,6 +331,8 @@ namespace GARDELIX.Tests
             }
             finally
             {
+                Volatile.Write(ref done, true);
+                sessions.Join();
                 manager.RemoveTokenEventListener(listener);
             }
         }

@@ -39,7 +39,15 @@ namespace GARDELIX.Tests
             import.StandardOutput.ReadToEnd();
             import.WaitForExit();
             pem = Path.Combine(dir, "cert.pem");
-            return cert;
+            // Mono's store shows no private key for about one RSA key in ten: such a key is made anew
+            if (CryptoProviders.UKEP.UKEP.StoreCertificates().Any(c => c.Thumbprint == cert.Thumbprint))
+                return cert;
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+            }
+            return Add(subject, from, to, out pem);
         }
 
         public void Dispose()

@@ -66,6 +66,12 @@ namespace GARDELIX.Tokens
                     }
                 }
             }
+            // слушатели добавляются и удаляются из других потоков: оповещаем по копии списка
+            List<ITokenEvent> receivers;
+            lock (locker)
+            {
+                receivers = new List<ITokenEvent>(tokenEventReceivers);
+            }
             {
                 // ============================================================
                 // добавляем коллекцию неизвестных токенов, если они еще не 
@@ -86,7 +92,7 @@ namespace GARDELIX.Tokens
                     {
                         tokens.Remove(serialNum);
                     }
-                    foreach (ITokenEvent receiver in tokenEventReceivers)
+                    foreach (ITokenEvent receiver in receivers)
                     {
                         if (receiver != null) receiver.TokenRemoved(token);
                     }
@@ -105,7 +111,7 @@ namespace GARDELIX.Tokens
                             {
                                 tokens.Add(pair.Key, tok);
                             }
-                            foreach (ITokenEvent receiver in tokenEventReceivers)
+                            foreach (ITokenEvent receiver in receivers)
                             {
                                 if (receiver != null) receiver.TokenInserted(tok);
                             }
@@ -121,16 +127,22 @@ namespace GARDELIX.Tokens
 
         public void AddTokenEventListener(ITokenEvent listener)
         {
-            if (listener != null && !tokenEventReceivers.Contains(listener))
+            lock (locker)
             {
-                tokenEventReceivers.Add(listener);
+                if (listener != null && !tokenEventReceivers.Contains(listener))
+                {
+                    tokenEventReceivers.Add(listener);
+                }
             }
         }
         public void RemoveTokenEventListener(ITokenEvent listener)
         {
-            if (listener != null && tokenEventReceivers.Contains(listener))
+            lock (locker)
             {
-                tokenEventReceivers.Remove(listener);
+                if (listener != null && tokenEventReceivers.Contains(listener))
+                {
+                    tokenEventReceivers.Remove(listener);
+                }
             }
         }
 
