@@ -17,7 +17,7 @@ namespace GARDELIX
 
         readonly Thread thread;
 
-        bool isRunning;
+        volatile bool isRunning;
 
         public AsyncSignJob()
         {
@@ -29,13 +29,14 @@ namespace GARDELIX
 
         public void Start()
         {
+            // set before the thread runs, so a Stop that comes first is not undone
+            isRunning = true;
             thread.Start();
         }
 
         public void Run()
         {
             Thread.CurrentThread.Name = "AsyncSignJob";
-            isRunning = true;
             while (isRunning)
             {
                 DocumentsBatch batch;
@@ -70,9 +71,10 @@ namespace GARDELIX
                     Shared.Log("Документ загружен");
 
                     DataToSign signedData;
+                    JObject jsonDocument = null;
                     try
                     {
-                        JObject jsonDocument = JsonConvert.DeserializeObject<JObject>(strDocument);
+                        jsonDocument = JsonConvert.DeserializeObject<JObject>(strDocument);
                         Shared.Log("Получил json с GET_URL:\n" + strDocument);
 
                         byte[] bytes = null;
@@ -112,7 +114,7 @@ namespace GARDELIX
                                     , jsonGetFileParams);
 
                                 Shared.Log(
-                                    $"Добавляю файл для подписания: {jsonFileId.Value<int>()}:{jsonFileName.Value<string>()}, {fileContent.Length} байт, SHA1: {Utils.Fingerprint(fileContent.ToArray())}");
+                                    $"Добавляю файл для подписания: {jsonFileId.Value<string>()}:{jsonFileName.Value<string>()}, {fileContent.Length} байт, SHA1: {Utils.Fingerprint(fileContent.ToArray())}");
                                 signedData.AppendFile(jsonFileName.Value<string>(), fileContent,
                                     jsonFileId.Value<string>());
                                 Shared.Log("Файл:\n" + Convert.ToBase64String(fileContent.ToArray(),
@@ -120,8 +122,9 @@ namespace GARDELIX
                             }
                         }
                     }
-                    catch
+                    catch when (jsonDocument == null)
                     {
+                        // документ не json - подписывается его текст
                         signedData = new DataToSign(strDocument, batch.Id, batch.DocumentsCount);
                     }
 
@@ -150,7 +153,15 @@ namespace GARDELIX
                 catch (Exception e)
                 {
                     Shared.Log(e);
-                    CancelSign(batch, Shared.Ids.ID_EXCEPTION);
+                    try
+                    {
+                        CancelSign(batch, Shared.Ids.ID_EXCEPTION);
+                    }
+                    catch (Exception ce)
+                    {
+                        // сервер недоступен и для отмены: следующие пачки все равно обрабатываются
+                        Shared.Log(ce);
+                    }
                     return;
                 }
             }
@@ -310,8 +321,10 @@ namespace GARDELIX
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
             var array = System.Text.Encoding.UTF8.GetBytes(fieldsData);
-            request.GetRequestStream().Write(array, 0, array.Length);
-            var response = (HttpWebResponse)request.GetResponse();
+            using (var requestStream = request.GetRequestStream())
+                requestStream.Write(array, 0, array.Length);
+            // закрытый ответ освобождает соединение с сервером для следующих запросов
+            using var response = (HttpWebResponse)request.GetResponse();
             Shared.Log($"Response code={(int)response.StatusCode} {response.StatusDescription}");
             Stream dataStream = response.GetResponseStream();
             if (dataStream == null) return null;
@@ -320,8 +333,6 @@ namespace GARDELIX
             int readBytes;
             while ((readBytes = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                 memoryStream.Write(buffer, 0, readBytes);
-            // закрытый ответ освобождает соединение с сервером для следующих запросов
-            response.Close();
             return memoryStream;
         }
 
@@ -335,10 +346,7 @@ namespace GARDELIX
 
         private string EncodeParam(string param)
         {
-            return param
-                .Replace("+", "%2B")
-                .Replace("=", "%3D")
-                .Replace(":", "%3A");
+            return WebUtility.UrlEncode(param);
         }
     }
 }

@@ -123,7 +123,8 @@ namespace GARDELIX
         {
             KeyInstance keyInstance;
             // ищем ключ в известных
-            keys.TryGetValue(UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(UserId, out keyInstance);
             if (keyInstance == null)
                 throw new GARDELIXException(string.Format(LS(I.ERR_KEY_NOT_FOUND), UserId), null);
             if (keyInstance.IsUKEP)
@@ -144,7 +145,11 @@ namespace GARDELIX
                             // инициализировать закрытый ключ не получилось, сбрасываем пароль в кэше и повторяем запрос
                             cache.Evict(UserId);
                         }
-                        else break;
+                        else
+                        {
+                            cache.StorePassword(UserId, password);
+                            break;
+                        }
                     }
                     catch (GARDELIXException)
                     {
@@ -193,7 +198,7 @@ namespace GARDELIX
                 keys.Clear();
                 foreach (var container in CryptoRegistry.CryptoContainers)
                 {
-                    if (keys.ContainsKey(container.UserId))
+                    if (container.UserId != null && keys.ContainsKey(container.UserId))
                     {
                         KeyInstance present = keys[container.UserId];
                         Shared.Log("В контейнере " + container.Id + " есть ключ пользователя " + container.UserId + ", он уже есть в списке ключей в контейнере " + present.Container.Id);
@@ -248,7 +253,8 @@ namespace GARDELIX
         {
             KeyInstance keyInstance;
 
-            keys.TryGetValue(UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(UserId, out keyInstance);
             
             DateTime startTime = DateTime.Now;
             DateTime deadline = startTime.AddMinutes(30);
@@ -364,7 +370,8 @@ namespace GARDELIX
         {
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(userId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(userId, out keyInstance);
             if (keyInstance == null)
                 throw new GARDELIXException(LS(I.ERR_KEY_NOT_FOUND), null);
             if (!containerOnly)
@@ -451,14 +458,15 @@ namespace GARDELIX
 
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(UserId, out keyInstance);
 
             if (keyInstance == null)
             {
                 if (nokeyContext != null)
                 {
                     useContext = nokeyContext;
-                    weakPasswords.Add(useContext.Id, useContext);
+                    weakPasswords[useContext.Id] = useContext;
                 }
                 else
                     throw new GARDELIXException(LS(I.ERR_KEY_NOT_FOUND), null);
@@ -498,7 +506,8 @@ namespace GARDELIX
         {
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             if (keyInstance != null && !Forms.UI.MediaPresent(keyInstance, Deadline))
             {
@@ -542,7 +551,8 @@ namespace GARDELIX
         {
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             if (passwordIsWeak)
             {
@@ -603,7 +613,8 @@ namespace GARDELIX
         {
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             if (keyInstance == null)
                 throw new GARDELIXException(string.Format(LS(I.ERR_KEY_NOT_FOUND), context.UserId), null);
@@ -652,7 +663,8 @@ namespace GARDELIX
         {
             // ищем ключ в известных
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             if (keyInstance == null)
                 throw new GARDELIXException(string.Format(LS(I.ERR_KEY_NOT_FOUND), context.UserId), null);
@@ -698,7 +710,8 @@ namespace GARDELIX
             }
             // ищем ключ (для случая перевыпуска)
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             bool recert = keyInstance != null && keyInstance.Container.KeyId != null;
 
@@ -796,7 +809,8 @@ namespace GARDELIX
             }
 
             KeyInstance keyInstance;
-            keys.TryGetValue(context.UserId, out keyInstance);
+            lock (keysLock)
+                keys.TryGetValue(context.UserId, out keyInstance);
 
             bool recert = keyInstance != null && keyInstance.Container.KeyId != null;
 
@@ -999,6 +1013,7 @@ namespace GARDELIX
                         };
                         throw ex;
                     }
+                    throw;
                 };
 
                 context.Password = userInput.Copy();

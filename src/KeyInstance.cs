@@ -167,14 +167,13 @@ namespace GARDELIX
                 result.Add("requestId", Container.RequestId);
                 result.Add("status", Status);
 
-                // Certificate is dereferenced without a null check here, so a key with a KeyId but
-                // no loaded certificate throws.
+                // A key with a KeyId but no loaded certificate gives null dates.
                 if (Container.KeyId != null)
                 {
                     // когда пользователь отказывается от импорта, ключ не инициализируется
                     result.Add("keyId", Container.KeyId);
-                    result.Add("notBefore", Certificate.NotBefore);
-                    result.Add("notAfter", Certificate.NotAfter);
+                    result.Add("notBefore", Certificate?.NotBefore);
+                    result.Add("notAfter", Certificate?.NotAfter);
                     result.Add("OGRN", OGRN);
                     result.Add("OGRNIP", OGRNIP);
                 }

@@ -19,6 +19,9 @@ namespace GARDELIX {
             out PROCESS_INFORMATION lpProcessInformation
         );
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
+
         [StructLayout(LayoutKind.Sequential)]
         public struct SECURITY_ATTRIBUTES {
             public int nLength;
@@ -93,6 +96,8 @@ namespace GARDELIX {
                 if (result)
                 {
                     Shared.Log(String.Format("запущен новый процесс, pid={0}", lpProcessInformation.dwProcessId));
+                    CloseHandle(lpProcessInformation.hProcess);
+                    CloseHandle(lpProcessInformation.hThread);
                 }
                 else
                 {

@@ -222,7 +222,7 @@ namespace GARDELIX
                 // Only the first resolved address is tried.
                 var ip = Dns.GetHostAddresses(new Uri(targetUri).Host)[0];
                 var port = (new Uri(targetUri)).Port;
-                var client = new TcpClient();
+                using var client = new TcpClient();
                 client.Client.Connect(ip, port);
                 while (!client.Connected)
                     Thread.Sleep(100);

@@ -163,7 +163,9 @@ namespace GARDELIX.Tests
         [InlineData("MessagePro5")]
         public void SignContentAndFiles(string provider)
         {
-            string dir = Certs.TempDir(), user = MakeKey(provider, dir), session = Host.Fresh("sign");
+            string dir = Certs.TempDir(), user = MakeKey(provider, dir), session = "sign-" + Guid.NewGuid().ToString("N");
+            var browser = Host.OpenedSession(session);
+            Host.Call(session, "enumerate-keys");
             var typed = Dialogs.Password(Password);
             Host.Call(session, "load-key", user, null);
             typed.Wait();
@@ -181,6 +183,31 @@ namespace GARDELIX.Tests
             Assert.True(Certs.Verifies(Convert.FromBase64String((string)files[0]["FILE_SIGNATURE"]), first, ca));
             Assert.True(Certs.Verifies(Convert.FromBase64String((string)files[1]["FILE_SIGNATURE"]), second, ca));
             Assert.False(Certs.Verifies(Convert.FromBase64String((string)files[1]["FILE_SIGNATURE"]), first, ca));
+
+            // once the cache has lost the password the key check asks for it, and keeps it again
+            browser.cache.Evict(user);
+            var asked = Dialogs.Password(Password);
+            Host.Call(session, "sign", user, new JObject { { "GARDELIX_CONTENT", Convert.ToBase64String(content) },
+                { "GARDELIX_CONTEXT", "c3" }, { "GARDELIX_SHOW_SIGN_DIALOG", false } });
+            asked.Wait();
+            Assert.NotNull(browser.cache.GetPassword(user));
+        }
+
+        [Fact]
+        public void RefusedWeakPasswordWarningStopsTheKey()
+        {
+            // the portal's policy asks only for a length, so the form takes a trivial password
+            string session = "weak-" + Guid.NewGuid().ToString("N"), user = "u-" + Guid.NewGuid().ToString("N");
+            Host.OpenedSession(session, new JObject { { "passwordPolicy", new JObject { { "password_min_length", 6 } } } });
+            var device = Dialogs.Select<SelectDeviceForm>("lbMedia", "/");
+            var typed = Dialogs.Password("12345678");
+            var warned = Dialogs.Answer<WeakPasswordForm>(form => form.DialogResult = System.Windows.Forms.DialogResult.Cancel);   // the close box
+            var reply = Host.Call(session, "create-csr", new JObject {
+                { "GARDELIX_USER_ID", user }, { "GARDELIX_USER_NAME", "Иванов Иван" },
+                { "GARDELIX_CSR_DATA", CsrXml }, { "cryptoProvider", "MessagePro5" } });
+            warned.Wait();
+            Assert.True((bool)reply["hasError"], reply.ToString());
+            Assert.DoesNotContain(BrowserSession.weakPasswords.Values, context => context.UserId == user);
         }
 
         [Fact]

@@ -100,14 +100,15 @@ namespace GARDELIX.Tests
         [Fact]
         public void BatchSignedAndPosted()
         {
-            string session = Loaded("batch"), batch = "B" + Guid.NewGuid().ToString("N");
+            // a batch id with an ampersand, a file id that is not a number
+            string session = Loaded("batch"), batch = "B&" + Guid.NewGuid().ToString("N");
             byte[] doc0 = Encoding.UTF8.GetBytes("Документ: 0\n"), doc1 = Encoding.UTF8.GetBytes("Документ: 1\n");
             byte[] file1 = Encoding.UTF8.GetBytes("file of 1"), file2 = new byte[] { 9, 8, 7 };
             portal.Document(batch, 0, Content(doc0));
             var second = Content(doc1);
             second["GARDELIX_FILES"] = new JArray { new JObject { { "FILE_ID", "11" }, { "FILE_NAME", "a.txt" } } };
             portal.Document(batch, 1, second, ("11", file1));
-            portal.Document(batch, 2, new JObject { { "GARDELIX_FILES", new JArray { new JObject { { "FILE_ID", "21" }, { "FILE_NAME", "b.bin" } } } } }, ("21", file2));
+            portal.Document(batch, 2, new JObject { { "GARDELIX_FILES", new JArray { new JObject { { "FILE_ID", "f21" }, { "FILE_NAME", "b.bin" } } } } }, ("f21", file2));
 
             Assert.Null(Batch(session, batch, 3)["hasError"]);
             for (int i = 0; i < 3; i++)
@@ -127,7 +128,7 @@ namespace GARDELIX.Tests
 
             var posted2 = portal.Received($"signed/{batch}/2.json");
             Assert.Null(posted2["GARDELIX_SIGNATURE"]);
-            Assert.True(Certs.Verifies(Convert.FromBase64String((string)JObject.Parse((string)posted2["GARDELIX_FILE_SIGNATURES"])["21"]), file2, ca));
+            Assert.True(Certs.Verifies(Convert.FromBase64String((string)JObject.Parse((string)posted2["GARDELIX_FILE_SIGNATURES"])["f21"]), file2, ca));
         }
 
         [Fact]
@@ -145,9 +146,13 @@ namespace GARDELIX.Tests
         [Fact]
         public void PortalErrorCancelsTheBatch()
         {
-            string session = Loaded("error"), batch = "E" + Guid.NewGuid().ToString("N");
+            string session = Loaded("error"), batch = "E" + Guid.NewGuid().ToString("N"), nofile = "F" + Guid.NewGuid().ToString("N");
             Batch(session, batch, 1);   // the portal holds no such document
             Assert.Equal("3", (string)portal.Received($"cancelled/{batch}.json")["GARDELIX_ERROR_CODE"]);
+            // nor the file of this one: the document is not signed as text instead
+            portal.Document(nofile, 0, new JObject { { "GARDELIX_FILES", new JArray { new JObject { { "FILE_ID", "31" }, { "FILE_NAME", "c.txt" } } } } });
+            Batch(session, nofile, 1);
+            Assert.Equal("3", (string)portal.Received($"cancelled/{nofile}.json")["GARDELIX_ERROR_CODE"]);
         }
     }
 }

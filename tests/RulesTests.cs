@@ -46,6 +46,8 @@ namespace GARDELIX.Tests
             Assert.False(policy.CheckPassword(Host.Buffer("Ab1")).minLengthOk);
             Assert.False(policy.CheckPassword(Host.Buffer("Baaa1xyzK")).maxRecurringOk);
             Assert.False(policy.CheckPassword(Host.Buffer("Bqwer17xK")).adjacentKeysOk);
+            Assert.False(policy.CheckPassword(Host.Buffer("Bvcxz17yK")).adjacentKeysOk);   // bottom row backwards
+            Assert.False(policy.CheckPassword(Host.Buffer("bZXCV17yk")).adjacentKeysOk);   // and in capitals
             Assert.False(policy.CheckPassword(Host.Buffer("abcdxyzkl")).symbolGroupsOk);
             Assert.True(policy.CheckPassword(Host.Buffer("Xq7#Lm2$Vp9z")).OK);
 
@@ -104,6 +106,39 @@ namespace GARDELIX.Tests
             CryptoRegistry.AddCryptoContainer(read);
             CryptoRegistry.RemoveCryptoContainer(read);
             Assert.DoesNotContain(CryptoContainer.EnumerateAll(), c => c.Id == container.Id);
+
+            // a container with no user yet, and one imported with a key id but no certificate
+            var bare = new CryptoContainer(CryptoProviderType.MessagePro5, Utils.GenerateContainerId(), 0);
+            bare.Persist();
+            string keyId = Guid.NewGuid().ToString("N").ToUpper();
+            var imported = new CryptoContainer(CryptoProviderType.MessagePro5, Utils.GenerateContainerId(), 0);
+            imported.PersistConfig(new KeyConfig { UserId = "imp-" + keyId, UserName = "Петров", KeyId = keyId, KeyCryptoProviderType = "MessagePro5" });
+            var stored = CryptoContainer.EnumerateAll().Where(c => c.Id == bare.Id || c.Id == imported.Id).ToList();
+            Assert.Equal(keyId, stored.Single(c => c.Id == imported.Id).KeyId);
+            try
+            {
+                stored.ForEach(CryptoRegistry.AddCryptoContainer);
+                string session = Host.Fresh("registry");
+                var key = Host.Call(session, "enumerate-keys")["data"]["KEYS"].Single(k => (string)k["USER_ID"] == "imp-" + keyId);
+                Assert.Equal(keyId, (string)key["keyId"]);
+                Assert.Equal("NoCertificate", (string)key["status"]);
+            }
+            finally
+            {
+                stored.ForEach(CryptoRegistry.RemoveCryptoContainer);
+            }
+        }
+
+        [Fact]
+        public void FileToSignLeavesNoTemporaryFile()
+        {
+            var data = new DataToSign(Encoding.UTF8.GetBytes("Документ: 1\n"));
+            data.AppendFile("a.pdf", new System.IO.MemoryStream(new byte[] { 1, 2, 3 }));
+            string temp = data.FilesToSign[0].TempFileName;
+            Assert.True(System.IO.File.Exists(temp));
+            data.RemoveTempFiles();
+            Assert.False(System.IO.File.Exists(temp));
+            Assert.False(System.IO.File.Exists(temp.Substring(0, temp.Length - ".pdf".Length)));
         }
     }
 }

@@ -338,6 +338,39 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
+        public void TokenSessionsAndProvidersWithoutTheToken()
+        {
+            string serial = Plug("JACARTA2");
+            var token = new CryptoProviders.PKCS11Tokens.Jacarta2PKCS11();
+            try
+            {
+                token.OpenSession(serial.ToLower());
+                Assert.True(token.HasSession);
+                Assert.True(token.Login(Host.Buffer(Pin)));
+                // a new session is not logged in: the PIN is checked again
+                token.OpenSession(serial);
+                Assert.False(token.LoggedIn);
+                Assert.ThrowsAny<Exception>(() => token.Login(Host.Buffer("Wrong#Pin1")));
+                token.OpenSession("00000000");
+                Assert.False(token.HasSession);
+            }
+            finally
+            {
+                token.CloseSession();
+                Unplug(serial);
+            }
+
+            // the token is gone: the providers say so instead of failing on it
+            var jacarta = Data.CryptoRegistry.GetInstance(CryptoProviders.Common.CryptoProviderType.JaCarta2);
+            var context = new CryptoProviders.Common.CryptoContext(new CryptoProviders.CryptoContainer(CryptoProviders.Common.CryptoProviderType.JaCarta2, serial, 0));
+            Assert.False(jacarta.CheckCryptoContainerAvailable(context));
+            Assert.Throws<GARDELIXException>(() => jacarta.DeleteKey(context));
+            var rutoken = Data.CryptoRegistry.GetInstance(CryptoProviders.Common.CryptoProviderType.RutokenECP2);
+            Assert.Throws<GARDELIXException>(() => rutoken.DeleteKey(new CryptoProviders.Common.CryptoContext(new CryptoProviders.CryptoContainer(CryptoProviders.Common.CryptoProviderType.RutokenECP2, serial, 0))));
+            new CryptoProviders.Jacarta2().Done();
+        }
+
+        [Fact]
         public void MetadataOnTheTokenAndContainerMerge()
         {
             var (serial, user) = MakeKey("RT_ECP2", Certs.TempDir());
@@ -361,6 +394,16 @@ namespace GARDELIX.Tests
                 var left = CryptoProviders.CryptoContainer.EnumerateAll().Where(c => c.Serial == serial && c.Slot == 0).ToList();
                 Assert.Single(left);
                 Assert.Equal(user, left[0].UserId);
+
+                // an import onto an id the token already holds replaces it; an id it lacks is refused
+                string second = "second-" + user;
+                token.NewKey(new CryptoProviders.CryptoContainer(CryptoProviders.Common.CryptoProviderType.RutokenECP2, serial, 1) { UserId = second, UserName = "Второй" }, new byte[] { 1 });
+                token.ImportLegacyKey(new KeyConfig { UserId = user, LegacyUserId = second, UserName = "Сидоров" });
+                Assert.Equal(new[] { second }, token.Keys.ToArray());
+                Assert.Equal(kmd.KeyId, token.GetKeyMetadata(second).KeyId);
+                Assert.Throws<GARDELIXException>(() => token.ImportLegacyKey(new KeyConfig { UserId = "nobody", LegacyUserId = "L1" }));
+                token.DeleteMetadata();
+                Assert.Empty(token.Keys);
             }
             finally
             {

@@ -100,11 +100,41 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
+        public void PasswordFieldShowsWhatItHolds()
+        {
+            Assert.NotNull(Host.Instance);
+            PasswordForm form = null;
+            NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() =>
+            {
+                form = new PasswordForm(null, null, false, false, DateTime.Now.AddMinutes(1));
+                form.Show();
+            }));
+            try
+            {
+                var edit = Dialogs.Field<PasswordEdit>(form, "passwordEdit");
+                NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() =>
+                {
+                    Dialogs.Type(edit, "ab");
+                    // a NUL typed from the keyboard (Ctrl+2): key data in lParam
+                    typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(edit, new object[] { Message.Create(edit.Handle, 0x0102, IntPtr.Zero, (IntPtr)1) });
+                }));
+                Assert.Equal(2, edit.Password.Length());
+                Assert.Equal("**", edit.Text);
+            }
+            finally
+            {
+                NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => form.Close()));
+            }
+        }
+
+        [Fact]
         public void CertificateFieldsIncludingCyrillic()
         {
             string dir = Certs.TempDir();
             byte[] der = Certs.SelfSigned(dir, "/CN=ООО Ромашка/O=ООО «Ромашка»/SN=Иванов/GN=Иван Иванович" +
-                "/1.2.643.3.131.1.1=007701234567/1.2.643.100.1=1027700132195/1.2.643.100.3=12345678901/L=Москва");
+                "/1.2.643.3.131.1.1=007701234567/1.2.643.100.1=1027700132195/1.2.643.100.3=12345678901/L=Москва" +
+                "/OU=Отдел 1/OU=Отдел 2\\\\\\\\Б");   // the shell-like argument parsing and openssl each halve it
             var parser = new CertificateParser(der);
             Assert.Equal("ООО Ромашка", parser.CommonName);
             Assert.Equal("ООО «Ромашка»", parser.Organization);
@@ -119,6 +149,8 @@ namespace GARDELIX.Tests
             Assert.Equal("organizationName", (string)org["OIDCODE"]);
             Assert.Equal("ООО «Ромашка»", (string)org["VALUE"]);
             Assert.Equal("localityName", (string)dn.First(x => (string)x["OID"] == "2.5.4.7")["OIDCODE"]);
+            // a repeated attribute keeps its own OID; a backslash stays in the value
+            Assert.Equal(new[] { "Отдел 1", "Отдел 2\\Б" }, dn.Where(x => (string)x["OID"] == "2.5.4.11").Select(x => (string)x["VALUE"]).ToArray());
         }
 
         [Fact]

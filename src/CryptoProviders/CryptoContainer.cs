@@ -91,9 +91,9 @@ namespace GARDELIX.CryptoProviders
                             // skipped but stay in the registry.
                             if (Enum.TryParse((string)rkcontainer.GetValue("CryptoProviderType"), true, out tokenType) && CryptoRegistry.CryptoProviders.ContainsKey(tokenType))
                             {
-                                // Certificate and Request are assigned after KeyId and RequestId.
-                                // Their setters therefore overwrite those two with fingerprints,
-                                // or with null when the bytes are absent. Slot is unboxed
+                                // Certificate and Request are assigned before KeyId and RequestId,
+                                // so the stored ids win over what their setters compute: a key id
+                                // kept without a certificate (PersistConfig) stays. Slot is unboxed
                                 // directly, so an entry without a DWORD Slot value throws and ends
                                 // the whole enumeration.
                                 var container = new CryptoContainer()
@@ -105,11 +105,11 @@ namespace GARDELIX.CryptoProviders
                                     UserId = (string)rkcontainer.GetValue("UserId"),
                                     UserName = (string)rkcontainer.GetValue("UserName"),
                                     Organization = (string)rkcontainer.GetValue("Organization"),
+                                    Certificate = (byte[])rkcontainer.GetValue("Certificate"),
+                                    Request = (byte[])rkcontainer.GetValue("Request"),
                                     KeyId = (string)rkcontainer.GetValue("KeyId"),
                                     Location = (string)rkcontainer.GetValue("Location"),
-                                    RequestId = (string)rkcontainer.GetValue("RequestId"),
-                                    Certificate = (byte[])rkcontainer.GetValue("Certificate"),
-                                    Request = (byte[])rkcontainer.GetValue("Request")
+                                    RequestId = (string)rkcontainer.GetValue("RequestId")
                                 };
                                 // The certificate is parsed only to log its validity dates.
                                 CertificateParser certificate = container.Certificate == null ?
@@ -221,12 +221,13 @@ namespace GARDELIX.CryptoProviders
                 {
                     if (rkorg != null)
                     {
-                        rkorg.SetValue("Serial", Serial);
+                        // Null identity values delete their value, as the other properties below do.
+                        if (Serial != null) rkorg.SetValue("Serial", Serial); else rkorg.DeleteValue("Serial", false);
                         // Slot is stored as a DWORD, which is what the (int) cast in EnumerateAll
                         // expects.
                         rkorg.SetValue("Slot", Slot);
-                        rkorg.SetValue("UserId", UserId);
-                        rkorg.SetValue("UserName", UserName);
+                        if (UserId != null) rkorg.SetValue("UserId", UserId); else rkorg.DeleteValue("UserId", false);
+                        if (UserName != null) rkorg.SetValue("UserName", UserName); else rkorg.DeleteValue("UserName", false);
                         // The enum is stored as its name text, which EnumerateAll parses back
                         // case-insensitively.
                         rkorg.SetValue("CryptoProviderType", Type);
@@ -300,8 +301,8 @@ namespace GARDELIX.CryptoProviders
                         rkorg.SetValue("Serial", Serial);
                         rkorg.SetValue("Slot", Slot);
                         rkorg.SetValue("UserId", config.UserId);
-                        rkorg.SetValue("UserName", config.UserName);
-                        rkorg.SetValue("KeyId", config.KeyId);
+                        if (config.UserName != null) rkorg.SetValue("UserName", config.UserName); else rkorg.DeleteValue("UserName", false);
+                        if (config.KeyId != null) rkorg.SetValue("KeyId", config.KeyId); else rkorg.DeleteValue("KeyId", false);
                         rkorg.SetValue("CryptoProviderType", config.KeyCryptoProviderType);
                         if (config.KeyLocation != null)
                         {

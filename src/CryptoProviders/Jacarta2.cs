@@ -67,7 +67,7 @@ namespace GARDELIX.CryptoProviders
         {
             get
             {
-                return ptoken.Token as Jacarta2PKCS11;
+                return ptoken?.Token as Jacarta2PKCS11;
             }
         }
         public void ChangePrivateKeyPassword(CryptoContext context)
@@ -275,9 +275,14 @@ namespace GARDELIX.CryptoProviders
         }
         public void TokenRemoved(PhysicalToken physicalToken)
         {
-            // The session is closed and disposed before the wrapper is detached.
+            // The session is closed and disposed before the wrapper is detached; the provider then
+            // has no token, until one is plugged in again (each session tells of the removal).
             Done();
-            ptoken.Token = null;
+            if (ptoken != null)
+            {
+                ptoken.Token = null;
+                ptoken = null;
+            }
         }
         public List<string> Enumerate()
         {
@@ -292,6 +297,7 @@ namespace GARDELIX.CryptoProviders
             // objects are targeted.
             string stage = context.Container.Certificate == null ? "new" : "active";
             string keySelector = $"slot[{slot}][{stage}]";
+            Session(context.Container.Serial);
             // Metadata is removed only when the token reports a deletion.
             if(Token.DeleteAll(keySelector))
             {

@@ -118,8 +118,8 @@ namespace GARDELIX.CryptoProviders
                 catch (Pkcs11Exception ex)
                 {
                     // A stale session handle is dropped and the whole call retried, which opens a
-                    // new session and logs in again; any other login error is only logged, so
-                    // callers go on without a login.
+                    // new session and logs in again; any other login error (a wrong or locked PIN)
+                    // goes to the caller.
                     if (ex.Message.Contains("CKR_SESSION_HANDLE_INVALID"))
                     {
                         Shared.Log("Сессия внезапно протухла, закрываю протухшую сессию");
@@ -130,7 +130,11 @@ namespace GARDELIX.CryptoProviders
                         Session(serial, password);
                         Shared.Log("Все ок");
                     }
-                    else Shared.Log(ex);
+                    else
+                    {
+                        Shared.Log(ex);
+                        throw;
+                    }
                 }
             }
         }
@@ -190,7 +194,8 @@ namespace GARDELIX.CryptoProviders
 
         public bool CheckPassword(CryptoContext context, bool newKey = false)
         {
-            Session(context.Container.Serial, context.Password);
+            // no PIN here: the single login below checks it, so a wrong PIN costs one try
+            Session(context.Container.Serial);
 
             // Logs out first so the Login below really checks the entered PIN and is not skipped
             // because a session is already logged in.
@@ -428,6 +433,7 @@ namespace GARDELIX.CryptoProviders
             // once a certificate exists the key lives under "active".
             string certStage = context.Container.Certificate == null ? "new" : "active";
             string keyid = $"slot[{Slot}][{certStage}]";
+            Session(context.Container.Serial);
             // Metadata is removed only when the token reports that it deleted something.
             if (Token(context.Container.Serial).DeleteAll(keyid))
                 ptoken(context.Container.Serial).RemoveKeyMetadata(context.Container);

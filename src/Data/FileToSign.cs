@@ -32,7 +32,10 @@ namespace GARDELIX.Data {
             try {
                 // Any failure here is logged and swallowed, so the object can exist with a null
                 // TempFileName, Icon or Thumbnail. A null Thumbnail keeps AllThumbsReady false.
-                this.TempFileName = Path.GetTempFileName() + Path.GetExtension(strFileName);
+                string tempName = Path.GetTempFileName();
+                this.TempFileName = tempName + Path.GetExtension(strFileName);
+                // the empty file that reserved the name goes; without an extension it is written anew
+                File.Delete(tempName);
                 File.WriteAllBytes(this.TempFileName, this.FileData);
                 this.Icon = Icons.GetPNGDataForFile(this.TempFileName);
                 this.Thumbnail = Icons.GetPNGThumbnailForFile(this.TempFileName);

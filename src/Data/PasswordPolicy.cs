@@ -278,6 +278,8 @@ namespace GARDELIX.Data
             "ASDFGHJKL:\"|",
             "|\":LKJHGFDSA",
             "zxcvbnm,./",
+            "/.,mnbvcxz",
+            "ZXCVBNM<>?",
             "?><MNBVCXZ"
         };
 

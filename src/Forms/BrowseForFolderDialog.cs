@@ -79,7 +79,7 @@ namespace GARDELIX.Forms
                     WindowsAPI.SetWindowText(hwnd, instance.strTitle);
                     // wParam 1 means lpData is a path string rather than a PIDL. The string memory
                     // is freed only after SHBrowseForFolderW returns.
-                    WindowsAPI.PostMessage(hwnd, BFFM_SETSELECTIONW, 1, lpData.ToInt32());
+                    WindowsAPI.PostMessage(hwnd, BFFM_SETSELECTIONW, new IntPtr(1), lpData);
                     newWindowDeleg = new WindowProc(MessageReceived);
                     IntPtr newWindowProc = Marshal.GetFunctionPointerForDelegate(newWindowDeleg);
                     // Subclassing is installed at BFFM_INITIALIZED because that is when the dialog
@@ -126,9 +126,10 @@ namespace GARDELIX.Forms
             if (pidlRes != IntPtr.Zero)
             {
                 // The buffer holds MAX_PATH characters, which SHGetPathFromIDListW expects. The
-                // returned PIDL itself is not freed here.
+                // returned PIDL is freed once the path is read.
                 var path = new StringBuilder(MAX_PATH);
                 WindowsAPI.SHGetPathFromIDListW(pidlRes, path);
+                WindowsAPI.CoTaskMemFree(pidlRes);
                 this.selectedPath = path.ToString();
                 return DialogResult.OK;
             }

@@ -22,7 +22,9 @@ namespace GARDELIX.Forms
         public static string GetPNGDataForFile(string strFileName)
         {
             // ExtractAssociatedIcon throws for a missing file; that exception is not caught here.
-            return PngFromBitmap(IconToAlphaBitmap(Icon.ExtractAssociatedIcon(strFileName)));
+            using (Icon icon = Icon.ExtractAssociatedIcon(strFileName))
+            using (Bitmap bitmap = IconToAlphaBitmap(icon))
+                return PngFromBitmap(bitmap);
         }
 
         static string PngFromBitmap(Bitmap bitmap)
@@ -46,23 +48,26 @@ namespace GARDELIX.Forms
             WindowsAPI.ICONINFO iconInfo;
             iconInfo = new WindowsAPI.ICONINFO();
             WindowsAPI.GetIconInfo(ico.Handle, out iconInfo);
-            Bitmap bmp = Image.FromHbitmap(iconInfo.hbmColor);
-            WindowsAPI.DeleteObject(iconInfo.hbmColor);
-            WindowsAPI.DeleteObject(iconInfo.hbmMask);
-            // Colour bitmaps under 32 bits per pixel carry no alpha. In that case the icon's own
-            // conversion is used so the mask still supplies transparency.
-            if (Image.GetPixelFormatSize(bmp.PixelFormat) < 32)
-                return ico.ToBitmap();
-            return BitmapToAlphaBitmap(bmp);
+            using (Bitmap bmp = Image.FromHbitmap(iconInfo.hbmColor))
+            {
+                WindowsAPI.DeleteObject(iconInfo.hbmColor);
+                WindowsAPI.DeleteObject(iconInfo.hbmMask);
+                // Colour bitmaps under 32 bits per pixel carry no alpha. In that case the icon's own
+                // conversion is used so the mask still supplies transparency.
+                if (Image.GetPixelFormatSize(bmp.PixelFormat) < 32)
+                    return ico.ToBitmap();
+                return BitmapToAlphaBitmap(bmp);
+            }
         }
 
         static Bitmap BitmapToAlphaBitmap(Bitmap bmp)
         {
             Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
             BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadOnly, bmp.PixelFormat);
-            // The new bitmap shares the locked pixel memory of bmp without copying. It stays valid
-            // only while bmp is alive and unlocked memory is not moved.
-            Bitmap dstBitmap = new Bitmap(bmpData.Width, bmpData.Height, bmpData.Stride, PixelFormat.Format32bppArgb, bmpData.Scan0);
+            // The pixels of bmp, read as ARGB, are copied while locked, so the result owns its memory.
+            Bitmap dstBitmap;
+            using (Bitmap view = new Bitmap(bmpData.Width, bmpData.Height, bmpData.Stride, PixelFormat.Format32bppArgb, bmpData.Scan0))
+                dstBitmap = view.Clone(rect, PixelFormat.Format32bppArgb);
             bmp.UnlockBits(bmpData);
             return dstBitmap;
         }
@@ -83,7 +88,10 @@ namespace GARDELIX.Forms
 
                     if (hr == 0)
                     {
-                        return Image.FromHbitmap(hbmp);
+                        // FromHbitmap copies the pixels, so the shell's bitmap handle is deleted
+                        Bitmap thumbnail = Image.FromHbitmap(hbmp);
+                        WindowsAPI.DeleteObject(hbmp);
+                        return thumbnail;
                     }
                 }
             }

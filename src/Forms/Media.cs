@@ -72,10 +72,11 @@ namespace GARDELIX.Forms
                 {
                     // Includes the drive this program runs from, along with every removable drive.
                     // The comparison is case-sensitive against the upper-cased directory.
-                    if (dir.ToUpper().StartsWith(d.RootDirectory.Name) || d.DriveType == DriveType.Removable)
+                    if ((dir.ToUpper().StartsWith(d.RootDirectory.Name) || d.DriveType == DriveType.Removable) && d.IsReady)
                     {
-                        // The file system name stands in when the volume label is empty. Reading
-                        // these properties on a drive that is not ready throws.
+                        // The file system name stands in when the volume label is empty. A drive
+                        // that is not ready (an empty card reader) is left out, as reading these
+                        // properties on it throws.
                         string label = (d.VolumeLabel != null && d.VolumeLabel.Length != 0) ? d.VolumeLabel ?? "" : d.DriveFormat ?? "";
                         string line = d.RootDirectory.Name + " [" + FormatFileSize(d.TotalSize) + ", " + label + "]";
                         list.Add(line);

@@ -134,8 +134,10 @@ namespace GARDELIX.Forms
                     return;
                 }
             }
-            else if (m.WParam == IntPtr.Zero)
+            else if (m.WParam == IntPtr.Zero && m.LParam == IntPtr.Zero)
             {
+                // PasteClick's own message (no key data): one asterisk for a pasted character. A
+                // typed NUL (Ctrl+2) carries key data and is dropped like other control characters.
                 m.WParam = (IntPtr)42;
                 base.WndProc(ref m);
                 return;

@@ -210,7 +210,7 @@ namespace GARDELIX.Forms {
             return result == DialogResult.OK ? dialog.SelectedPath : null;
         }
 
-        // возвращает истину, если игнорируем слабость пароля
+        // возвращает истину, если пользователь выбрал сменить пароль; ложь - слабый пароль оставляем
         public static bool WeakPasswordWarning(bool trivial, DateTime deadline, out string Error, bool changing = false) {
             WeakPasswordForm form = null;
             DialogResult result = DialogResult.None;

@@ -339,7 +339,7 @@ namespace GARDELIX.Passwords
                         // The clipboard text is overwritten with random bytes after capture, so
                         // the password does not remain there in plain form.
                         FillRandom (text, buf.dataLength);
-                        WindowsAPI.GlobalUnlock (text);
+                        WindowsAPI.GlobalUnlock (hText);
                     }
                 }
                 WindowsAPI.CloseClipboard ();

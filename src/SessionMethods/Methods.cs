@@ -84,7 +84,8 @@ namespace GARDELIX.SessionMethods
                 KeyInstance key;
                 // The lookup uses the session's UserId, not user_id from the message, so the key
                 // must already be enumerated under the old id.
-                BrowserSession.keys.TryGetValue (UserId, out key);
+                lock (BrowserSession.keysLock)
+                    BrowserSession.keys.TryGetValue (UserId, out key);
 
                 if (key == null) {
                     throw new GARDELIXException (S.LS (S.I.ERR_KEY_NOT_FOUND), "KEY_NOT_FOUND");
@@ -162,7 +163,8 @@ namespace GARDELIX.SessionMethods
             // not imported twice.
             session.EnumerateKeys ();
             KeyInstance key;
-            BrowserSession.keys.TryGetValue (cfg.UserId, out key);
+            lock (BrowserSession.keysLock)
+                BrowserSession.keys.TryGetValue (cfg.UserId, out key);
 
             if (key == null) {
                 var crypto_provider = CryptoRegistry.GetInstance (provider);
@@ -180,7 +182,8 @@ namespace GARDELIX.SessionMethods
                 // Re-enumerating after the import is what makes the new key show up in
                 // BrowserSession.keys; the lookup after it can still yield null.
                 session.EnumerateKeys ();
-                BrowserSession.keys.TryGetValue (cfg.UserId, out key);
+                lock (BrowserSession.keysLock)
+                    BrowserSession.keys.TryGetValue (cfg.UserId, out key);
                 return key;
             } else {
                 throw new GARDELIXException (S.LS (S.I.ERR_ALREADY_AVAILABLE));

@@ -305,12 +305,11 @@ namespace GARDELIX.SessionMethods
 
             PasswordContext pc = session.GetPasswordContext(passwordContextId);
 
-            // The user is prompted for the key password. The prompt is given a deadline of three
-            // minutes from now.
-            session.CreateCSRAskPassword(pc, DateTime.Now.AddMinutes(3));
-
             try
             {
+                // The user is prompted for the key password. The prompt is given a deadline of
+                // three minutes from now.
+                session.CreateCSRAskPassword(pc, DateTime.Now.AddMinutes(3));
                 return session.CreateCSRWithPassword(pc, false);
             }
             finally
@@ -376,14 +375,13 @@ namespace GARDELIX.SessionMethods
                 string signedData = getString("signedData");
                 string signature = getString("signature");
 
-                // The token and config are taken from the signed JSON, so they are covered by the
-                // signature. update_to, url, hash and passwordPolicy are read from the outer
-                // request data instead.
+                // The token, config and update fields are taken from the signed JSON, so they are
+                // covered by the signature. passwordPolicy is read from the outer request data.
                 JObject sdobj = JsonConvert.DeserializeObject(signedData) as JObject;
                 string token = getString("token", true, sdobj);
-                string updateVersion = getString("update_to", false);
-                string urlUpdate = getString("url", false);
-                string updateHash = getString("hash", false);
+                string updateVersion = getString("update_to", false, sdobj);
+                string urlUpdate = getString("url", false, sdobj);
+                string updateHash = getString("hash", false, sdobj);
 
                 bool denyRTECP2 = false;
                 bool denyPreview = false;
@@ -646,7 +644,7 @@ namespace GARDELIX.SessionMethods
                 throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UPDATING_CRLS));
             }
 
-            Microsoft.Win32.RegistryKey regkey = GARDELIX.CryptoProviders.Common.Utils.GetCARegistryKey();
+            using Microsoft.Win32.RegistryKey regkey = GARDELIX.CryptoProviders.Common.Utils.GetCARegistryKey();
 
             var sha1 = new System.Security.Cryptography.SHA1Managed();
 
@@ -712,7 +710,7 @@ namespace GARDELIX.SessionMethods
                 }
 
                 ms.Position = 0;
-                Ionic.Zip.ZipFile fil = Ionic.Zip.ZipFile.Read(ms);
+                using Ionic.Zip.ZipFile fil = Ionic.Zip.ZipFile.Read(ms);
 
                 // Only the first archive entry is used. Its uncompressed size sets the buffer
                 // length, so an entry larger than int range cannot be handled.
@@ -783,7 +781,7 @@ namespace GARDELIX.SessionMethods
                 throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UPDATING_CA));
             }
 
-            Microsoft.Win32.RegistryKey regkey = GARDELIX.CryptoProviders.Common.Utils.GetCARegistryKey();
+            using Microsoft.Win32.RegistryKey regkey = GARDELIX.CryptoProviders.Common.Utils.GetCARegistryKey();
 
             List<string> valids = new List<string>();
             JArray keyView = new JArray();

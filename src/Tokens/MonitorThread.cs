@@ -166,9 +166,10 @@ namespace GARDELIX.Tokens
             Object lockObject = new Object();
             Event ev = new Event(EventType.EVENT_DEVICE, lockObject);
 
-            queue.Add(ev);
+            // the request is queued under the lock, so its answer cannot come before the wait
             lock (lockObject)
             {
+                queue.Add(ev);
                 Monitor.Wait(lockObject);
             }
             return (List<string>)ev.Result;

@@ -155,6 +155,7 @@ namespace GARDELIX.Tokens
         {
             Token.DeleteMetadata();
             bMetadata = null;
+            tokenMetadata = new TokenMetadata();
         }
 
         /// <summary>
@@ -233,7 +234,8 @@ namespace GARDELIX.Tokens
             byte[] bMetadata = Metadata;
             try
             {
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<TokenMetadata>(Encoding.UTF8.GetString(bMetadata));
+                // empty or "null" metadata gives no object: no keys yet
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<TokenMetadata>(Encoding.UTF8.GetString(bMetadata)) ?? new TokenMetadata();
             }
             catch 
             {
@@ -347,13 +349,15 @@ namespace GARDELIX.Tokens
         public void ImportLegacyKey(KeyConfig config)
         {
             KeyMetadata metadata = GetKeyMetadata(config.UserId);
+            if (metadata == null)
+                throw new GARDELIXException(SessionMethods.SessionMethods_loc.LS(SessionMethods.SessionMethods_loc.I.ERR_KEY_NOT_FOUND), "KEY_NOT_FOUND");
             metadata.UserName = config.UserName;
             Shared.Log("Импорт ключа gardelix " + config.UserId + " -> " + config.LegacyUserId + ", metadata: " + metadata.ToString());
             Shared.Log("tokenMetadata: " + tokenMetadata.ToString());
             bool Removed = tokenMetadata.Remove(config.UserId);
             Shared.Log(String.Format("Удаляю ключ {0}: {1}", config.UserId, Removed));
             Shared.Log("Добавляю ключ " + config.LegacyUserId);
-            tokenMetadata.Add(config.LegacyUserId, metadata);
+            tokenMetadata[config.LegacyUserId] = metadata;
             Shared.Log("tokenMetadata: " + tokenMetadata.ToString());
             SaveMetadata();
             Shared.Log("Сохранил обновленные данные на токене");

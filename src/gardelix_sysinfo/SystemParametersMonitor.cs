@@ -24,11 +24,13 @@ namespace GARDELIX.gardelix_sysinfo
         private const string WindowsDefenderServiceName = "WinDefend";
 
         /// <summary>
-        /// Only these two exact productState values count as an enabled antivirus; any other state
-        /// value leaves the bit clear.
+        /// These two exact productState values count as an enabled antivirus, and so does any
+        /// state whose scanner byte has the "on" flag and whose signature byte is "up to date".
         /// </summary>
         private const int ProductStateDefenderEnabled = 266240;
         private const int ProductStateDefenderEnabledWithoutExclude = 393472;
+        private const int ProductStateScannerOn = 0x1000;
+        private const int ProductStateSignaturesOutdated = 0xFF;
 
         /// <summary>
         /// Bit values: 8 antivirus on, 4 no pending updates, 2 update service not disabled, 1 no
@@ -53,15 +55,26 @@ namespace GARDELIX.gardelix_sysinfo
             try
             {
                 using (var searcher = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM AntiVirusProduct"))
+                using (ManagementObjectCollection collection = searcher.Get())
                 {
-                    ManagementObjectCollection collection = searcher.Get();
-                    IEnumerable<ManagementBaseObject> products = collection.Cast<ManagementBaseObject>();
-                    // A productState that is missing or not numeric throws, and the catch below
-                    // then reports the antivirus bit as clear.
-                    return products.Any(x => (int.Parse(x["productState"].ToString()) == ProductStateDefenderEnabled)
-                    || (int.Parse(x["productState"].ToString()) == ProductStateDefenderEnabledWithoutExclude))
-                        ? StatusSystemAvEnabled
-                        : 0;
+                    List<ManagementBaseObject> products = collection.Cast<ManagementBaseObject>().ToList();
+                    try
+                    {
+                        // A productState that is missing or not numeric throws, and the catch below
+                        // then reports the antivirus bit as clear.
+                        return products.Any(x =>
+                        {
+                            int state = int.Parse(x["productState"].ToString());
+                            return state == ProductStateDefenderEnabled || state == ProductStateDefenderEnabledWithoutExclude
+                                || ((state & ProductStateScannerOn) != 0 && (state & ProductStateSignaturesOutdated) == 0);
+                        })
+                            ? StatusSystemAvEnabled
+                            : 0;
+                    }
+                    finally
+                    {
+                        products.ForEach(x => x.Dispose());
+                    }
                 }
             }
             catch
@@ -73,20 +86,32 @@ namespace GARDELIX.gardelix_sysinfo
         private static long IsOsUpdateActual()
         {
             // Hotfixes with no install date are taken as pending; any such row clears the "updates
-            // actual" bit. A WMI failure here is not caught and propagates out of
-            // GetSystemParameters.
-            var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID LIKE 'KB%' AND InstalledOn is NULL");
-            var collection = searcher.Get();
-            return collection.Count == 0 ? StatusSystemOsUpdateActual : 0;
+            // actual" bit. A WMI failure leaves the bit clear.
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID LIKE 'KB%' AND InstalledOn is NULL"))
+                using (var collection = searcher.Get())
+                    return collection.Count == 0 ? StatusSystemOsUpdateActual : 0;
+            }
+            catch
+            {
+                return 0;
+            }
         }
 
         private static long IsUpdateSystemOsActive()
         {
-            ServiceController WSUS = new ServiceController(WindowsUpdateCenterServiceName);
-
             // Manual and Automatic start types both count as enabled; only Disabled clears the
-            // bit. A missing service throws from StartType.
-            return WSUS.StartType != ServiceStartMode.Disabled ? StatusSystemOsUpdateEnabled : 0;
+            // bit. A missing service throws from StartType and leaves the bit clear.
+            try
+            {
+                using (ServiceController WSUS = new ServiceController(WindowsUpdateCenterServiceName))
+                    return WSUS.StartType != ServiceStartMode.Disabled ? StatusSystemOsUpdateEnabled : 0;
+            }
+            catch
+            {
+                return 0;
+            }
         }
 
         private static long HasNoActiveRemoteSession()

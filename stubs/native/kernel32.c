@@ -137,6 +137,7 @@ int CreateProcess(const char *application, const WCHAR *command_line, void *pa, 
     return 1;
 }
 
+int CloseHandle(void *handle) { return 1; } /* the process information carries no handles here */
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
 int ProcessIdToSessionId(uint32_t pid, uint32_t *session) { *session = (uint32_t)getsid((pid_t)pid); return 1; }
 

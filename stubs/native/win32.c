@@ -17,7 +17,7 @@ typedef struct { int32_t left, top, right, bottom; } RECT;
 int GetWindowRect(void *hwnd, RECT *rect) { memset(rect, 0, sizeof *rect); return 1; }
 int MoveWindow(void *hwnd, int x, int y, int w, int h, int repaint) { return 1; }
 int SendMessageW(void *hwnd, int msg, int wparam, int lparam) { return 0; }
-int PostMessageW(void *hwnd, uint32_t msg, int wparam, int lparam) { return 1; }
+int PostMessageW(void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam) { return 1; }
 int SetWindowTextW(void *hwnd, const WCHAR *text) { return 1; }
 int ShowWindow(void *hwnd, int cmd) { return 1; }
 int SetForegroundWindow(void *hwnd) { return 1; }
@@ -92,6 +92,8 @@ void *SHBrowseForFolderW(BROWSEINFO *bi)
     snprintf(cmd, sizeof cmd, "zenity --file-selection --directory --title=%s --filename=%s/ 2>/dev/null", qt, qi);
     free(title);
     free(initial);
+    /* as the Windows dialog does, the callback hears BFFM_INITIALIZED with the caller's lParam */
+    if (bi->lpfn) ((int (*)(void *, uint32_t, intptr_t, intptr_t))bi->lpfn)(NULL, 1, 0, bi->lParam);
     FILE *p = popen(cmd, "r");
     char path[4096] = "";
     if (!p) return NULL;

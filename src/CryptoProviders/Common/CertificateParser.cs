@@ -369,12 +369,14 @@ namespace GARDELIX.CryptoProviders.Common
                     {
                         dn.Append(",");
                     }
+                    // a repeated attribute is kept under its OID with '#' appended
+                    string oid = kv.Key.TrimEnd('#');
                     string code = null;
-                    if (!oid2str.TryGetValue(kv.Key, out code))
+                    if (!oid2str.TryGetValue(oid, out code))
                     {
                         code = "";
                     }
-                    dn.Append("{\"OID\":\"").Append(kv.Key).Append("\",\"OIDCODE\":\"").Append(code).Append("\",\"VALUE\":\"").Append(kv.Value.Replace("\"", "\\\"")).Append("\"}");
+                    dn.Append("{\"OID\":\"").Append(oid).Append("\",\"OIDCODE\":\"").Append(code).Append("\",\"VALUE\":").Append(Newtonsoft.Json.JsonConvert.ToString(kv.Value)).Append("}");
                 }
                 return dn.ToString();
             }
@@ -463,7 +465,7 @@ namespace GARDELIX.CryptoProviders.Common
                             var oid = Marshal.PtrToStringAnsi(ca.pszObjId);
                             while (dictRDNs.ContainsKey(oid))
                             {
-                                oid += "1";
+                                oid += "#";
                             }
                             dictRDNs.Add(oid, value);
                         }

@@ -124,36 +124,48 @@ namespace GARDELIX.CryptoProviders.Common
 
                 // The rgRDN and attribute pointers refer into pvOIDInfo, so every value is read
                 // before that buffer is freed at the end.
-                CERT_NAME_INFO cname = (CERT_NAME_INFO)Marshal.PtrToStructure(pvOIDInfo, typeof(CERT_NAME_INFO));
-
-                for (int i = 0; i < cname.cRDN; i++)
+                try
                 {
-                    IntPtr pRDN = IntPtr.Add(cname.rgRDN, i * Marshal.SizeOf(typeof(CERT_RDN)));
-                    CERT_RDN rdn = (CERT_RDN)Marshal.PtrToStructure(pRDN, typeof(CERT_RDN));
-                    for (int j = 0; j < rdn.cRDNAttr; j++)
-                    {
-                        IntPtr pRdnAttr = IntPtr.Add(rdn.rgRDNAttr, j * IntPtr.Size);
-                        CERT_RDN_ATTR rdnAttr = (CERT_RDN_ATTR)Marshal.PtrToStructure(pRdnAttr, typeof(CERT_RDN_ATTR));
+                    CERT_NAME_INFO cname = (CERT_NAME_INFO)Marshal.PtrToStructure(pvOIDInfo, typeof(CERT_NAME_INFO));
 
-                        string attrValue = "";
-                        if (rdnAttr.dwValueType == 5) // CERT_RDN_PRINTABLE_STRING = 5
+                    for (int i = 0; i < cname.cRDN; i++)
+                    {
+                        IntPtr pRDN = IntPtr.Add(cname.rgRDN, i * Marshal.SizeOf(typeof(CERT_RDN)));
+                        CERT_RDN rdn = (CERT_RDN)Marshal.PtrToStructure(pRDN, typeof(CERT_RDN));
+                        for (int j = 0; j < rdn.cRDNAttr; j++)
                         {
-                            attrValue = Marshal.PtrToStringAnsi(rdnAttr.Value.pbData);
+                            IntPtr pRdnAttr = IntPtr.Add(rdn.rgRDNAttr, j * Marshal.SizeOf(typeof(CERT_RDN_ATTR)));
+                            CERT_RDN_ATTR rdnAttr = (CERT_RDN_ATTR)Marshal.PtrToStructure(pRdnAttr, typeof(CERT_RDN_ATTR));
+
+                            string attrValue = "";
+                            if (rdnAttr.dwValueType == 5) // CERT_RDN_PRINTABLE_STRING = 5
+                            {
+                                attrValue = Marshal.PtrToStringAnsi(rdnAttr.Value.pbData);
+                            }
+                            else
+                            {
+                                // A null buffer makes this call return the character count used for
+                                // the second call; the buffer holds two bytes a character.
+                                uint cbValue = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, IntPtr.Zero, 0);
+                                IntPtr pszValue = Marshal.AllocHGlobal((int)cbValue * 2);
+                                CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, pszValue, cbValue);
+                                attrValue = Marshal.PtrToStringUni(pszValue);
+                                Marshal.FreeHGlobal(pszValue);
+                            }
+                            // a repeated attribute is kept under its OID with '#' appended
+                            string oid = Marshal.PtrToStringAnsi(rdnAttr.pszObjId);
+                            while (dictRDNs.ContainsKey(oid))
+                            {
+                                oid += "#";
+                            }
+                            dictRDNs.Add(oid, attrValue);
                         }
-                        else
-                        {
-                            // A null buffer makes this call return the size used for the second
-                            // call.
-                            uint cbValue = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, IntPtr.Zero, 0);
-                            IntPtr pszValue = Marshal.AllocHGlobal((int)cbValue);
-                            CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, pszValue, cbValue);
-                            attrValue = Marshal.PtrToStringUni(pszValue);
-                            Marshal.FreeHGlobal(pszValue);
-                        }
-                        dictRDNs.Add(Marshal.PtrToStringAnsi(rdnAttr.pszObjId), attrValue);
                     }
                 }
-                Marshal.FreeHGlobal(pvOIDInfo);
+                finally
+                {
+                    Marshal.FreeHGlobal(pvOIDInfo);
+                }
             }
 
             /// <summary>
@@ -181,7 +193,7 @@ namespace GARDELIX.CryptoProviders.Common
             {
                 get
                 {
-                    return BitConverter.ToString(pubkeyFingerprint).Replace("-", "");
+                    return pubkeyFingerprint == null ? null : BitConverter.ToString(pubkeyFingerprint).Replace("-", "");
                 }
             }
             /// <summary>
@@ -201,42 +213,49 @@ namespace GARDELIX.CryptoProviders.Common
                 requestFingerprint = hasher.ComputeHash(data);
                 dictRDNs = new Dictionary<string, string>();
 
-                if (CryptDecodeObject(X509_ASN_ENCODING, X509_CERT_REQUEST_TO_BE_SIGNED, pCertReqBlob, (uint)data.Length, 0, IntPtr.Zero, out cbStructInfo) &&
-                    cbStructInfo > 0)
+                try
                 {
-                    pvStructInfo = Marshal.AllocHGlobal((int)cbStructInfo);
-
-                    if (CryptDecodeObject(X509_ASN_ENCODING, X509_CERT_REQUEST_TO_BE_SIGNED, pCertReqBlob, (uint)data.Length, 0, pvStructInfo, out cbStructInfo) &&
+                    if (CryptDecodeObject(X509_ASN_ENCODING, X509_CERT_REQUEST_TO_BE_SIGNED, pCertReqBlob, (uint)data.Length, 0, IntPtr.Zero, out cbStructInfo) &&
                         cbStructInfo > 0)
                     {
-                        // Pointers inside crinfo refer into pvStructInfo, so the key encoding and
-                        // name parsing below must finish before it is freed.
-                        CERT_REQUEST_INFO crinfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(pvStructInfo, typeof(CERT_REQUEST_INFO));
-                        cbStructInfo = 0;
+                        pvStructInfo = Marshal.AllocHGlobal((int)cbStructInfo);
 
-                        IntPtr ppki = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CERT_PUBLIC_KEY_INFO)));
-                        Marshal.StructureToPtr(crinfo.SubjectPublicKeyInfo, ppki, true);
-
-                        // Re-encodes the SubjectPublicKeyInfo, algorithm identifier included, to
-                        // DER so it can be hashed on its own. If this fails, pubkeyFingerprint
-                        // stays null.
-                        if (CryptEncodeObject(X509_ASN_ENCODING, X509_PUBLIC_KEY_INFO, ppki, IntPtr.Zero, out cbStructInfo) && cbStructInfo > 0)
+                        if (CryptDecodeObject(X509_ASN_ENCODING, X509_CERT_REQUEST_TO_BE_SIGNED, pCertReqBlob, (uint)data.Length, 0, pvStructInfo, out cbStructInfo) &&
+                            cbStructInfo > 0)
                         {
-                            IntPtr pData = Marshal.AllocHGlobal((int)cbStructInfo);
-                            CryptEncodeObject(X509_ASN_ENCODING, X509_PUBLIC_KEY_INFO, ppki, pData, out cbStructInfo);
+                            // Pointers inside crinfo refer into pvStructInfo, so the key encoding and
+                            // name parsing below must finish before it is freed.
+                            CERT_REQUEST_INFO crinfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(pvStructInfo, typeof(CERT_REQUEST_INFO));
+                            cbStructInfo = 0;
 
-                            byte[] publicKeyBytes = new byte[cbStructInfo];
-                            Marshal.Copy(pData, publicKeyBytes, 0, (int)cbStructInfo);
-                            Marshal.FreeHGlobal(pData);
+                            IntPtr ppki = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CERT_PUBLIC_KEY_INFO)));
+                            Marshal.StructureToPtr(crinfo.SubjectPublicKeyInfo, ppki, true);
 
-                            pubkeyFingerprint = hasher.ComputeHash(publicKeyBytes);
+                            // Re-encodes the SubjectPublicKeyInfo, algorithm identifier included, to
+                            // DER so it can be hashed on its own. If this fails, pubkeyFingerprint
+                            // stays null.
+                            if (CryptEncodeObject(X509_ASN_ENCODING, X509_PUBLIC_KEY_INFO, ppki, IntPtr.Zero, out cbStructInfo) && cbStructInfo > 0)
+                            {
+                                IntPtr pData = Marshal.AllocHGlobal((int)cbStructInfo);
+                                CryptEncodeObject(X509_ASN_ENCODING, X509_PUBLIC_KEY_INFO, ppki, pData, out cbStructInfo);
+
+                                byte[] publicKeyBytes = new byte[cbStructInfo];
+                                Marshal.Copy(pData, publicKeyBytes, 0, (int)cbStructInfo);
+                                Marshal.FreeHGlobal(pData);
+
+                                pubkeyFingerprint = hasher.ComputeHash(publicKeyBytes);
+                            }
+                            Marshal.FreeHGlobal(ppki);
+                            parseDistinguishedName(crinfo.Subject.pbData, crinfo.Subject.cbData);
                         }
-                        Marshal.FreeHGlobal(ppki);
-                        parseDistinguishedName(crinfo.Subject.pbData, crinfo.Subject.cbData);
                     }
-                    Marshal.FreeHGlobal(pvStructInfo);
                 }
-                Marshal.FreeHGlobal(pCertReqBlob);
+                finally
+                {
+                    // the buffers go on every path, also when parsing the name throws
+                    Marshal.FreeHGlobal(pvStructInfo);
+                    Marshal.FreeHGlobal(pCertReqBlob);
+                }
             }
         }
 

@@ -40,6 +40,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             _makeCertificateRequest(containerName, csrData, out out_buf, out out_len);
             byte[] buffer = new byte[out_len];
             Marshal.Copy(out_buf, buffer, 0, out_len);
+            FreeBuffer(out_buf);
             return buffer;
         }
 
@@ -98,6 +99,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             _signData(containerName, pass, cert, cert.Length, data, data.Length, out res, out len);
             byte[] buffer = new byte[len];
             Marshal.Copy(res, buffer, 0, len);
+            FreeBuffer(res);
             return buffer;
         }
 

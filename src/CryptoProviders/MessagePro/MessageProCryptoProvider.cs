@@ -173,6 +173,9 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 finally
                 {
                     newPassword?.Dispose();
+                    // a temp directory is left only when generation failed before it was moved
+                    if (bCreate && Directory.Exists(strPath1))
+                        Directory.Delete(strPath1, true);
                 }
             }
             finally
@@ -598,7 +601,19 @@ namespace GARDELIX.CryptoProviders.MessagePro
                     DialogResult res = MessageBox.Show("Удалить старый ключ?", "Импорт ключа ЭП", MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
                     if (res == DialogResult.Yes)
                     {
-                        Directory.Delete(location, true);
+                        // a key from the drive's root: the new container lies under that root too,
+                        // so only the old key's files go
+                        if (location.TrimEnd('\\', '/') == container.Location)
+                        {
+                            foreach (string fileName in strFileNames)
+                                File.Delete(Path.Combine(location, fileName));
+                            foreach (string fileName in strOtherFiles)
+                                File.Delete(Path.Combine(location, fileName));
+                        }
+                        else
+                        {
+                            Directory.Delete(location, true);
+                        }
                     }
                 }
             }

@@ -27,6 +27,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         internal override Slot FindSlot(string Serial)
         {
             Slot ret = null;
+            // the map's keys are upper-cased
+            Serial = Serial.ToUpper();
             lock (locker)
             {
                 // Lookup and rebuild run under one lock, so no caller sees the map half-cleared by
@@ -51,7 +53,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                 {
                     // Serials are upper-cased so cache keys do not depend on letter case.
-                    string Serial = slot.Jacarta2_GetReaderSerial(slot.GetSlotInfo().SlotDescription).ToUpper();
+                    string Serial = slot.Jacarta2_GetReaderSerial(slot.GetSlotInfo().SlotDescription)?.ToUpper();
                     if (Serial != null)
                     {
                         // Add throws if two slots report the same serial.

@@ -61,7 +61,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 				this.slot = slot;
 			}
 
-			id = $"{Serial}:{session.SessionId}";
+			// no slot for the serial (the token is away): no session, later calls find none
+			id = $"{Serial}:{session?.SessionId}";
 
 			sw.Stop();
 			Shared.Log($"открыта pkcs11 сессия {id}, затрачено {sw.ElapsedMilliseconds}мс");
@@ -74,7 +75,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 				Shared.Log($"pkcs11 сессия {session.SessionId} закрывается");
 				try { session.Dispose(); }
 				catch { }
-				finally { session = null; }
+				finally { session = null; LoggedIn = false; }
 			}
 		}
 
@@ -519,12 +520,13 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 		}
 
 		/// <summary>
-		/// Each object is renamed on its own, and failures are ignored, so a partial rename leaves
-		/// mixed ids without any error.
+		/// Each object is renamed on its own; false tells that a rename failed (or there was no
+		/// session), which may leave mixed ids.
 		/// </summary>
-		public void SetKeyId(string strKeyId)
+		public bool SetKeyId(string strKeyId)
 		{
-			if (!ValidateSession()) { return; }
+			if (!ValidateSession()) { return false; }
+			bool renamed = true;
 
 			List<ObjectAttribute> PrivatePublicKeyAttr = new List<ObjectAttribute>() {
 				new ObjectAttribute(CKA.CKA_ID, strKeyId)
@@ -535,21 +537,22 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 				{
 					session.SetAttributeValue(hPrivateKey, PrivatePublicKeyAttr);
 				}
-			} catch { }
+			} catch { renamed = false; }
 			try
 			{
 				if (hPublicKey != null)
 				{
 					session.SetAttributeValue(hPublicKey, PrivatePublicKeyAttr);
 				}
-			} catch { }
+			} catch { renamed = false; }
 			try
 			{
 				if (hCertificate != null)
 				{
 					session.SetAttributeValue(hCertificate, PrivatePublicKeyAttr);
 				}
-			} catch { }
+			} catch { renamed = false; }
+			return renamed;
 		}
 
 		public bool ChangePIN(MaskedBuffer oldPin, MaskedBuffer newPin)
@@ -558,6 +561,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 			try
 			{
 				session.SetPin(Encoding.ASCII.GetBytes(oldPin.CopyText()), Encoding.ASCII.GetBytes(newPin.CopyText()));
+				// a reopened session logs in again with the new PIN
+				mbPin?.Dispose();
+				mbPin = newPin.Copy();
 				return true;
 			}
 			catch
@@ -599,8 +605,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 		/// </summary>
 		public void StoreCertificate(CryptoContext context, byte[] certificate)
 		{
-			// Сохраняем сертификат под ключом ID='new'
-			SaveCertificateDER(string.Format("slot[{0}][new]", context.Container.Slot), certificate);
+			// Сохраняем сертификат под ключом ID='new'; если не записался, старые ключи не трогаем
+			if (!SaveCertificateDER(string.Format("slot[{0}][new]", context.Container.Slot), certificate))
+				throw new Exception("Не удалось записать сертификат на токен");
 
 			// Удаляем сертификат из токена с ключом ID='active'
 			var strKeyAct = string.Format("slot[{0}][active]", context.Container.Slot);
@@ -611,7 +618,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 			this.LoadAll(strKeyNew);
 
 			// Устанавливаем новому сертификату ID='active'
-			this.SetKeyId(strKeyAct);
+			if (!this.SetKeyId(strKeyAct))
+				throw new Exception("Не удалось назначить ключам на токене ID='active'");
 
 			context.Container.Request = null;
 			context.Container.Certificate = certificate;
