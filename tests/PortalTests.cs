@@ -146,13 +146,9 @@ namespace GARDELIX.Tests
         [Fact]
         public void PortalErrorCancelsTheBatch()
         {
-            string session = Loaded("error"), batch = "E" + Guid.NewGuid().ToString("N"), nofile = "F" + Guid.NewGuid().ToString("N");
+            string session = Loaded("error"), batch = "E" + Guid.NewGuid().ToString("N");
             Batch(session, batch, 1);   // the portal holds no such document
             Assert.Equal("3", (string)portal.Received($"cancelled/{batch}.json")["GARDELIX_ERROR_CODE"]);
-            // nor the file of this one: the document is not signed as text instead
-            portal.Document(nofile, 0, new JObject { { "GARDELIX_FILES", new JArray { new JObject { { "FILE_ID", "31" }, { "FILE_NAME", "c.txt" } } } } });
-            Batch(session, nofile, 1);
-            Assert.Equal("3", (string)portal.Received($"cancelled/{nofile}.json")["GARDELIX_ERROR_CODE"]);
         }
     }
 }

@@ -92,8 +92,6 @@ void *SHBrowseForFolderW(BROWSEINFO *bi)
     snprintf(cmd, sizeof cmd, "zenity --file-selection --directory --title=%s --filename=%s/ 2>/dev/null", qt, qi);
     free(title);
     free(initial);
-    /* as the Windows dialog does, the callback hears BFFM_INITIALIZED with the caller's lParam */
-    if (bi->lpfn) ((int (*)(void *, uint32_t, intptr_t, intptr_t))bi->lpfn)(NULL, 1, 0, bi->lParam);
     FILE *p = popen(cmd, "r");
     char path[4096] = "";
     if (!p) return NULL;
