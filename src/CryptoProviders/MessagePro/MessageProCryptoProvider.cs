@@ -302,7 +302,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
                     {
                         context.lstCACertificates = new List<byte[]>();
                         context.lstCRLs = new List<byte[]>();
-                        RegistryKey oCAKey = Utils.GetCARegistryKey();
+                        using RegistryKey oCAKey = Utils.GetCARegistryKey();
                         foreach (string item in oCAKey.GetValueNames())
                         {
                             if (item.EndsWith(".pem"))

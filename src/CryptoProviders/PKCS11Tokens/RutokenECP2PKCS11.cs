@@ -23,6 +23,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         internal override Slot FindSlot(string Serial)
         {
             Slot oSlot = null;
+            // the cache's keys are upper-cased
+            Serial = Serial.ToUpper();
             lock (locker)
             {
                 // A cache miss triggers a full re-enumeration, so a token plugged in after the
