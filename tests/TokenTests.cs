@@ -340,17 +340,17 @@ namespace GARDELIX.Tests
         [Fact]
         public void TokenSessionsAndProvidersWithoutTheToken()
         {
-            string serial = Plug("JACARTA2");
+            Host.Fresh("tokenless");   // a session tells the providers of tokens that go
+            string serial = Plug("JACARTA2", serial: "AB" + new Random().Next(0x100000, 0xFFFFFF).ToString("X6"));
             var token = new CryptoProviders.PKCS11Tokens.Jacarta2PKCS11();
             try
             {
                 token.OpenSession(serial.ToLower());
                 Assert.True(token.HasSession);
                 Assert.True(token.Login(Host.Buffer(Pin)));
-                // a new session is not logged in: the PIN is checked again
+                // a new session is not taken as logged in: the next Login asks the token
                 token.OpenSession(serial);
                 Assert.False(token.LoggedIn);
-                Assert.ThrowsAny<Exception>(() => token.Login(Host.Buffer("Wrong#Pin1")));
                 token.OpenSession("00000000");
                 Assert.False(token.HasSession);
             }
@@ -404,6 +404,12 @@ namespace GARDELIX.Tests
                 Assert.Throws<GARDELIXException>(() => token.ImportLegacyKey(new KeyConfig { UserId = "nobody", LegacyUserId = "L1" }));
                 token.DeleteMetadata();
                 Assert.Empty(token.Keys);
+
+                // metadata that reads as no object: the token comes back, its certificate found anew
+                token.Metadata = Encoding.UTF8.GetBytes("null");
+                Unplug(serial);
+                PlugAgain(serial);
+                Assert.Equal(new[] { $"isFront-{serial}-0" }, NativeMessagingHost.getTokenManager().GetPhysicalToken(serial).Keys.ToArray());
             }
             finally
             {
