@@ -256,8 +256,7 @@ namespace GARDELIX
             lock (keysLock)
                 keys.TryGetValue(UserId, out keyInstance);
             
-            DateTime startTime = DateTime.Now;
-            DateTime deadline = startTime.AddMinutes(30);
+            DateTime deadline = DateTime.Now.AddMinutes(30);
             CryptoProviders.Common.CryptoProviderType cryptoProviderType;
 
             if (keyInstance == null)
@@ -288,9 +287,9 @@ namespace GARDELIX
 
             JToken updateTo, url, hash;
 
-            config.TryGetValue("update_to", out updateTo);
-            config.TryGetValue("url", out url);
-            config.TryGetValue("hash", out hash);
+            config.TryGetValue(S.PARAM.JSON_PARAM_UPDATE_TO, out updateTo);
+            config.TryGetValue(S.PARAM.JSON_PARAM_URL, out url);
+            config.TryGetValue(S.PARAM.JSON_PARAM_HASH, out hash);
 
             if (updateTo != null && url != null && hash != null
                 && (updateTo.Type != JTokenType.Null) && (url.Type != JTokenType.Null) && (hash.Type != JTokenType.Null)
@@ -301,8 +300,8 @@ namespace GARDELIX
                 updateManager.DownloadUpdate();
             }
 
-            passwordPolicy = new PasswordPolicy(config.ContainsKey("passwordPolicy") ?
-                config["passwordPolicy"].Value<JObject>() : null);
+            passwordPolicy = new PasswordPolicy(config.ContainsKey(S.CONFIG.PASSWORD_POLICY) ?
+                config[S.CONFIG.PASSWORD_POLICY].Value<JObject>() : null);
             Shared.Log(String.Format("Получена парольная политика:\n{0}", passwordPolicy));
         }
 
@@ -400,31 +399,30 @@ namespace GARDELIX
         /// </summary>
         internal String NewPasswordContext(string UserId, bool twoPasswords, bool changePassword = false)
         {
-            Guid myuuid = Guid.NewGuid();
-            String time = myuuid.ToString();
+            String contextId = Guid.NewGuid().ToString();
 
-            if (weakPasswords.ContainsKey(time))
+            if (weakPasswords.ContainsKey(contextId))
             {
-                PasswordContext oldContext = weakPasswords[time];
+                PasswordContext oldContext = weakPasswords[contextId];
                 if (oldContext.Password != null)
                 {
                     oldContext.Password.Dispose();
                     oldContext.Password = null;
                 }
-                weakPasswords.Remove(time);
+                weakPasswords.Remove(contextId);
             }
 
             PasswordContext context = new PasswordContext()
             {
-                Id = time,
+                Id = contextId,
                 UserId = UserId,
                 NewPassword = twoPasswords,
                 ChangePassword = changePassword,
                 Password = new Passwords.MaskedBuffer()
             };
 
-            weakPasswords.Add(time, context);
-            return time;
+            weakPasswords.Add(contextId, context);
+            return contextId;
         }
 
         internal PasswordContext GetPasswordContext(string contextId)
@@ -543,7 +541,7 @@ namespace GARDELIX
                 passwordPolicy);
             if (UI_error != null) throw new GARDELIXException(UI_error, null);
 
-            CheckPasswordTrivialily(userInput);
+            CheckPasswordTriviality(userInput);
             context.Password = userInput.Copy();
         }
 
@@ -561,7 +559,7 @@ namespace GARDELIX
                     out var UI_error, true);
 
                 if (UI_error != null) throw new GARDELIXException(UI_error, null);
-                if (dialogResult) throw new GARDELIXException("", "CALL_ASK_PASSWORD");
+                if (dialogResult) throw new GARDELIXException("", S.ERROR_LITERAL.CALL_ASK_PASSWORD);
             }
 
             if (keyInstance != null)
@@ -582,7 +580,7 @@ namespace GARDELIX
             }
         }
 
-        private void CheckPasswordTrivialily(Passwords.MaskedBuffer password)
+        private void CheckPasswordTriviality(Passwords.MaskedBuffer password)
         {
             Shared.Log("checking triviality");
             // проверяем пароль на тривиальность
@@ -592,7 +590,7 @@ namespace GARDELIX
                     DateTime.Now.AddSeconds(30), out var UI_error, false);
 
                 if (UI_error != null) throw new GARDELIXException(UI_error, null);
-                if (dialogResult) throw new GARDELIXException("", "CALL_CHANGE_PASSWORD");
+                if (dialogResult) throw new GARDELIXException("", S.ERROR_LITERAL.CALL_CHANGE_PASSWORD);
             }
         }
 
@@ -605,7 +603,7 @@ namespace GARDELIX
                     DateTime.Now.AddSeconds(30), out var UI_error, false);
 
                 if (UI_error != null) throw new GARDELIXException(UI_error, null);
-                if (dialogResult) throw new GARDELIXException("", "CALL_CHANGE_PASSWORD");
+                if (dialogResult) throw new GARDELIXException("", S.ERROR_LITERAL.CALL_CHANGE_PASSWORD);
             }
         }
 
@@ -647,7 +645,7 @@ namespace GARDELIX
                     }
                 }
 
-                CheckPasswordTrivialily(userInput);
+                CheckPasswordTriviality(userInput);
 
                 context.Password = userInput.Copy();
                 return;
@@ -676,7 +674,7 @@ namespace GARDELIX
                     out var UI_error, false);
 
                 if (UI_error != null) throw new GARDELIXException(UI_error, null);
-                if (dialogResult) throw new GARDELIXException("", "CALL_CHANGE_PASSWORD");
+                if (dialogResult) throw new GARDELIXException("", S.ERROR_LITERAL.CALL_CHANGE_PASSWORD);
             }
 
             if (keyInstance.IsUKEP)
@@ -715,8 +713,7 @@ namespace GARDELIX
 
             bool recert = keyInstance != null && keyInstance.Container.KeyId != null;
 
-            DateTime startTime = DateTime.Now;
-            DateTime deadline = startTime.AddMinutes(30);
+            DateTime deadline = DateTime.Now.AddMinutes(30);
 
             // тип криптопровайдера определен на предыдущем шаге
             CryptoProviders.ICryptoProvider cryptoProvider = CryptoRegistry.GetInstance(context.cryptoProviderType);
@@ -731,7 +728,7 @@ namespace GARDELIX
             {
                 token = null;
             }
-            if (Shared.GetConfigBool("denyRTECP2", false))
+            if (Shared.GetConfigBool(S.CONFIG.DENY_RT_ECP_2, false))
             {
                 // Запрет использования подключенного токена
                 token = null;
@@ -763,7 +760,7 @@ namespace GARDELIX
                         throw new GARDELIXException(LS(I.ERR_NO_TOKEN_SELECTED), null);
                     slot = token.GetFreeSlot(context.UserId);
                     if (slot == -1)
-                        throw new GARDELIXException(LS(I.ERR_NO_EMPTY_SLOTS), "SLOT_NOT_FOUND");
+                        throw new GARDELIXException(LS(I.ERR_NO_EMPTY_SLOTS), S.ERROR_LITERAL.SLOT_NOT_FOUND);
                     Shared.Log(string.Format("Свободный слот {0}", slot));
                     // Важно! PluggedIn должен предшествовать NewKeyContainer, который учитывает момент подключения
                     cryptoProvider.TokenPluggedIn(token);
@@ -805,7 +802,7 @@ namespace GARDELIX
                     out var UI_error, false);
 
                 if (UI_error != null) throw new GARDELIXException(UI_error, null);
-                if (dialogResult) throw new GARDELIXException("", "CALL_ASK_PASSWORD");
+                if (dialogResult) throw new GARDELIXException("", S.ERROR_LITERAL.CALL_ASK_PASSWORD);
             }
 
             KeyInstance keyInstance;
@@ -820,7 +817,7 @@ namespace GARDELIX
                 if (password == null)
                 {
                     Shared.Log("В кэше нет пароля для " + context.UserId);
-                    throw new GARDELIXException("", "INTERNAL_ERROR"); // Это не должно было произойти на этом этапе
+                    throw new GARDELIXException("", S.ERROR_LITERAL.INTERNAL_ERROR); // Это не должно было произойти на этом этапе
                 }
 
                 context.signingContext.Password = password.Copy();
@@ -843,7 +840,7 @@ namespace GARDELIX
             catch (Exception ex)
             {
                 Shared.Log(ex);
-                throw new GARDELIXException(LS(I.ERR_CREATE_CSR), "CREATE_CSR_FAILED");
+                throw new GARDELIXException(LS(I.ERR_CREATE_CSR), S.ERROR_LITERAL.CREATE_CSR_FAILED);
             }
 
             JObject result = new JObject();
@@ -874,22 +871,21 @@ namespace GARDELIX
         internal String NewPasswordContext(string UserId, string UserName, CryptoProviders.Common.CsrData csrData,
             CryptoProviders.Common.CryptoProviderType cryptoProviderType)
         {
-            Guid myuuid = Guid.NewGuid();
-            String time = myuuid.ToString();
+            String contextId = Guid.NewGuid().ToString();
 
-            if (weakPasswords.ContainsKey(time))
+            if (weakPasswords.ContainsKey(contextId))
             {
-                PasswordContext oldContext = weakPasswords[time];
+                PasswordContext oldContext = weakPasswords[contextId];
                 if (oldContext.Password != null) {
                     oldContext.Password.Dispose();
                     oldContext.Password = null;
                 }
-                weakPasswords.Remove(time);
+                weakPasswords.Remove(contextId);
             }
             
             PasswordContext context = new PasswordContext()
             {
-                Id = time,
+                Id = contextId,
                 UserId = UserId,
                 NewPassword = true,
                 UserName = UserName,
@@ -898,10 +894,10 @@ namespace GARDELIX
                 Password = new Passwords.MaskedBuffer()
             };
 
-            weakPasswords.Add(time, context);
+            weakPasswords.Add(contextId, context);
             PrepareCSRCreation(context);
 
-            return time;
+            return contextId;
         }
 
         private bool ContextsAreTheSameHardware(PasswordContext context) {
@@ -944,7 +940,7 @@ namespace GARDELIX
                 }
                 while (!signCP.CheckPassword(context.signingContext, false));
 
-                CheckPasswordTrivialily(userInput);
+                CheckPasswordTriviality(userInput);
                 CheckPasswordPolicy(userInput);
                 context.Password = userInput.Copy();
                 cache.StorePassword(context.UserId, userInput);
@@ -992,11 +988,11 @@ namespace GARDELIX
                 // проверим пароль на тривиальность
                 try
                 {
-                    CheckPasswordTrivialily(userInput);
+                    CheckPasswordTriviality(userInput);
                 }
                 catch (GARDELIXException ex)
                 {
-                    if (ex.Code == "CALL_CHANGE_PASSWORD")
+                    if (ex.Code == S.ERROR_LITERAL.CALL_CHANGE_PASSWORD)
                     {
                         if (nokeyContext != null)
                         {

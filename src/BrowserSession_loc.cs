@@ -14,7 +14,7 @@ namespace GARDELIX {
         /// Every member must have an entry in both the RU and EN tables, otherwise LS throws for
         /// that id in that language.
         /// </summary>
-        internal enum I {	// Sources: BrowserSession.cs, BrowserSession_new.cs
+        internal enum I {	// Sources: BrowserSession.cs
             STR_LOAD_KEY,
             STR_ENTER_PASSWORD,
             ERR_KEY_NOT_FOUND,

@@ -178,9 +178,9 @@ namespace GARDELIX
                     result.Add("OGRNIP", OGRNIP);
                 }
 
-                // This literal name marks a key whose import has not been done; the client is told
-                // an import is needed.
-                if (Container.UserName == "Неизвестный ключ")
+                // This name marks a key whose import has not been done; the client is told an
+                // import is needed.
+                if (Container.UserName == Shared.STR_METADATA_IMPORT_REQUIRED)
                 {
                     result.Add("importRequired", true);
                 }

@@ -85,13 +85,13 @@ namespace GARDELIX
 
                     switch (command)
                     {
-                        case "update":
+                        case S.PARAM.UPDATE:
                             UpdateManager.Update(int.Parse(intval));
                             // return здесь нужен, чтобы изолировать выполнение 
                             // последующего кода
                             return;
 
-                        case "cleanup":
+                        case S.PARAM.CLEANUP:
                             UpdateManager.CleanUp(int.Parse(intval));
                             // return здесь нужен, чтобы изолировать выполнение 
                             // последующего кода
@@ -103,7 +103,7 @@ namespace GARDELIX
                 EventWaitHandle waitHandle;
                 // If a cleanup run holds the named event, normal startup blocks until it is
                 // signalled, so the two runs do not overlap.
-                if (EventWaitHandle.TryOpenExisting("gardelix-plugin cleanup event", out waitHandle)) // существует
+                if (EventWaitHandle.TryOpenExisting(Shared.EVENT_CLEANUP, out waitHandle)) // существует
                 {
                     Shared.Log("Ожидаю завершения процесса очистки");
                     waitHandle.WaitOne();

@@ -1,7 +1,6 @@
 namespace GARDELIX {
     using System;
     using System.Runtime.InteropServices;
-    using static GARDELIX.ProcessStarter;
 
     internal class ProcessStarter {
 

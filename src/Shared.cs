@@ -258,14 +258,14 @@ namespace GARDELIX
             if (cached)
                 return cachedAddress;
 
-            string IP1 = GetActiveInterfaceAddress(hostUri);
-            if (physicalAddresses.TryGetValue(IP1, out var mac2))
-                return mac2;
+            string activeIP = GetActiveInterfaceAddress(hostUri);
+            if (physicalAddresses.TryGetValue(activeIP, out var activeMac))
+                return activeMac;
             else
                 return allMACList;
         }
 
-        static string adresses(UnicastIPAddressInformationCollection x)
+        static string addresses(UnicastIPAddressInformationCollection x)
         {
             string str = "";
 

@@ -193,9 +193,9 @@ namespace GARDELIX
             }
             File.Delete(zipPath);
             File.Delete(manifestPath);
-            // The new exe is started with the action set to the update folder path, followed by
-            // this process id so it can wait for this process to exit.
-            StartProcess(Path.Combine(UPDATE_DIR, EXEC_NAME), UPDATE_DIR, $"{Process.GetCurrentProcess().Id}");
+            // The new exe is started with the update action, followed by this process id so it
+            // can wait for this process to exit.
+            StartProcess(Path.Combine(UPDATE_DIR, EXEC_NAME), S.PARAM.UPDATE, $"{Process.GetCurrentProcess().Id}");
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace GARDELIX
             Shared.Log("Обновление файлов завершено, запускаю процесс очистки");
             // The cleanup process is started from the install folder, because the update folder is
             // deleted once this process exits.
-            StartProcess(Path.Combine(Directory.GetCurrentDirectory(), EXEC_NAME), "cleanup", $"{Process.GetCurrentProcess().Id}");
+            StartProcess(Path.Combine(Directory.GetCurrentDirectory(), EXEC_NAME), S.PARAM.CLEANUP, $"{Process.GetCurrentProcess().Id}");
         }
         public static void CleanUp(int pid)
         {

@@ -150,13 +150,13 @@ namespace GARDELIX.Data {
         void ParseData(byte[] data) {
             // All CR bytes are stripped, so CRLF and LF payloads split into the same lines. Data
             // keeps the unstripped bytes unless a file payload was decoded.
-            byte[] nlzData = Array.FindAll(data, b => b != 0x0D);
+            byte[] strippedData = Array.FindAll(data, b => b != 0x0D);
             byte[] realDataToSign = null;
             // The file form is recognised only when the prefix sits at offset zero. Everything
             // after the first marker must then be Base64 of the file itself.
-            if (GARDELIX.CryptoProviders.Common.KPMatch.indexOf(nlzData, bFilePrefix) == 0) {
-                int indexOfMarker = GARDELIX.CryptoProviders.Common.KPMatch.indexOf(nlzData, bFileMarker);
-                var serializedRealDataToSign = Encoding.ASCII.GetString(nlzData, indexOfMarker + strFileMarker.Length, nlzData.Length - indexOfMarker - strFileMarker.Length);
+            if (GARDELIX.CryptoProviders.Common.KPMatch.indexOf(strippedData, bFilePrefix) == 0) {
+                int indexOfMarker = GARDELIX.CryptoProviders.Common.KPMatch.indexOf(strippedData, bFileMarker);
+                var serializedRealDataToSign = Encoding.ASCII.GetString(strippedData, indexOfMarker + strFileMarker.Length, strippedData.Length - indexOfMarker - strFileMarker.Length);
                 realDataToSign = Convert.FromBase64String(serializedRealDataToSign);
                 SHA1Managed sha1 = new SHA1Managed();
                 var sSHA1 = BitConverter.ToString(sha1.ComputeHash(realDataToSign)).Replace("-", "");
@@ -166,22 +166,22 @@ namespace GARDELIX.Data {
                 // The Base64 tail is cut off and replaced with a size and checksum summary, so the
                 // preview shows that summary instead of the encoded file. For example, a 1024-byte
                 // file previews as "Размер файла: 1024 байт" followed by its SHA-1 hex.
-                Array.Resize(ref nlzData, indexOfMarker + sFinalDataBytes.Length);                
-                Array.Copy(sFinalDataBytes, 0, nlzData, indexOfMarker, sFinalDataBytes.Length);
+                Array.Resize(ref strippedData, indexOfMarker + sFinalDataBytes.Length);                
+                Array.Copy(sFinalDataBytes, 0, strippedData, indexOfMarker, sFinalDataBytes.Length);
             }
             // parse fields
             int cur = 0;
-            int end = nlzData.Length;
+            int end = strippedData.Length;
             string name = "";
             StringBuilder value = new StringBuilder();
             string line = "";
             while (cur < end) {
-                int eol = Array.IndexOf(nlzData, (byte)0x0A, cur);
+                int eol = Array.IndexOf(strippedData, (byte)0x0A, cur);
                 if (eol > -1) {
-                    line = Encoding.UTF8.GetString(nlzData, cur, eol - cur);
+                    line = Encoding.UTF8.GetString(strippedData, cur, eol - cur);
                     cur = eol + 1;
                 } else {
-                    line = Encoding.UTF8.GetString(nlzData, cur, end - cur);
+                    line = Encoding.UTF8.GetString(strippedData, cur, end - cur);
                     cur = end;
                 }
                 // An empty line, or one starting with a space, continues the previous field. It is

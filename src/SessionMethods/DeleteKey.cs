@@ -20,7 +20,7 @@ namespace GARDELIX.SessionMethods
             catch (Exception e)
             {
                 Shared.Log(e);
-                throw new GARDELIXException(String.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_FAILED_TO_DELETE_KEY), UserId), "DELETE_FAILED");
+                throw new GARDELIXException(String.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_FAILED_TO_DELETE_KEY), UserId), S.ERROR_LITERAL.DELETE_FAILED);
             }
 
             return new JObject();

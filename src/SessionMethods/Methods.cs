@@ -11,8 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 
-using GARDELIX.SessionMethods;
-
 namespace GARDELIX.SessionMethods
 {
     using S = SessionMethods_loc;
@@ -88,7 +86,7 @@ namespace GARDELIX.SessionMethods
                     BrowserSession.keys.TryGetValue (UserId, out key);
 
                 if (key == null) {
-                    throw new GARDELIXException (S.LS (S.I.ERR_KEY_NOT_FOUND), "KEY_NOT_FOUND");
+                    throw new GARDELIXException (S.LS (S.I.ERR_KEY_NOT_FOUND), GARDELIX.S.ERROR_LITERAL.KEY_NOT_FOUND);
                 }
 
                 var config = new KeyConfig ();
@@ -141,7 +139,7 @@ namespace GARDELIX.SessionMethods
             var dir = UI.BrowseForFolder (keypath, S.LS (S.I.STR_IMPORT_KEY), S.LS (S.I.STR_SELECT_DIRECTORY));
 
             if (dir == null)
-                throw new GARDELIXException (S.LS (S.I.ERR_USER_REFUSED), "CANCELED_BY_USER");
+                throw new GARDELIXException (S.LS (S.I.ERR_USER_REFUSED), GARDELIX.S.ERROR_LITERAL.CANCELED_BY_USER);
 
             if (!File.Exists (Path.Combine (dir, "key.cfg"))) {
                 throw new GARDELIXException (S.LS (S.I.ERR_NO_KEY_IN_DIR));
@@ -173,8 +171,7 @@ namespace GARDELIX.SessionMethods
                 } catch (Exception e) {
                     // Provider errors are wrapped so that their message reaches the page; any
                     // other exception is rethrown with its stack intact.
-                    var h = e as CryptoProviders.CryptoProviderException;
-                    if (h != null)
+                    if (e is CryptoProviders.CryptoProviderException)
                         throw new GARDELIXException (e.Message);
                     else
                         throw;
@@ -305,8 +302,7 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            DateTime processingStart = DateTime.Now;
-            DateTime deadline = processingStart.AddSeconds (110);
+            DateTime deadline = DateTime.Now.AddSeconds (110);
             session.CheckActiveKey (deadline);
 
             // Identifiers and urls
@@ -451,8 +447,8 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            // The "dynamic" flag inverts static_address; when the flag is absent or false, the
-            // static address is requested.
+            // The "dynamic" flag inverts cached; when the flag is absent or false, the cached
+            // address is requested.
             var o = new JObject { { "GARDELIX_MAC_ADDRESS", Shared.GetMac (hostUri, !getBool("dynamic")) } };
             return o;
         }

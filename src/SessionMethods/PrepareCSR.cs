@@ -20,9 +20,9 @@ namespace GARDELIX.SessionMethods
                 UserName = (lastName.Trim() + " " + firstName.Trim() + " " + middleName.Trim()).Trim();
             }
 
-            string bCsrData = getString("GARDELIX_CSR_DATA", true);
+            string strCsrData = getString("GARDELIX_CSR_DATA", true);
 
-            CsrData cd = CsrData.FromString(bCsrData);
+            CsrData cd = CsrData.FromString(strCsrData);
 
             String CryptoProviderAlias = getString("cryptoProvider", true);
 
@@ -32,7 +32,7 @@ namespace GARDELIX.SessionMethods
             // давайте проверим, что параметры валидны
             if (Provider == CryptoProviderType.NO_PROVIDER)
             {
-                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UNKNOWN_CRYPTOPROVIDER), "UNKNOWN_CRYPTO_PROVIDER");
+                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UNKNOWN_CRYPTOPROVIDER), S.ERROR_LITERAL.UNKNOWN_CRYPTO_PROVIDER);
             }
 
             return new JObject

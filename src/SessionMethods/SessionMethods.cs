@@ -178,7 +178,7 @@ namespace GARDELIX.SessionMethods
             {
                 if (!session.isOpen && !preOpenMethods.Contains(methodName))
                 {
-                    throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_OPEN_SESSION), "SESSION_NOT_OPENED");
+                    throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_OPEN_SESSION), S.ERROR_LITERAL.SESSION_NOT_OPENED);
                 }
                 // The session is attached only after the open check passes, so a rejected call
                 // never touches `session` through the getters or `hostUri`.
@@ -194,7 +194,7 @@ namespace GARDELIX.SessionMethods
                 // INTERNAL_ERROR, and only those are written to the log.
                 string error = ex is GARDELIXException ? ex.Message : ex.ToString();
                 GARDELIXException iex = ex as GARDELIXException;
-                string errorCode = iex != null ? iex.Code : "INTERNAL_ERROR";
+                string errorCode = iex != null ? iex.Code : S.ERROR_LITERAL.INTERNAL_ERROR;
 
                 if (!(ex is GARDELIXException))
                 {
@@ -298,7 +298,7 @@ namespace GARDELIX.SessionMethods
             GARDELIX.Data.CryptoRegistry.Aliases.TryGetValue(cryptoProvider, out type);
             if (GARDELIX.CryptoProviders.Common.CryptoProviderType.NO_PROVIDER == type)
             {
-                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UNKNOWN_CRYPTOPROVIDER), "UNKNOWN_CRYPTO_PROVIDER");
+                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_UNKNOWN_CRYPTOPROVIDER), S.ERROR_LITERAL.UNKNOWN_CRYPTO_PROVIDER);
             }
 
             string passwordContextId = session.NewPasswordContext(UserId, name, data, type);
@@ -379,22 +379,22 @@ namespace GARDELIX.SessionMethods
                 // covered by the signature. passwordPolicy is read from the outer request data.
                 JObject sdobj = JsonConvert.DeserializeObject(signedData) as JObject;
                 string token = getString("token", true, sdobj);
-                string updateVersion = getString("update_to", false, sdobj);
-                string urlUpdate = getString("url", false, sdobj);
-                string updateHash = getString("hash", false, sdobj);
+                string updateVersion = getString(S.PARAM.JSON_PARAM_UPDATE_TO, false, sdobj);
+                string urlUpdate = getString(S.PARAM.JSON_PARAM_URL, false, sdobj);
+                string updateHash = getString(S.PARAM.JSON_PARAM_HASH, false, sdobj);
 
                 bool denyRTECP2 = false;
                 bool denyPreview = false;
 
-                JObject passwordPolicy = getObject("passwordPolicy", false);
+                JObject passwordPolicy = getObject(S.CONFIG.PASSWORD_POLICY, false);
 
                 try
                 {
                     // config is base64-encoded JSON inside the signed data. If it is missing or
                     // cannot be parsed, both flags stay false and the session still opens.
                     JObject config = JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(GARDELIX.CryptoProviders.Common.Utils.Base64Decode(getString("config", false, sdobj)))) as JObject;
-                    denyRTECP2 = getBool("denyRTECP2", false, config);
-                    denyPreview = getBool("disablePreviewForm", false, config);
+                    denyRTECP2 = getBool(S.CONFIG.DENY_RT_ECP_2, false, config);
+                    denyPreview = getBool(S.CONFIG.DISABLE_PREVIEW_FORM, false, config);
 
                 }
                 catch
@@ -421,16 +421,16 @@ namespace GARDELIX.SessionMethods
                 }
                 var jObject = new JObject();
                 {
-                    jObject.Add("update_to", updateVersion);
-                    jObject.Add("url", urlUpdate);
-                    jObject.Add("hash", updateHash);
-                    jObject.Add("denyRTECP2", denyRTECP2);
-                    jObject.Add("disablePreviewForm", denyPreview);
+                    jObject.Add(S.PARAM.JSON_PARAM_UPDATE_TO, updateVersion);
+                    jObject.Add(S.PARAM.JSON_PARAM_URL, urlUpdate);
+                    jObject.Add(S.PARAM.JSON_PARAM_HASH, updateHash);
+                    jObject.Add(S.CONFIG.DENY_RT_ECP_2, denyRTECP2);
+                    jObject.Add(S.CONFIG.DISABLE_PREVIEW_FORM, denyPreview);
                 };
 
                 if (passwordPolicy != null)
                 {
-                    jObject.Add("passwordPolicy", passwordPolicy);
+                    jObject.Add(S.CONFIG.PASSWORD_POLICY, passwordPolicy);
                 }
                 session.OpenSession(jObject);
 
@@ -488,7 +488,7 @@ namespace GARDELIX.SessionMethods
             ERR_SESSION_PARAMS,
             ERR_SESSION_ALREADY_OPEN,
             ERR_USER_REFUSED_1C,
-            ERR_INVALID_SIGNATURE1,
+            ERR_INCORRECT_SIGNATURE,
             ERR_INVALID_TOKEN,
             ERR_UPDATING_CA,
             ERR_UPDATING_CRLS,
@@ -524,7 +524,7 @@ namespace GARDELIX.SessionMethods
 				{I.ERR_SESSION_PARAMS, "Ошибка параметров сессии"},
 				{I.ERR_SESSION_ALREADY_OPEN, "Сессия уже открыта"},
 				{I.ERR_USER_REFUSED_1C, "Пользователь отказался от выбора каталога"},
-				{I.ERR_INVALID_SIGNATURE1, "Подпись не верна"},
+				{I.ERR_INCORRECT_SIGNATURE, "Подпись не верна"},
 				{I.ERR_INVALID_TOKEN, "Неверный токен"},
 				{I.ERR_UPDATING_CA, "Ошибка обновления сертификатов УЦ"},
 				{I.ERR_UPDATING_CRLS, "Ошибка обновления списка отмены сертификатов УЦ"},
@@ -559,7 +559,7 @@ namespace GARDELIX.SessionMethods
                 {I.ERR_SESSION_PARAMS, "Session parameters error"},
                 {I.ERR_SESSION_ALREADY_OPEN, "The session is already open"},
                 {I.ERR_USER_REFUSED_1C, "The user has declined to select a directory"},
-                {I.ERR_INVALID_SIGNATURE1, "Incorrect signature"},
+                {I.ERR_INCORRECT_SIGNATURE, "Incorrect signature"},
                 {I.ERR_INVALID_TOKEN, "Incorrect token"},
                 {I.ERR_UPDATING_CA, "Error updating CA certificates"},
                 {I.ERR_UPDATING_CRLS, "Error updating certificate revocation lists"},
@@ -615,7 +615,7 @@ namespace GARDELIX.SessionMethods
                 // only as ERR_UPDATING_CRLS.
                 if (!Shared.CheckSignature(signature, signedData))
                 {
-                    throw new Exception(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INVALID_SIGNATURE1));
+                    throw new Exception(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INCORRECT_SIGNATURE));
                 }
                 token = sdobj["token"].Value<string>();
 
@@ -710,19 +710,19 @@ namespace GARDELIX.SessionMethods
                 }
 
                 ms.Position = 0;
-                using Ionic.Zip.ZipFile fil = Ionic.Zip.ZipFile.Read(ms);
+                using Ionic.Zip.ZipFile archive = Ionic.Zip.ZipFile.Read(ms);
 
                 // Only the first archive entry is used. Its uncompressed size sets the buffer
                 // length, so an entry larger than int range cannot be handled.
-                Ionic.Zip.ZipEntry e = fil.Entries.First();
+                Ionic.Zip.ZipEntry entry = archive.Entries.First();
 
-                int thisread = (int)e.UncompressedSize;
-                byte[] data = new byte[thisread];
+                int entrySize = (int)entry.UncompressedSize;
+                byte[] data = new byte[entrySize];
 
-                e.Extract(new System.IO.MemoryStream(data));
+                entry.Extract(new System.IO.MemoryStream(data));
 
                 // An empty entry is not stored, the same as an empty PEM in the plain list.
-                if (thisread > 0)
+                if (entrySize > 0)
                 {
                     regkey.SetValue(prop.Name + ".crl", data);
 
@@ -759,7 +759,7 @@ namespace GARDELIX.SessionMethods
                 // is reported as ERR_UPDATING_CA.
                 if (!Shared.CheckSignature(signature, signedData))
                 {
-                    throw new Exception(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INVALID_SIGNATURE1));
+                    throw new Exception(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INCORRECT_SIGNATURE));
                 }
 
                 token = sdobj["token"].Value<string>();
