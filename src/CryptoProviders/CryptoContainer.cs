@@ -345,9 +345,9 @@ namespace GARDELIX.CryptoProviders
         {
             return $"[id={Id}, tp={Type}, sr={Serial}, sl={Slot}, " +
                    $"loc={Location}, uid={UserId}, u={UserName}, o={Organization} " +
-                   $"kid={Utils.TruncateSting(KeyId, 4, 4)}, rid={Utils.TruncateSting(RequestId, 4, 4)}, " +
-                   $"r={Utils.TruncateSting(Request != null ? Convert.ToBase64String(Request) : null, 4, 4)}" +
-                   $"c={Utils.TruncateSting(Certificate != null ? Convert.ToBase64String(Certificate) : null, 4, 4)}]";
+                   $"kid={Utils.TruncateString(KeyId, 4, 4)}, rid={Utils.TruncateString(RequestId, 4, 4)}, " +
+                   $"r={Utils.TruncateString(Request != null ? Convert.ToBase64String(Request) : null, 4, 4)}" +
+                   $"c={Utils.TruncateString(Certificate != null ? Convert.ToBase64String(Certificate) : null, 4, 4)}]";
         }
     }
 }

@@ -31,7 +31,7 @@ namespace GARDELIX.CryptoProviders
             // Values longer than the buffer are truncated. A missing key yields an empty string
             // because that is the default passed in.
             StringBuilder temp = new StringBuilder(16384);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 16384, this.path);
+            GetPrivateProfileString(Section, Key, "", temp, 16384, this.path);
             return temp.ToString();
         }
     }

@@ -26,9 +26,9 @@ namespace GARDELIX.Data
 
         public override string ToString()
         {
-            // Long values are cut down by Utils.TruncateSting to their first and last four
+            // Long values are cut down by Utils.TruncateString to their first and last four
             // characters so log lines stay short and do not carry whole certificates or requests.
-            return "[u=" + UserName + ", " + String.Format("s={0}, ", Slot) + "kid=" + Utils.TruncateSting(KeyId, 4, 4) + ", rid=" + Utils.TruncateSting(RequestId, 4, 4) + ", r=" + Utils.TruncateSting(Request, 4, 4) + ", c=" + Utils.TruncateSting(Certificate, 4, 4) + "]";
+            return "[u=" + UserName + ", " + String.Format("s={0}, ", Slot) + "kid=" + Utils.TruncateString(KeyId, 4, 4) + ", rid=" + Utils.TruncateString(RequestId, 4, 4) + ", r=" + Utils.TruncateString(Request, 4, 4) + ", c=" + Utils.TruncateString(Certificate, 4, 4) + "]";
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-/* Stand-in for mespro.dll, the Message-PRO library (GARDELIX.CryptoProviders.Mespro.cs), with the
+/* Stand-in for mespro.dll, the Message-PRO library (src/CryptoProviders/MessagePro/Library.cs), with the
  * entry points MessageProCryptoProvider.cs calls. A PSE is a folder with its own files; keys are
  * password-protected PEM files whose passwords come through the callbacks; requests are built
  * from the DN and extension setters; signatures are detached PKCS#7 by the signer's certificate

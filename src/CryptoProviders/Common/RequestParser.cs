@@ -138,7 +138,7 @@ namespace GARDELIX.CryptoProviders.Common
                             CERT_RDN_ATTR rdnAttr = (CERT_RDN_ATTR)Marshal.PtrToStructure(pRdnAttr, typeof(CERT_RDN_ATTR));
 
                             string attrValue = "";
-                            if (rdnAttr.dwValueType == 5) // CERT_RDN_PRINTABLE_STRING = 5
+                            if (rdnAttr.dwValueType == 5) // CERT_RDN_IA5_STRING = 5
                             {
                                 attrValue = Marshal.PtrToStringAnsi(rdnAttr.Value.pbData);
                             }
@@ -282,9 +282,9 @@ namespace GARDELIX.CryptoProviders.Common
         {
             get
             {
-                string commonName;
-                req.Subject.TryGetValue("2.5.4.10", out commonName);
-                return commonName;
+                string organization;
+                req.Subject.TryGetValue("2.5.4.10", out organization);
+                return organization;
             }
         }
 
@@ -292,9 +292,9 @@ namespace GARDELIX.CryptoProviders.Common
         {
             get
             {
-                string commonName;
-                req.Subject.TryGetValue("2.5.4.12", out commonName);
-                return commonName;
+                string title;
+                req.Subject.TryGetValue("2.5.4.12", out title);
+                return title;
             }
         }
 

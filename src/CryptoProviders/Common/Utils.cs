@@ -214,7 +214,7 @@ namespace GARDELIX.CryptoProviders.Common
         /// With the defaults, "ABCDEFGHIJKL" becomes "ABCD...IJKL". Strings of 10 or fewer
         /// characters come back unchanged, and null becomes empty.
         /// </summary>
-        public static string TruncateSting(string str, int head = 4, int tail = 4)
+        public static string TruncateString(string str, int head = 4, int tail = 4)
         {
             if (str == null) return "";
 
@@ -236,14 +236,14 @@ namespace GARDELIX.CryptoProviders.Common
 
         public static string HexStr2Base64(string hex)
         {
-            return Convert.ToBase64String(HexStr2Hex(hex));
+            return Convert.ToBase64String(HexStr2Bytes(hex));
         }
 
         /// <summary>
         /// Each two characters become one byte; an odd final character is ignored, and a non-hex
         /// pair throws FormatException.
         /// </summary>
-        public static byte[] HexStr2Hex(string hex)
+        public static byte[] HexStr2Bytes(string hex)
         {
             byte[] buf = new byte[hex.Length/2];
             for (int i = 0; i < buf.Length; i++)

@@ -130,24 +130,24 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 dll.PKCS7Init(null);
                 string strPSEPath = location2path(context.Container);
                 bool bCreate = false;
-                string strPath1;
+                string strWorkPath;
                 
                 // A missing container directory means a new container is built in a temp directory
                 // and only moved into place after key generation succeeds.
                 if (!Directory.Exists(strPSEPath))
                 {
                     bCreate = true;
-                    strPath1 = CreateTempDir();
+                    strWorkPath = CreateTempDir();
                 }
                 else
                 {
-                    strPath1 = strPSEPath;
+                    strWorkPath = strPSEPath;
                 }
                 
                 try
                 {
                     if (bCreate)
-                        dll.PSE_Generation(strPath1, 0, null, 0);
+                        dll.PSE_Generation(strWorkPath, 0, null, 0);
                     string strKeyParamId = getKeyParametersId(context.CertificateRequestData.SignatureAlgorithmId, context.CertificateRequestData.KeyParametersId);
                     if (strKeyParamId == null)
                     {
@@ -161,21 +161,21 @@ namespace GARDELIX.CryptoProviders.MessagePro
                     newPassword?.Dispose();
                     newPassword = context.Password.Copy();
                     dll.SetKeysNewPasswordCallbackFun(keysNewPasswordCallbackFun);
-                    dll.NewKeysGenerationEx(strPath1, null, Path.Combine(strPath1, strNewKeyFilename), "", null);
+                    dll.NewKeysGenerationEx(strWorkPath, null, Path.Combine(strWorkPath, strNewKeyFilename), "", null);
                     // LoadPSE later compares this file with Container.Serial to decide whether the
                     // medium is connected.
-                    File.WriteAllText(Path.Combine(strPath1, "serial"), context.Container.Serial);
+                    File.WriteAllText(Path.Combine(strWorkPath, "serial"), context.Container.Serial);
                     if (bCreate)
                     {
-                        PersistPSE(context, strPath1);
+                        PersistPSE(context, strWorkPath);
                     }
                 }
                 finally
                 {
                     newPassword?.Dispose();
                     // a temp directory is left only when generation failed before it was moved
-                    if (bCreate && Directory.Exists(strPath1))
-                        Directory.Delete(strPath1, true);
+                    if (bCreate && Directory.Exists(strWorkPath))
+                        Directory.Delete(strWorkPath, true);
                 }
             }
             finally
@@ -251,9 +251,9 @@ namespace GARDELIX.CryptoProviders.MessagePro
             var bytes = File.ReadAllBytes(Path.Combine(strPSEPath, strCertificateRequestFilename));
             var btMark = Encoding.ASCII.GetBytes("-----BEGIN");
             var iIndex = KPMatch.indexOf(bytes, btMark);
-            var phrase2 = new byte[bytes.Length - iIndex];
-            Array.Copy(bytes, iIndex, phrase2, 0, bytes.Length - iIndex);
-            return Utils.pem2der(Encoding.ASCII.GetString(phrase2), "CERTIFICATE REQUEST");
+            var pemBytes = new byte[bytes.Length - iIndex];
+            Array.Copy(bytes, iIndex, pemBytes, 0, bytes.Length - iIndex);
+            return Utils.pem2der(Encoding.ASCII.GetString(pemBytes), "CERTIFICATE REQUEST");
 
         }
 
@@ -268,10 +268,10 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 currentPassword?.Dispose();
                 currentPassword = context.Password.Copy();
                 dll.SetKeysPasswordCallbackFun(keysPasswordCallbackFun);
-                string strPath4 = Path.Combine(strPSEPath, strCertificateRequestFilename);
+                string strRequestPath = Path.Combine(strPSEPath, strCertificateRequestFilename);
                 // The request is signed with the new key (keyn.der). The old key.der is only
                 // replaced once a matching certificate is stored.
-                dll.MakePSECertificateRequest(strPath4, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename), null, null);
+                dll.MakePSECertificateRequest(strRequestPath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename), null, null);
                 result = GetDEREncodedCSR(strPSEPath);
 
             }
@@ -391,20 +391,20 @@ namespace GARDELIX.CryptoProviders.MessagePro
             try
             {
                 dll.PKCS7Init(strPSEPath);
-                string strPath2 = Path.Combine(strPSEPath, strCertificateFilename);
-                File.WriteAllText(strPath2, Utils.der2pem(certificate, "CERTIFICATE", 64));
+                string strCertificatePath = Path.Combine(strPSEPath, strCertificateFilename);
+                File.WriteAllText(strCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
                 currentPassword?.Dispose();
                 currentPassword = context.Password.Copy();
                 dll.SetKeysPasswordCallbackFun(keysPasswordCallbackFun);
                 // The certificate is written first because the match check reads it from disk. It
                 // is deleted again on mismatch, so no unmatched certificate remains.
-                if (!dll.CertAndPSEPrivateKeyMatch(strPath2, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
+                if (!dll.CertAndPSEPrivateKeyMatch(strCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
                 {
-                    File.Delete(strPath2);
+                    File.Delete(strCertificatePath);
                     throw new CryptoProviderException("Сертификат и закрытый ключ не подходят друг к другу");
                 }
 
-                // usuwamy request
+                // удаляем запрос
                 try
                 {
                     File.Delete(Path.Combine(strPSEPath, strCertificateRequestFilename));
@@ -464,8 +464,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
             }
             else
             {
-                string[] pseFileNames = strFileNames;
-                foreach (string fileName in pseFileNames)
+                foreach (string fileName in strFileNames)
                 {
                     string sourcePath = Path.Combine(psePath, fileName);
                     string targetPath = Path.Combine(result, fileName);
@@ -480,8 +479,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
                     }
                 }
             }
-            string[] otherFileNames = strOtherFiles;
-            foreach (string fileName in otherFileNames)
+            foreach (string fileName in strOtherFiles)
             {
                 string sourcePath = Path.Combine(psePath, fileName);
                 string targetPath = Path.Combine(result, fileName);
@@ -583,14 +581,14 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 config.KeyLocation = container.Location;
                 try
                 {
-                    var transformed = File.ReadAllText(Path.Combine(psePath, strCertificateFilename));
-                    container.Certificate = Utils.pem2der(transformed, "CERTIFICATE");
+                    var pem = File.ReadAllText(Path.Combine(psePath, strCertificateFilename));
+                    container.Certificate = Utils.pem2der(pem, "CERTIFICATE");
                 }
                 catch { }
                 try
                 {
-                    var transformed = File.ReadAllText(Path.Combine(psePath, strCertificateRequestFilename));
-                    container.Request = Utils.pem2der(transformed, "CERTIFICATE REQUEST");
+                    var pem = File.ReadAllText(Path.Combine(psePath, strCertificateRequestFilename));
+                    container.Request = Utils.pem2der(pem, "CERTIFICATE REQUEST");
                 }
                 catch { }
                 container.PersistConfig(config);

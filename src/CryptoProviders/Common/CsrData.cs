@@ -110,9 +110,9 @@ namespace GARDELIX.CryptoProviders.Common
         string NodeText(XmlNode node)
         {
             if (node == null) return null;
-            foreach (var cn in node.ChildNodes)
+            foreach (XmlNode cn in node.ChildNodes)
             {
-                if (((XmlNode)cn).NodeType == XmlNodeType.Text || ((XmlNode)cn).NodeType == XmlNodeType.CDATA) return (cn as XmlNode).Value;
+                if (cn.NodeType == XmlNodeType.Text || cn.NodeType == XmlNodeType.CDATA) return cn.Value;
             }
             return null;
         }
@@ -124,14 +124,14 @@ namespace GARDELIX.CryptoProviders.Common
         public override CertificatePolicies CertificatePolicies { get; set; } = new CertificatePolicies();
         public override BasicConstraints BasicConstraints { get; set; } = new BasicConstraints();
 
-        public CsrDataXml(string cdrData)
+        public CsrDataXml(string csrData)
         {
-            CsrDataString = cdrData;
+            CsrDataString = csrData;
 
             var xmlDoc = new XmlDocument();
             // With no resolver, external DTDs and entities are not fetched while loading.
             xmlDoc.XmlResolver = null;
-            xmlDoc.LoadXml(cdrData);
+            xmlDoc.LoadXml(csrData);
 
             foreach (XmlNode n in xmlDoc.SelectNodes("//Subject/OID"))
             {
