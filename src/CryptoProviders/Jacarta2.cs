@@ -48,11 +48,11 @@ namespace GARDELIX.CryptoProviders
         {
             if (ptoken == null)
             {
-                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), "TOKEN_UNPLUGGED");
+                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), S.ERROR_LITERAL.TOKEN_UNPLUGGED);
             }
             if (Token == null)
             {
-                throw new GARDELIXException(LS(I.ERR_NO_TOKEN2), "TOKEN_UNPLUGGED");
+                throw new GARDELIXException(LS(I.ERR_NO_TOKEN2), S.ERROR_LITERAL.TOKEN_UNPLUGGED);
             }
             if (!Token.HasSession)
             {
@@ -116,7 +116,7 @@ namespace GARDELIX.CryptoProviders
         {
             Session(context.Container.Serial, context.Password);
             Mechanism mechanism = new Mechanism(CKM.CKM_GOSTR3410_KEY_PAIR_GEN);
-            var puAttributes = new List<ObjectAttribute>() {
+            var privateKeyAttributes = new List<ObjectAttribute>() {
                 new ObjectAttribute(CKA.CKA_TOKEN, true),
                 new ObjectAttribute(CKA.CKA_LABEL, "Запрос создан, ожидается выпуск сертификата (закрытый ключ)"),
                 new ObjectAttribute(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
@@ -124,7 +124,7 @@ namespace GARDELIX.CryptoProviders
                 new ObjectAttribute(CKA.CKA_SIGN, true),
                 new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_GOSTR3410),
                 new ObjectAttribute(CKA.CKA_ID, "gardelix") };
-            var prAttributes = new List<ObjectAttribute>() {
+            var publicKeyAttributes = new List<ObjectAttribute>() {
                 new ObjectAttribute(CKA.CKA_TOKEN, true),
                 new ObjectAttribute(CKA.CKA_LABEL, label),
                 new ObjectAttribute(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
@@ -139,7 +139,7 @@ namespace GARDELIX.CryptoProviders
             while (Token.DeletePrivateKey(keySelector)) ;
             while (Token.DeletePublicKey(keySelector)) ;
             while (Token.DeleteCertificate(keySelector)) ;
-            Token.GenerateKeyPair(mechanism, prAttributes, puAttributes);
+            Token.GenerateKeyPair(mechanism, publicKeyAttributes, privateKeyAttributes);
             // The selector is attached only after generation, so the deletes above never remove
             // the new pair.
             Token.SetKeyId(keySelector);
@@ -169,11 +169,11 @@ namespace GARDELIX.CryptoProviders
         public byte[] MakeCertificateRequest(CryptoContext context)
         {
             Session(context.Container.Serial, context.Password);
-            Dictionary<string, string> dct = new Dictionary<string, string>();
-            Dictionary<string, string> dct1 = new Dictionary<string, string>();
-            dct1.Add("keyUsage", string.Join(",", context.CertificateRequestData.BasicKeyUsage.usages));
-            dct1.Add("extendedKeyUsage", string.Join(",", context.CertificateRequestData.ExtendedKeyUsage.usages));
-            List<string> l = new List<string>();
+            Dictionary<string, string> attributes = new Dictionary<string, string>();
+            Dictionary<string, string> extensions = new Dictionary<string, string>();
+            extensions.Add("keyUsage", string.Join(",", context.CertificateRequestData.BasicKeyUsage.usages));
+            extensions.Add("extendedKeyUsage", string.Join(",", context.CertificateRequestData.ExtendedKeyUsage.usages));
+            List<string> policies = new List<string>();
             int totalLength = 0;
             foreach (string s in context.CertificateRequestData.CertificatePolicies.policies)
             {
@@ -185,16 +185,15 @@ namespace GARDELIX.CryptoProviders
                 // 3-byte OID therefore adds 7 bytes, written as 30:05:06:03 followed by the
                 // content.
                 totalLength += eoidlength + 4;
-                l.Add("30:" + String.Format("{0:X2}", eoidlength + 2) + ":06:" + String.Format("{0:X2}", eoidlength) + ":" + der);
+                policies.Add("30:" + String.Format("{0:X2}", eoidlength + 2) + ":06:" + String.Format("{0:X2}", eoidlength) + ":" + der);
             }
             string critical = context.CertificateRequestData.CertificatePolicies.critical ? "critical," : "";
             // The policy list is wrapped in an outer SEQUENCE. The "critical," prefix marks the
             // extension as critical.
-            dct1.Add("2.5.29.32", critical+"DER:30:" + String.Format("{0:X2}", totalLength) + ":" + String.Join(":", l));
-            dct1.Add("1.3.6.1.4.1.311.21.7"/*V2 template name*/, "DER:30:10:06:08:2A:85:03:02:02:2E:00:08:02:01:01:02:01:00");
-            dct1.Add("1.2.643.100.111", "DER:0C:5A:D0:A1:D0:9A:D0:97:D0:98:20:22:D0:9A:D1:80:D0:B8:D0:BF:D1:82:D0:BE:D1:82:D0:BE:D0:BA:D0:B5:D0:BD:20:32:20:D0:AD:D0:9F:22:20:D0:B2:20:D1:81:D0:BE:D1:81:D1:82:D0:B0:D0:B2:D0:B5:20:D0:B8:D0:B7:D0:B4:D0:B5:D0:BB:D0:B8:D1:8F:20:4A:61:43:61:72:74:61:20:D0:93:D0:9E:D0:A1:D0:A2");
-            byte[] REQ = Token.CreateCSR(context.CertificateRequestData.DistinguishedName, dct, dct1);
-            return REQ;
+            extensions.Add("2.5.29.32", critical+"DER:30:" + String.Format("{0:X2}", totalLength) + ":" + String.Join(":", policies));
+            extensions.Add("1.3.6.1.4.1.311.21.7"/*V2 template name*/, "DER:30:10:06:08:2A:85:03:02:02:2E:00:08:02:01:01:02:01:00");
+            extensions.Add("1.2.643.100.111", "DER:0C:5A:D0:A1:D0:9A:D0:97:D0:98:20:22:D0:9A:D1:80:D0:B8:D0:BF:D1:82:D0:BE:D1:82:D0:BE:D0:BA:D0:B5:D0:BD:20:32:20:D0:AD:D0:9F:22:20:D0:B2:20:D1:81:D0:BE:D1:81:D1:82:D0:B0:D0:B2:D0:B5:20:D0:B8:D0:B7:D0:B4:D0:B5:D0:BB:D0:B8:D1:8F:20:4A:61:43:61:72:74:61:20:D0:93:D0:9E:D0:A1:D0:A2");
+            return Token.CreateCSR(context.CertificateRequestData.DistinguishedName, attributes, extensions);
         }
         public byte[] SignData(CryptoContext context, byte[] data)
         {
@@ -212,7 +211,7 @@ namespace GARDELIX.CryptoProviders
         {
             if(ptoken == null)
             {
-                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), "TOKEN_UNPLUGGED");
+                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), S.ERROR_LITERAL.TOKEN_UNPLUGGED);
             }
             ptoken.ImportLegacyKey(config);
             return true;

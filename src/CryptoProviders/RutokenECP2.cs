@@ -157,9 +157,9 @@ namespace GARDELIX.CryptoProviders
         {
             Session(context.Container.Serial, context.Password);
 
-            Mechanism z = new Mechanism(CKM.CKM_GOSTR3410_KEY_PAIR_GEN);
+            Mechanism mechanism = new Mechanism(CKM.CKM_GOSTR3410_KEY_PAIR_GEN);
 
-            List<ObjectAttribute> PrK = new List<ObjectAttribute>
+            List<ObjectAttribute> privateKeyAttributes = new List<ObjectAttribute>
             {
                 new ObjectAttribute(CKA.CKA_CLASS,               CKO.CKO_PRIVATE_KEY),
                 new ObjectAttribute(CKA.CKA_LABEL,               "Запрос создан, ожидается выпуск сертификата (закрытый ключ)"),
@@ -171,7 +171,7 @@ namespace GARDELIX.CryptoProviders
                 new ObjectAttribute(CKA.CKA_GOSTR3411_PARAMS,    bGostR3411_256)
             };
 
-            List<ObjectAttribute> PuK = new List<ObjectAttribute>
+            List<ObjectAttribute> publicKeyAttributes = new List<ObjectAttribute>
             {
                 new ObjectAttribute(CKA.CKA_CLASS,               CKO.CKO_PUBLIC_KEY),
                 new ObjectAttribute(CKA.CKA_LABEL,               label),
@@ -187,7 +187,7 @@ namespace GARDELIX.CryptoProviders
             while (Token(context.Container.Serial).DeletePrivateKey(keyid)) { } // throw away anything
             while (Token(context.Container.Serial).DeletePublicKey(keyid)) { } // throw away anything
             while (Token(context.Container.Serial).DeleteCertificate(keyid)) { } // throw away anything
-            Token(context.Container.Serial).GenerateKeyPair(z, PuK, PrK);
+            Token(context.Container.Serial).GenerateKeyPair(mechanism, publicKeyAttributes, privateKeyAttributes);
             // The id is set after generation because the templates above carry no CKA_ID.
             Token(context.Container.Serial).SetKeyId(keyid);
         }
@@ -270,15 +270,15 @@ namespace GARDELIX.CryptoProviders
             
             // Version throws when FileVersion is null or not in dotted form.
             Version ver = new Version(vi.FileVersion);
-            Version ver2 = new Version("4.2.5.0");
+            Version minVersion = new Version("4.2.5.0");
 
             NativeMethods.FreeLibrary(hModule);
 
             strDriverVersion = ver.ToString();
 
             Shared.Log("Версия драйвера Рутокен: " + ver.ToString());
-            if (ver.CompareTo(ver2) < 0)
-                throw new Exception(string.Format(LS(I.ERR_DRIVER_VERSION), ver.ToString(), ver2.ToString()));
+            if (ver.CompareTo(minVersion) < 0)
+                throw new Exception(string.Format(LS(I.ERR_DRIVER_VERSION), ver.ToString(), minVersion.ToString()));
         }
 
         public byte[] MakeCertificateRequest(CryptoContext context)
@@ -286,7 +286,7 @@ namespace GARDELIX.CryptoProviders
             Session(context.Container.Serial, context.Password);
 
             Dictionary<string, string> attributes = new Dictionary<string, string>();
-            List<string> tmp = new List<string>();
+            List<string> policies = new List<string>();
             int policy_len = 0;
             foreach (string s in context.CertificateRequestData.CertificatePolicies.policies)
             {
@@ -299,7 +299,7 @@ namespace GARDELIX.CryptoProviders
                 policy_len += (2 + p_len) + 2;
                 // Lengths are written as a single hex byte, so a policy OID or the whole list must
                 // stay under 128 bytes to keep short-form DER.
-                tmp.Add("30:" + string.Format("{0:X2}", p_len + 2) + ":06:" + string.Format("{0:X2}", p_len) + ":" + p);
+                policies.Add("30:" + string.Format("{0:X2}", p_len + 2) + ":06:" + string.Format("{0:X2}", p_len) + ":" + p);
             }
 
             string sCritical = context.CertificateRequestData.CertificatePolicies.critical ? "critical," : "";
@@ -321,7 +321,7 @@ namespace GARDELIX.CryptoProviders
                 { "extendedKeyUsage", string.Join(",", context.CertificateRequestData.ExtendedKeyUsage.usages) },
 
                 // CertificatePolicies
-                { "2.5.29.32", $"{sCritical}DER:30:{string.Format("{0:X2}", policy_len)}:{string.Join(":", tmp)}" },
+                { "2.5.29.32", $"{sCritical}DER:30:{string.Format("{0:X2}", policy_len)}:{string.Join(":", policies)}" },
 
                 // шаблон сертификата
                 { "1.3.6.1.4.1.311.21.7", certTemplate },
@@ -331,9 +331,7 @@ namespace GARDELIX.CryptoProviders
             };
 
             // заполняем запрос данными            
-            byte[] arr = Token(context.Container.Serial).CreateCSR(context.CertificateRequestData.DistinguishedName, attributes, extensions);
-
-            return arr;
+            return Token(context.Container.Serial).CreateCSR(context.CertificateRequestData.DistinguishedName, attributes, extensions);
         }
 
         /// <summary>
@@ -368,7 +366,7 @@ namespace GARDELIX.CryptoProviders
         public bool ImportExistingKey(KeyConfig config)
         {
             if (ptoken(config.KeySerial) == null)
-                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), "TOKEN_UNPLUGGED");
+                throw new GARDELIXException(LS(I.ERR_NO_TOKEN), S.ERROR_LITERAL.TOKEN_UNPLUGGED);
 
             ptoken(config.KeySerial).ImportLegacyKey(config);
             return true;
@@ -422,8 +420,8 @@ namespace GARDELIX.CryptoProviders
         public List<string> Enumerate()
         {
             // A throwaway instance is made only to list tokens.
-            var ret = new RutokenECP2PKCS11();
-            return ret.Enumerate();
+            var module = new RutokenECP2PKCS11();
+            return module.Enumerate();
         }
 
         public void DeleteKey(CryptoContext context)

@@ -170,9 +170,9 @@ namespace GARDELIX.Tokens
 
                 SHA1Managed sha1hash = new SHA1Managed();
 
-                foreach(KeyMetadata est in meta.Values)
+                foreach(KeyMetadata keyMetadata in meta.Values)
                 {
-                    busySlotNumbers.Add(est.Slot);
+                    busySlotNumbers.Add(keyMetadata.Slot);
                 }
 
                 List<KeyValuePair<int, byte[]>> legacyCerts = CryptoProvider.SearchForLegacyCertificates(fakeContext, busySlotNumbers);
@@ -194,7 +194,7 @@ namespace GARDELIX.Tokens
                                 Certificate = Convert.ToBase64String(cert.Value, Base64FormattingOptions.None),
                                 Slot = cert.Key,
                                 KeyId = CertHash,
-                                UserName = "Неизвестный ключ"
+                                UserName = Shared.STR_METADATA_IMPORT_REQUIRED
                             };
                             
                             // сертификат gardelix и он не привязан к нашей системе, добавим его
@@ -350,7 +350,7 @@ namespace GARDELIX.Tokens
         {
             KeyMetadata metadata = GetKeyMetadata(config.UserId);
             if (metadata == null)
-                throw new GARDELIXException(SessionMethods.SessionMethods_loc.LS(SessionMethods.SessionMethods_loc.I.ERR_KEY_NOT_FOUND), "KEY_NOT_FOUND");
+                throw new GARDELIXException(SessionMethods.SessionMethods_loc.LS(SessionMethods.SessionMethods_loc.I.ERR_KEY_NOT_FOUND), S.ERROR_LITERAL.KEY_NOT_FOUND);
             metadata.UserName = config.UserName;
             Shared.Log("Импорт ключа gardelix " + config.UserId + " -> " + config.LegacyUserId + ", metadata: " + metadata.ToString());
             Shared.Log("tokenMetadata: " + tokenMetadata.ToString());

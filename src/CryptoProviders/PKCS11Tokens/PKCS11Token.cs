@@ -155,7 +155,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
 			try
 			{
-				var sessionInfo = session.GetSessionInfo();
+				session.GetSessionInfo();
 				if (log) { Shared.Log("ValidateSession: true"); }
 				return true;
 			}
@@ -206,10 +206,10 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 					Shared.Log(ex);
 				return false;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				if (log)
-					Shared.Log($"ValidateSession: exception: {ex2}");
+					Shared.Log($"ValidateSession: exception: {ex}");
 				return false;
 			}
 		}
@@ -578,8 +578,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 		/// </summary>
 		public byte[] Pkcs7Sign(CryptoContext context, byte[] data, uint flags = 0)
 		{
-			byte[] snsdata = null;
-			if (!ValidateSession()) { return snsdata; }
+			byte[] signature = null;
+			if (!ValidateSession()) { return signature; }
 
 			string strKeyId = string.Format("slot[{0}][active]", context.Container.Slot);
 			// Validation is skipped here because ValidateSession has just run.
@@ -587,8 +587,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 			{
 				if (LoadPrivateKey(strKeyId, false))
 				{
-					snsdata = makeSignature(data, flags);
-					return snsdata;
+					signature = makeSignature(data, flags);
+					return signature;
 				}
 				else
 					throw new Exception("Не удалось загрузить закрытый ключ");
