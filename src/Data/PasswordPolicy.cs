@@ -50,8 +50,8 @@ namespace GARDELIX.Data
                 adjacentKeys = null;
             }
 
-            minLength = o.ContainsKey("password_min_length") ? o["password_min_length"].Value<int>() : 0;
-            maxRecurring = o.ContainsKey("password_max_recurring_symbols") ? o["password_max_recurring_symbols"].Value<int>() : 0;
+            minLength = o.ContainsKey(S.CONFIG.PASSWORD_MIN_LENGTH) ? o[S.CONFIG.PASSWORD_MIN_LENGTH].Value<int>() : 0;
+            maxRecurring = o.ContainsKey(S.CONFIG.PASSWORD_MAX_RECURRING_SYMBOLS) ? o[S.CONFIG.PASSWORD_MAX_RECURRING_SYMBOLS].Value<int>() : 0;
         }
 
 
@@ -184,11 +184,11 @@ namespace GARDELIX.Data
 
         public SymbolGroups(JObject x)
         {
-            this.MinCount = x.ContainsKey("password_min_symbol_groups") ? x["password_min_symbol_groups"].Value<int>() : 0;
-            if (x.ContainsKey("password_symbol_groups"))
+            this.MinCount = x.ContainsKey(S.CONFIG.SYMBOL_GROUP_MIN_COUNT) ? x[S.CONFIG.SYMBOL_GROUP_MIN_COUNT].Value<int>() : 0;
+            if (x.ContainsKey(S.CONFIG.SYMBOL_GROUPS))
             {
                 this.Groups = new List<Group>();
-                JArray val = x["password_symbol_groups"].Value<JArray>();
+                JArray val = x[S.CONFIG.SYMBOL_GROUPS].Value<JArray>();
                 foreach (JToken item in val)
                 {
                     this.Groups.Add(new Group(item.Value<string>()));
@@ -222,9 +222,9 @@ namespace GARDELIX.Data
                 int single_found = 0;
                 if (grp.IsRange)
                 {
-                    for (int i2 = 0; i2 < copy.Length; i2++)
+                    for (int i = 0; i < copy.Length; i++)
                     {
-                        if (copy[i2] <= grp.r && copy[i2] >= grp.l)
+                        if (copy[i] <= grp.r && copy[i] >= grp.l)
                         {
                             single_found = 1;
                             break;
@@ -289,7 +289,7 @@ namespace GARDELIX.Data
         /// </summary>
         public AdjacentKeys(JObject o)
         {
-            maxAdjacentKeys = o.ContainsKey("password_max_adjacent_keys") ? o["password_max_adjacent_keys"].Value<int>() : 0;
+            maxAdjacentKeys = o.ContainsKey(S.CONFIG.PASSWORD_MAX_ADJACENT_KEYS) ? o[S.CONFIG.PASSWORD_MAX_ADJACENT_KEYS].Value<int>() : 0;
             if (maxAdjacentKeys <= 1)
             {
                 maxAdjacentKeys = 0;

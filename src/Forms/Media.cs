@@ -65,8 +65,8 @@ namespace GARDELIX.Forms
             else
             {
                 DriveInfo[] allDrives = DriveInfo.GetDrives();
-                string Path = Assembly.GetExecutingAssembly().Location;
-                string dir = System.IO.Path.GetDirectoryName(Path);
+                string exePath = Assembly.GetExecutingAssembly().Location;
+                string dir = Path.GetDirectoryName(exePath);
 
                 foreach (DriveInfo d in allDrives)
                 {

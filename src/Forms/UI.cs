@@ -83,8 +83,8 @@ namespace GARDELIX.Forms {
                         new_list.Add(item.Name);
                     }
                 } else {
-                    foreach (CryptoProviderInfo s2 in CryptoRegistry.CryptoProviders.Values) {
-                        if (s2.Name.Equals(s)) {
+                    foreach (CryptoProviderInfo info in CryptoRegistry.CryptoProviders.Values) {
+                        if (info.Name.Equals(s)) {
                             new_list.Add(s);
                         }
                     }
@@ -170,7 +170,7 @@ namespace GARDELIX.Forms {
             }
             // The config switch overrides the batch check and turns the preview off for every
             // request.
-            if (Shared.GetConfigBool("disablePreviewForm", false)) {
+            if (Shared.GetConfigBool(S.CONFIG.DISABLE_PREVIEW_FORM, false)) {
                 showDialog = false;
             }
             if (showDialog && dataToSign.ShowSignDialog) {
@@ -221,9 +221,9 @@ namespace GARDELIX.Forms {
                 // never hides the warning when trivial is false.
                 using (RegistryKey regGardelix = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, System.Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {                
                     // Если ранее указали не выдавать предупреждение до определённого времени, проверим установку
-                using (RegistryKey regGardelixClient = regGardelix.CreateSubKey(@"Software\GARDELIX")) {
+                using (RegistryKey regGardelixClient = regGardelix.CreateSubKey(Shared.RegKeyPath)) {
                     if (regGardelixClient != null) {
-                        object disabledUntil = regGardelixClient.GetValue("WeakPwdFormDisabledUntil");
+                        object disabledUntil = regGardelixClient.GetValue(Shared.RegWeakPwdFormDisabledUntil);
                         if (disabledUntil != null) {
                             // The value is read as a DateTime.ToBinary encoding and compared with
                             // UtcNow. A value that is not numeric makes Convert.ToInt64 throw.

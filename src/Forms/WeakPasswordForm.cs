@@ -97,11 +97,11 @@ namespace GARDELIX.Forms
                 // The registry view follows the OS bitness, not the process bitness.
                 using (RegistryKey r = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                 {
-                    using (RegistryKey k = r.CreateSubKey(@"Software\GARDELIX"))
+                    using (RegistryKey k = r.CreateSubKey(Shared.RegKeyPath))
                     {
                         // The value is the UTC time one day ahead, stored as DateTime.ToBinary, so
                         // a reader must decode it with DateTime.FromBinary.
-                        k?.SetValue("WeakPwdFormDisabledUntil", DateTime.UtcNow.AddDays(1).ToBinary());
+                        k?.SetValue(Shared.RegWeakPwdFormDisabledUntil, DateTime.UtcNow.AddDays(1).ToBinary());
                     }
                 }
             }

@@ -27,16 +27,16 @@ namespace GARDELIX.Passwords
         private static readonly int PAD_SIZE = 256;
         private bool disposed;
 
-        private static RandomNumberGenerator r = RandomNumberGenerator.Create ();
+        private static RandomNumberGenerator rng = RandomNumberGenerator.Create ();
 
         // заполняет случайными байтами выделенную память; при завершении процесса, когда
         // генератор уже финализирован, - нулями
         private static void FillRandom(IntPtr where, int size)
         {
             Byte[] randoms = new Byte[size];
-            try { r.GetBytes (randoms); } catch (CryptographicException) { }
+            try { rng.GetBytes (randoms); } catch (CryptographicException) { }
             for (int i = 0; i < size; i++) {
-                Marshal.WriteByte (where, i, (Byte)randoms [i]);
+                Marshal.WriteByte (where, i, randoms [i]);
             }
         }
 
@@ -232,7 +232,7 @@ namespace GARDELIX.Passwords
                 Unmask ();
                 try {
                     var randoms = new byte[count];
-                    r.GetBytes (randoms);
+                    rng.GetBytes (randoms);
                     for (int i = 0; i < count; i++) {
                         Marshal.WriteByte (data, dataLength - count + i, randoms [i]);
                     }
